@@ -1,0 +1,21 @@
+using System.Windows.Forms;
+using SydeFen.Controls;
+using SydeFen.Layouts;
+
+
+namespace SydeFen.Draleren
+{
+    /// <summary>
+    /// Holds no fields or members beyond the constructor.
+    /// </summary>
+    class dummyOrderListView
+    {
+        /// <summary>
+        /// Constructing an instance has no side effects.
+        /// </summary>
+        public dummyOrderListView()
+        {
+            
+        }
+    }
+}

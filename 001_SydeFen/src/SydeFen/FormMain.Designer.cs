@@ -1,0 +1,6 @@
+namespace SydeFen
+{
+    partial class FormMain
+    {
+    }
+}
