@@ -436,9 +436,8 @@ namespace LibModbusTCPclient
             // An exception reply is exactly 9 bytes: the 7-byte MBAP, the function code with its
             // high bit set, and one exception code byte.
             if (responseBuff.Length != ErrorResponseSize) return "Response length error";
-            // Adding 0x80 to both sides cancels out, so this compares byte 7 directly with the
-            // given function code.
-            if ((responseBuff[7] + 0x80) != (modbusFunctionCode + 0x80)) return "Error code mismatch error";
+            // An exception reply echoes the request's function code with 0x80 added.
+            if (responseBuff[7] != (modbusFunctionCode + 0x80)) return "Error code mismatch error";
             // The exception code byte is matched against every ExceptionCode member, and that
             // member's name is returned as the text. A byte with no matching member falls through
             // to the unknown text.
@@ -470,7 +469,7 @@ namespace LibModbusTCPclient
             MakeMBAP_Header(unitID, ref combuffer, lengthAfterLengthField);
 
             // 3: Function code 
-            combuffer[7] = (int)ModbusDefines.ModbusFunctionCode.ReadCoilStatus;
+            combuffer[7] = (int)ModbusDefines.FunctionCode.ReadCoils;
 
             // 4 : starting address
             combuffer[8] = (byte)(startAddress / 256);
@@ -487,7 +486,7 @@ namespace LibModbusTCPclient
             if (responseBuff == null)
             {
                 // 오류 데이터를 반환 검사
-                string? errorMessage = GetModbusErrorString((int)ModbusDefines.ModbusFunctionCode.WriteMultipleCoils, responseBuff);
+                string? errorMessage = GetModbusErrorString((int)ModbusDefines.FunctionCode.ReadCoils, responseBuff);
                 return (null, errorMessage ?? "null");
             }
                 
@@ -498,7 +497,7 @@ namespace LibModbusTCPclient
             // bytes. For 10 coils that is 9 + 2 = 11 bytes.
             if (responseBuff.Length != 9 + N)
             {
-                string? errorMessage = GetModbusErrorString((int)ModbusDefines.ModbusFunctionCode.WriteMultipleCoils, responseBuff);
+                string? errorMessage = GetModbusErrorString((int)ModbusDefines.FunctionCode.ReadCoils, responseBuff);
                 return (null, errorMessage ?? "null");
             }
                 
@@ -523,7 +522,7 @@ namespace LibModbusTCPclient
             if (responseBuff[6] != unitID) { return (null, "Unit Identifier mismatch error"); }
 
             // Function code 체크
-            if (responseBuff[7] != (int)ModbusDefines.ModbusFunctionCode.ReadCoilStatus) { return (null, "Function code mismatch error"); }
+            if (responseBuff[7] != (int)ModbusDefines.FunctionCode.ReadCoils) { return (null, "Function code mismatch error"); }
 
             // byte count 체크
             if (responseBuff[8] != N) { return (null, "Byte count mismatch error"); }
@@ -566,7 +565,7 @@ namespace LibModbusTCPclient
             MakeMBAP_Header(unitID, ref combuffer, lengthAfterLengthField);
 
             // 3: Function code 
-            combuffer[7] = (int)ModbusDefines.ModbusFunctionCode.ReadInputStatus;
+            combuffer[7] = (int)ModbusDefines.FunctionCode.ReadDiscreteInputs;
 
             // 4 : starting address
             combuffer[8] = (byte)(startAddress / 256);
@@ -582,7 +581,7 @@ namespace LibModbusTCPclient
             if (responseBuff == null)
             {
                 // 오류 데이터를 반환함 검자
-                string? errorMessage = GetModbusErrorString((int)ModbusDefines.ModbusFunctionCode.WriteMultipleCoils, responseBuff);
+                string? errorMessage = GetModbusErrorString((int)ModbusDefines.FunctionCode.ReadDiscreteInputs, responseBuff);
                 return (null, errorMessage ?? "null");
             }
             // response 길이 체크
@@ -591,7 +590,7 @@ namespace LibModbusTCPclient
 
             if (responseBuff.Length != 9 + N)
             {
-                string? errorMessage = GetModbusErrorString((int)ModbusDefines.ModbusFunctionCode.WriteMultipleCoils, responseBuff);
+                string? errorMessage = GetModbusErrorString((int)ModbusDefines.FunctionCode.ReadDiscreteInputs, responseBuff);
                 return (null, errorMessage ?? "null");
             }
 
@@ -611,7 +610,7 @@ namespace LibModbusTCPclient
             if (responseBuff[6] != unitID) { return (null, "Unit Identifier mismatch error"); }
 
             // Function code 체크
-            if (responseBuff[7] != (int)ModbusDefines.ModbusFunctionCode.ReadInputStatus) { return (null, "Function code mismatch error"); }
+            if (responseBuff[7] != (int)ModbusDefines.FunctionCode.ReadDiscreteInputs) { return (null, "Function code mismatch error"); }
 
             // byte count 체크
             if (responseBuff[8] != N) { return (null, "Byte count mismatch error"); }
@@ -650,7 +649,7 @@ namespace LibModbusTCPclient
             MakeMBAP_Header(unitID, ref combuffer, lengthAfterLengthField);
 
             // 3: Function code 
-            combuffer[7] = (byte)ModbusDefines.ModbusFunctionCode.ReadHoldingRegisters;
+            combuffer[7] = (byte)ModbusDefines.FunctionCode.ReadMultipleHoldingRegisters;
 
             // 4 : starting address
             combuffer[8] = (byte)(startAddress / 256);
@@ -666,7 +665,7 @@ namespace LibModbusTCPclient
             if (responseBuff == null)
             {
                 // 오류 데이터를 반환함 검자
-                string? errorMessage = GetModbusErrorString((int)ModbusDefines.ModbusFunctionCode.WriteMultipleCoils, responseBuff);
+                string? errorMessage = GetModbusErrorString((int)ModbusDefines.FunctionCode.ReadMultipleHoldingRegisters, responseBuff);
                 return (null, errorMessage ?? "null");
             }
 
@@ -674,7 +673,7 @@ namespace LibModbusTCPclient
             if (responseBuff == null)
             {
                 // 오류 데이터를 반환함 검자
-                string? errorMessage = GetModbusErrorString((int)ModbusDefines.ModbusFunctionCode.WriteMultipleCoils, responseBuff);
+                string? errorMessage = GetModbusErrorString((int)ModbusDefines.FunctionCode.ReadMultipleHoldingRegisters, responseBuff);
                 return (null, errorMessage ?? "null");
             }
 
@@ -682,7 +681,7 @@ namespace LibModbusTCPclient
             // is 15 bytes.
             if (responseBuff.Length != 9 + (quantityOfRegister * 2))
             {
-                string? errorMessage = GetModbusErrorString((int)ModbusDefines.ModbusFunctionCode.WriteMultipleCoils, responseBuff);
+                string? errorMessage = GetModbusErrorString((int)ModbusDefines.FunctionCode.ReadMultipleHoldingRegisters, responseBuff);
                 return (null, errorMessage ?? "null");
             }
 
@@ -693,7 +692,7 @@ namespace LibModbusTCPclient
             int lengthOfField = responseBuff[4] * 256 + responseBuff[5];
             if (lengthOfField != (responseBuff.Length - MBAPsize + 1))
             {
-                string? errorMessage = GetModbusErrorString((int)ModbusDefines.ModbusFunctionCode.WriteMultipleCoils, responseBuff);
+                string? errorMessage = GetModbusErrorString((int)ModbusDefines.FunctionCode.ReadMultipleHoldingRegisters, responseBuff);
                 return (null, errorMessage ?? "null");
             }
 
@@ -701,7 +700,7 @@ namespace LibModbusTCPclient
             if (responseBuff[6] != unitID) { return (null, "Unit Identifier mismatch error"); }
 
             // Function code 체크
-            if (responseBuff[7] != (int)ModbusDefines.ModbusFunctionCode.ReadHoldingRegisters) { return (null, "Function code mismatch error"); }
+            if (responseBuff[7] != (int)ModbusDefines.FunctionCode.ReadMultipleHoldingRegisters) { return (null, "Function code mismatch error"); }
 
             // byte count 체크
             int N = quantityOfRegister * 2;
@@ -755,7 +754,7 @@ namespace LibModbusTCPclient
             MakeMBAP_Header(unitID, ref combuffer, lengthAfterLengthField);
 
             // 3: Function code 
-            combuffer[7] = (byte)ModbusDefines.ModbusFunctionCode.ReadHoldingRegisters;
+            combuffer[7] = (byte)ModbusDefines.FunctionCode.ReadMultipleHoldingRegisters;
 
             // 4 : starting address
             combuffer[8] = (byte)(startAddress / 256);
@@ -771,7 +770,7 @@ namespace LibModbusTCPclient
             if (responseBuff == null)
             {
                 // 오류 데이터를 반환함 검자
-                string? errorMessage = GetModbusErrorString((int)ModbusDefines.ModbusFunctionCode.WriteMultipleCoils, responseBuff);
+                string? errorMessage = GetModbusErrorString((int)ModbusDefines.FunctionCode.ReadMultipleHoldingRegisters, responseBuff);
                 return (null, errorMessage ?? "null");
             }
                 
@@ -779,13 +778,13 @@ namespace LibModbusTCPclient
             if (responseBuff == null)
             {
                 // 오류 데이터를 반환함 검자
-                string? errorMessage = GetModbusErrorString((int)ModbusDefines.ModbusFunctionCode.WriteMultipleCoils, responseBuff);
+                string? errorMessage = GetModbusErrorString((int)ModbusDefines.FunctionCode.ReadMultipleHoldingRegisters, responseBuff);
                 return (null, errorMessage ?? "null");
             }
 
             if (responseBuff.Length != 9 + (quantityOfRegister * 2))
             {
-                string? errorMessage = GetModbusErrorString((int)ModbusDefines.ModbusFunctionCode.WriteMultipleCoils, responseBuff);
+                string? errorMessage = GetModbusErrorString((int)ModbusDefines.FunctionCode.ReadMultipleHoldingRegisters, responseBuff);
                 return (null, errorMessage ?? "null");
             }
 
@@ -796,7 +795,7 @@ namespace LibModbusTCPclient
             int lengthOfField = responseBuff[4] * 256 + responseBuff[5];
             if (lengthOfField != (responseBuff.Length - MBAPsize + 1))
             {
-                string? errorMessage = GetModbusErrorString((int)ModbusDefines.ModbusFunctionCode.WriteMultipleCoils, responseBuff);
+                string? errorMessage = GetModbusErrorString((int)ModbusDefines.FunctionCode.ReadMultipleHoldingRegisters, responseBuff);
                 return (null, errorMessage ?? "null");
             }
 
@@ -804,7 +803,7 @@ namespace LibModbusTCPclient
             if (responseBuff[6] != unitID) { return (null, "Unit Identifier mismatch error"); }
 
             // Function code 체크
-            if (responseBuff[7] != (int)ModbusDefines.ModbusFunctionCode.ReadHoldingRegisters) { return (null, "Function code mismatch error"); }
+            if (responseBuff[7] != (int)ModbusDefines.FunctionCode.ReadMultipleHoldingRegisters) { return (null, "Function code mismatch error"); }
 
             // byte count 체크
             int N = quantityOfRegister * 2;
@@ -843,7 +842,7 @@ namespace LibModbusTCPclient
             MakeMBAP_Header(unitID, ref combuffer, lengthAfterLengthField);
 
             // 3: Function code 
-            combuffer[7] = (byte)ModbusDefines.ModbusFunctionCode.ReadInputRegisters;
+            combuffer[7] = (byte)ModbusDefines.FunctionCode.ReadInputRegisters;
 
             // 4 : starting address
             combuffer[8] = (byte)(startAddress / 256);
@@ -859,13 +858,13 @@ namespace LibModbusTCPclient
             if (responseBuff == null)
             {
                 // 오류 데이터를 반환함 검자
-                string? errorMessage = GetModbusErrorString((int)ModbusDefines.ModbusFunctionCode.WriteMultipleCoils, responseBuff);
+                string? errorMessage = GetModbusErrorString((int)ModbusDefines.FunctionCode.ReadInputRegisters, responseBuff);
                 return (null, errorMessage ?? "null");
             }
                 
             if (responseBuff.Length != 9 + (quantityOfRegister * 2))
             {
-                string? errorMessage = GetModbusErrorString((int)ModbusDefines.ModbusFunctionCode.WriteMultipleCoils, responseBuff);
+                string? errorMessage = GetModbusErrorString((int)ModbusDefines.FunctionCode.ReadInputRegisters, responseBuff);
                 return (null, errorMessage ?? "null");
             }
 
@@ -881,7 +880,7 @@ namespace LibModbusTCPclient
             int lengthOfField = responseBuff[4] * 256 + responseBuff[5];
             if (lengthOfField != (responseBuff.Length - MBAPsize + 1))
             {
-                string? errorMessage = GetModbusErrorString((int)ModbusDefines.ModbusFunctionCode.WriteMultipleCoils, responseBuff);
+                string? errorMessage = GetModbusErrorString((int)ModbusDefines.FunctionCode.ReadInputRegisters, responseBuff);
                 return (null, errorMessage ?? "null");
             }
 
@@ -889,7 +888,7 @@ namespace LibModbusTCPclient
             if (responseBuff[6] != unitID) { return (null, "Unit Identifier mismatch error"); }
 
             // Function code 체크
-            if (responseBuff[7] != (int)ModbusDefines.ModbusFunctionCode.ReadInputRegisters) { return (null, "Function code mismatch error"); }
+            if (responseBuff[7] != (int)ModbusDefines.FunctionCode.ReadInputRegisters) { return (null, "Function code mismatch error"); }
 
             // byte count 체크
             int N = quantityOfRegister * 2;
@@ -922,7 +921,7 @@ namespace LibModbusTCPclient
             MakeMBAP_Header(unitID, ref combuffer, lengthAfterLengthField);
 
             // 3: Function code 
-            combuffer[7] = (byte)ModbusDefines.ModbusFunctionCode.WriteSingleCoil;
+            combuffer[7] = (byte)ModbusDefines.FunctionCode.WriteSingleCoil;
 
             // 4 : starting address
             combuffer[8] = (byte)(address / 256);
@@ -949,7 +948,7 @@ namespace LibModbusTCPclient
             if (responseBuff == null)
             {
                 // 오류 데이터를 반환함 검자
-                string? errorMessage = GetModbusErrorString((int)ModbusDefines.ModbusFunctionCode.WriteMultipleCoils, responseBuff);
+                string? errorMessage = GetModbusErrorString((int)ModbusDefines.FunctionCode.WriteSingleCoil, responseBuff);
                 return (false, errorMessage ?? "Null");
 
             }
@@ -957,7 +956,7 @@ namespace LibModbusTCPclient
             // 12 bytes.
             if (responseBuff.Length != 12)
             {
-                string? errorMessage = GetModbusErrorString((int)ModbusDefines.ModbusFunctionCode.WriteMultipleCoils, responseBuff);
+                string? errorMessage = GetModbusErrorString((int)ModbusDefines.FunctionCode.WriteSingleCoil, responseBuff);
                 return (false, errorMessage ?? "Null");
             }
 
@@ -978,7 +977,7 @@ namespace LibModbusTCPclient
             if (responseBuff[6] != unitID) { return (false, "Unit Identifier mismatch error"); }
 
             // Function code 체크
-            if (responseBuff[7] != (int)ModbusDefines.ModbusFunctionCode.WriteSingleCoil) { return (false, "Function code mismatch error"); }
+            if (responseBuff[7] != (int)ModbusDefines.FunctionCode.WriteSingleCoil) { return (false, "Function code mismatch error"); }
 
             // Output Address
             if ((responseBuff[8] != (address / 256)) || (responseBuff[9] != (address % 256)))
@@ -1021,7 +1020,7 @@ namespace LibModbusTCPclient
             MakeMBAP_Header(unitID, ref combuffer, lengthAfterLengthField);
 
             // 3: Function code 
-            combuffer[7] = (byte)ModbusDefines.ModbusFunctionCode.WriteSingleRegister;
+            combuffer[7] = (byte)ModbusDefines.FunctionCode.WriteSingleHoldingRegister;
 
             // 4 : starting address
             combuffer[8] = (byte)(address / 256);
@@ -1037,13 +1036,13 @@ namespace LibModbusTCPclient
             if (responseBuff == null)
             {
                 // 오류 데이터를 반환함 검자
-                string? errorMessage = GetModbusErrorString((int)ModbusDefines.ModbusFunctionCode.WriteMultipleCoils, responseBuff);
+                string? errorMessage = GetModbusErrorString((int)ModbusDefines.FunctionCode.WriteSingleHoldingRegister, responseBuff);
                 return (0, errorMessage ?? "null");
                 
             }
             if (responseBuff.Length != 12)
             {
-                string? errorMessage = GetModbusErrorString((int)ModbusDefines.ModbusFunctionCode.WriteMultipleCoils, responseBuff);
+                string? errorMessage = GetModbusErrorString((int)ModbusDefines.FunctionCode.WriteSingleHoldingRegister, responseBuff);
                 return (0, errorMessage ?? "null");
             }
 
@@ -1064,7 +1063,7 @@ namespace LibModbusTCPclient
             if (responseBuff[6] != unitID) { return (0, "Unit Identifier mismatch error"); }
 
             // Function code 체크
-            if (responseBuff[7] != (int)ModbusDefines.ModbusFunctionCode.WriteSingleRegister) { return (0, "Function code mismatch error"); }
+            if (responseBuff[7] != (int)ModbusDefines.FunctionCode.WriteSingleHoldingRegister) { return (0, "Function code mismatch error"); }
 
             // Output Address
             if ((responseBuff[8] != (address / 256)) || (responseBuff[9] != (address % 256)))
@@ -1109,7 +1108,7 @@ namespace LibModbusTCPclient
             int lengthAfterLengthField = combuffer.Length - MBAPsize + 1;
             MakeMBAP_Header(unitID, ref combuffer, lengthAfterLengthField);
 
-            combuffer[7] = (byte)ModbusDefines.ModbusFunctionCode.WriteMultipleCoils;
+            combuffer[7] = (byte)ModbusDefines.FunctionCode.WriteMultipleCoils;
             combuffer[8] = (byte)(startAddress / 256);
             combuffer[9] = (byte)(startAddress % 256);
 
@@ -1135,14 +1134,14 @@ namespace LibModbusTCPclient
             if (responseBuff == null)
             {
                 // 오류 데이터를 반환함 검자
-                string? errorMessage = GetModbusErrorString((int)ModbusDefines.ModbusFunctionCode.WriteMultipleCoils, responseBuff);
+                string? errorMessage = GetModbusErrorString((int)ModbusDefines.FunctionCode.WriteMultipleCoils, responseBuff);
                 return errorMessage ?? "null";
             }
             // Write-multiple replies carry only the address and quantity, so they are 12 bytes
             // whatever the amount written.
             if (responseBuff.Length != 12)
             {
-                string? errorMessage = GetModbusErrorString((int)ModbusDefines.ModbusFunctionCode.WriteMultipleCoils, responseBuff);
+                string? errorMessage = GetModbusErrorString((int)ModbusDefines.FunctionCode.WriteMultipleCoils, responseBuff);
                 return errorMessage ?? "null";
             }
 
@@ -1163,7 +1162,7 @@ namespace LibModbusTCPclient
             if (responseBuff[6] != unitID) { return "Unit Identifier mismatch error"; }
 
             // Function code 체크
-            if (responseBuff[7] != (int)ModbusDefines.ModbusFunctionCode.WriteMultipleCoils) { return "Function code mismatch error"; }
+            if (responseBuff[7] != (int)ModbusDefines.FunctionCode.WriteMultipleCoils) { return "Function code mismatch error"; }
 
             // Output Address
             if ((responseBuff[8] != (startAddress / 256)) || (responseBuff[9] != (startAddress % 256)))
@@ -1208,7 +1207,7 @@ namespace LibModbusTCPclient
             int lengthAfterLengthField = combuffer.Length - MBAPsize + 1;
             MakeMBAP_Header(unitID, ref combuffer, lengthAfterLengthField);
 
-            combuffer[7] = (byte)ModbusDefines.ModbusFunctionCode.WriteMultipleRegister;
+            combuffer[7] = (byte)ModbusDefines.FunctionCode.WriteMultipleHoldingRegisters;
             combuffer[8] = (byte)(startAddress / 256);
             combuffer[9] = (byte)(startAddress % 256);
 
@@ -1233,12 +1232,12 @@ namespace LibModbusTCPclient
             if (responseBuff == null)
             {
                 // 오류 데이터를 반환함 검자
-                string? errorMessage = GetModbusErrorString((int)ModbusDefines.ModbusFunctionCode.WriteMultipleCoils, responseBuff);
+                string? errorMessage = GetModbusErrorString((int)ModbusDefines.FunctionCode.WriteMultipleHoldingRegisters, responseBuff);
                 return errorMessage ?? "null";
             }
             if (responseBuff.Length != 12)
             {
-                string? errorMessage = GetModbusErrorString((int)ModbusDefines.ModbusFunctionCode.WriteMultipleCoils, responseBuff);
+                string? errorMessage = GetModbusErrorString((int)ModbusDefines.FunctionCode.WriteMultipleHoldingRegisters, responseBuff);
                 return errorMessage ?? "null";
             }
 
@@ -1259,7 +1258,7 @@ namespace LibModbusTCPclient
             if (responseBuff[6] != unitID) { return "Unit Identifier mismatch error"; }
 
             // Function code 체크
-            if (responseBuff[7] != (int)ModbusDefines.ModbusFunctionCode.WriteMultipleRegister) { return "Function code mismatch error"; }
+            if (responseBuff[7] != (int)ModbusDefines.FunctionCode.WriteMultipleHoldingRegisters) { return "Function code mismatch error"; }
 
             // Output Address
             if ((responseBuff[8] != (startAddress / 256)) || (responseBuff[9] != (startAddress % 256)))
@@ -1303,7 +1302,7 @@ namespace LibModbusTCPclient
             int lengthAfterLengthField = combuffer.Length - MBAPsize + 1;
             MakeMBAP_Header(unitID, ref combuffer, lengthAfterLengthField);
 
-            combuffer[7] = (byte)ModbusDefines.ModbusFunctionCode.WriteMultipleRegister;
+            combuffer[7] = (byte)ModbusDefines.FunctionCode.WriteMultipleHoldingRegisters;
             combuffer[8] = (byte)(startAddress / 256);
             combuffer[9] = (byte)(startAddress % 256);
 
@@ -1327,12 +1326,12 @@ namespace LibModbusTCPclient
             if (responseBuff == null)
             {
                 // 오류 데이터를 반환함 검자
-                string? errorMessage = GetModbusErrorString((int)ModbusDefines.ModbusFunctionCode.WriteMultipleCoils, responseBuff);
+                string? errorMessage = GetModbusErrorString((int)ModbusDefines.FunctionCode.WriteMultipleHoldingRegisters, responseBuff);
                 return errorMessage ?? "null";
             }
             if (responseBuff.Length != 12)
             {
-                string? errorMessage = GetModbusErrorString((int)ModbusDefines.ModbusFunctionCode.WriteMultipleCoils, responseBuff);
+                string? errorMessage = GetModbusErrorString((int)ModbusDefines.FunctionCode.WriteMultipleHoldingRegisters, responseBuff);
                 return errorMessage ?? "null";
             }
 
@@ -1353,7 +1352,7 @@ namespace LibModbusTCPclient
             if (responseBuff[6] != unitID) { return "Unit Identifier mismatch error"; }
 
             // Function code 체크
-            if (responseBuff[7] != (int)ModbusDefines.ModbusFunctionCode.WriteMultipleRegister) { return "Function code mismatch error"; }
+            if (responseBuff[7] != (int)ModbusDefines.FunctionCode.WriteMultipleHoldingRegisters) { return "Function code mismatch error"; }
 
             // Output Address
             if ((responseBuff[8] != (startAddress / 256)) || (responseBuff[9] != (startAddress % 256)))

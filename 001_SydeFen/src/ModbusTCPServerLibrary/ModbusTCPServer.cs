@@ -540,19 +540,19 @@ namespace ModbusTCPServerLibrary
             }
             switch (receivedBuffer[7])
             {
-                case (byte)ModbusDefines.FunctionCode.ReadCoilStatus:
+                case (byte)ModbusDefines.FunctionCode.ReadCoils:
                     writePacketBuffer = ReadCoils(receivedBuffer);
                     break;
 
-                case (byte)ModbusDefines.FunctionCode.ReadInputStatus:
+                case (byte)ModbusDefines.FunctionCode.ReadDiscreteInputs:
                     writePacketBuffer = ReadDiscreteInputs(receivedBuffer);
                     break;
 
-                case (byte)ModbusDefines.FunctionCode.ReadHoldingRegister:
+                case (byte)ModbusDefines.FunctionCode.ReadMultipleHoldingRegisters:
                     writePacketBuffer = ReadMultipleHoldingRegisters(receivedBuffer);
                     break;
 
-                case (byte)ModbusDefines.FunctionCode.ReadInputRegister:
+                case (byte)ModbusDefines.FunctionCode.ReadInputRegisters:
                     writePacketBuffer = ReadInputRegisters(receivedBuffer);
                     break;
 
@@ -576,6 +576,14 @@ namespace ModbusTCPServerLibrary
                     writePacketBuffer = Get_mb_excep_rsp_pdu(receivedBuffer[7], ModbusDefines.ExceptionCode.IllegalFunction01);
                     break;
             }
+            // An exception PDU goes out behind the request's MBAP header, like every other reply.
+            if (writePacketBuffer != null && writePacketBuffer.Length == 2)
+            {
+                byte[] pdu = writePacketBuffer;
+                writePacketBuffer = new byte[MBAPbyteSize + pdu.Length];
+                MakeMBAP_Header(ref writePacketBuffer, receivedBuffer, UnitIdByteSize + pdu.Length);
+                Array.Copy(pdu, 0, writePacketBuffer, MBAPbyteSize, pdu.Length);
+            }
             return writePacketBuffer;
         }
 
@@ -583,7 +591,7 @@ namespace ModbusTCPServerLibrary
         {
             if (CommBuf.Length != 12)
             {
-                return Get_mb_excep_rsp_pdu((byte)ModbusDefines.FunctionCode.ReadCoilStatus, ModbusDefines.ExceptionCode.IllegalFunction01);
+                return Get_mb_excep_rsp_pdu((byte)ModbusDefines.FunctionCode.ReadCoils, ModbusDefines.ExceptionCode.IllegalFunction01);
             }
 
             int nStartAddr = CommBuf[8] * 256 + CommBuf[9];
@@ -601,7 +609,7 @@ namespace ModbusTCPServerLibrary
             int nMBAP_length = UnitIdByteSize + FunctionCodeByteSize + ByteCountByteSize + byteCount;
 
             MakeMBAP_Header(ref sendBuffer, CommBuf, nMBAP_length);
-            sendBuffer[7] = (byte)ModbusDefines.FunctionCode.ReadCoilStatus;
+            sendBuffer[7] = (byte)ModbusDefines.FunctionCode.ReadCoils;
             sendBuffer[8] = (byte)byteCount;
 
             BitArray outputValue = new BitArray(nCoilQuantity);
@@ -630,7 +638,7 @@ namespace ModbusTCPServerLibrary
         {
             if (CommBuf.Length != 12)
             {
-                return Get_mb_excep_rsp_pdu((byte)ModbusDefines.FunctionCode.ReadInputStatus, ModbusDefines.ExceptionCode.IllegalFunction01);
+                return Get_mb_excep_rsp_pdu((byte)ModbusDefines.FunctionCode.ReadDiscreteInputs, ModbusDefines.ExceptionCode.IllegalFunction01);
             }
 
             int nStartAddr = CommBuf[8] * 256 + CommBuf[9];
@@ -652,7 +660,7 @@ namespace ModbusTCPServerLibrary
             int nMBAP_length = 3 + (nCoilQuantity - 1) / 8 + 1;
             nMBAP_length = UnitIdByteSize + FunctionCodeByteSize + ByteCountByteSize + (byte)byteCount;
             MakeMBAP_Header(ref sendBuffer, CommBuf, nMBAP_length);
-            sendBuffer[7] = (byte)ModbusDefines.FunctionCode.ReadInputStatus;
+            sendBuffer[7] = (byte)ModbusDefines.FunctionCode.ReadDiscreteInputs;
             sendBuffer[8] = (byte)byteCount;
 
             BitArray outputValue = new BitArray(nCoilQuantity);
@@ -672,7 +680,7 @@ namespace ModbusTCPServerLibrary
         {
             if (CommBuf.Length != 12)
             {
-                return Get_mb_excep_rsp_pdu((byte)ModbusDefines.FunctionCode.ReadHoldingRegister, ModbusDefines.ExceptionCode.IllegalFunction01);
+                return Get_mb_excep_rsp_pdu((byte)ModbusDefines.FunctionCode.ReadMultipleHoldingRegisters, ModbusDefines.ExceptionCode.IllegalFunction01);
             }
 
             int nStartAddr = CommBuf[8] * 256 + CommBuf[9];
@@ -689,7 +697,7 @@ namespace ModbusTCPServerLibrary
             int nMBAP_length = UnitIdByteSize + FunctionCodeByteSize + ByteCountByteSize + 2 * nRegQuantity;
 
             MakeMBAP_Header(ref sendBuffer, CommBuf, nMBAP_length);
-            sendBuffer[7] = (byte)ModbusDefines.FunctionCode.ReadHoldingRegister;
+            sendBuffer[7] = (byte)ModbusDefines.FunctionCode.ReadMultipleHoldingRegisters;
             sendBuffer[8] = (byte)(nRegQuantity * 2);
 
             byte[] sendTemp;
@@ -712,7 +720,7 @@ namespace ModbusTCPServerLibrary
         {
             if (CommBuf.Length < 12)
             {
-                return Get_mb_excep_rsp_pdu((byte)ModbusDefines.FunctionCode.ReadInputRegister, ModbusDefines.ExceptionCode.IllegalFunction01);
+                return Get_mb_excep_rsp_pdu((byte)ModbusDefines.FunctionCode.ReadInputRegisters, ModbusDefines.ExceptionCode.IllegalFunction01);
             }
 
             int nStartAddr = CommBuf[8] * 256 + CommBuf[9];
@@ -720,7 +728,7 @@ namespace ModbusTCPServerLibrary
             byte[] sendBuffer = new byte[MBAPbyteSize + FunctionCodeByteSize + ByteCountByteSize + 2 * nRegQuantity];
             int nMBAP_length = 3 + 2 * nRegQuantity;
             MakeMBAP_Header(ref sendBuffer, CommBuf, nMBAP_length);
-            sendBuffer[7] = (byte)ModbusDefines.FunctionCode.ReadInputRegister;
+            sendBuffer[7] = (byte)ModbusDefines.FunctionCode.ReadInputRegisters;
             if (nRegQuantity < 1 || nRegQuantity > 125)
             {
                 return Get_mb_excep_rsp_pdu(CommBuf[7], ModbusDefines.ExceptionCode.IllegalDataAddress02);
