@@ -1,7 +1,7 @@
 using System;
 using System.Drawing;
 using System.Windows.Forms;
-using MelsecMcProtocolLibrary.McProtocol;
+using static MelsecMcProtocolLibrary.McProtocol;
 
 namespace SydeFen.Draleren
 {

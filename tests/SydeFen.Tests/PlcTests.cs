@@ -1,0 +1,81 @@
+extern alias standin;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using MelsecMcProtocolLibrary;
+using PlcDeviceUserControl;
+using standin::PlcStandIn;
+using Xunit;
+
+namespace SydeFen.Tests
+{
+    [Collection("Plc")]
+    public class PlcTests
+    {
+        [Theory]
+        [InlineData(false, false, "Melsec_Q")]
+        [InlineData(true, false, "Melsec_Q")]
+        [InlineData(false, true, "Melsec_Q")]
+        [InlineData(false, false, "melsec_iq_r")]
+        [InlineData(true, true, "Melsec_IQ_R")]
+        public async Task RuntimeReadsStandInWordAndBit(bool udp, bool ascii, string plcType)
+        {
+            using (var plc = new PlcStandInServer())
+            {
+                plc.Start(0, new[] { "D100=1234", "M5=1", "W1C0=7" });
+                var rt = MelsecPlcRuntime.Current;
+                var driver = await rt.ConnectAsync("127.0.0.1", plc.Port, udp, ascii, plcType, false, null, 0, 255, 2, registerAsGlobalTarget: true);
+                try
+                {
+                    Assert.True(rt.IsConnected());
+                    Assert.Equal(plcType.ToUpperInvariant().Contains("IQ"), driver is McProtocol.Type4E);
+                    var values = await rt.ReadRawWordsAsync(new List<string> { "D100", "M5", "M6", "W1C0" });
+                    Assert.Equal(new ushort[] { 1234, 1, 0, 7 }, values);
+                }
+                finally { await rt.DisconnectAsync(false); }
+                Assert.False(rt.IsConnected());
+            }
+        }
+
+        [Fact]
+        public async Task ErrorEndCodeBecomesTagErrorAndReadFails()
+        {
+            using (var plc = new PlcStandInServer())
+            {
+                plc.Start(0, new[] { "D100=1" });
+                var rt = MelsecPlcRuntime.Current;
+                await rt.ConnectAsync("127.0.0.1", plc.Port, false, false, "Melsec_Q", false, null, 0, 255, 2, true);
+                try
+                {
+                    var tags = new McProtocol().ReadMixed(new[] { "D100", "D70000" });
+                    Assert.True(string.IsNullOrEmpty(tags[0].Error));
+                    Assert.Contains("C056", tags[1].Error);
+                    Assert.Null(await rt.ReadRawWordsAsync(new List<string> { "D100", "D70000" }));
+                }
+                finally { await rt.DisconnectAsync(false); }
+            }
+        }
+
+        [Fact]
+        public async Task ConnectToClosedPortLeavesNoSession()
+        {
+            var rt = MelsecPlcRuntime.Current;
+            await rt.ConnectAsync("127.0.0.1", LibraryTests.FreePort(), false, false, "Melsec_Q", false, null, 0, 255, 1, true);
+            Assert.False(rt.IsConnected());
+            Assert.False(MelsecDriverSharedState.IsConnected);
+            await rt.DisconnectAsync(false);
+        }
+
+        [Theory]
+        [InlineData("W1C0", "W")]
+        [InlineData("ZR10", "ZR")]
+        [InlineData("M5", "M")]
+        [InlineData("dx1f", "DX")]
+        [InlineData("D1F", null)]
+        [InlineData("hello", null)]
+        [InlineData("", null)]
+        public void GetDeviceTypeTakesLongestValidPrefix(string address, string expected)
+        {
+            Assert.Equal(expected, McProtocol.Utility.GetDeviceType(address));
+        }
+    }
+}
