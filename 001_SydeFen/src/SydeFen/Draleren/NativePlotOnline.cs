@@ -105,15 +105,15 @@ namespace SydeFen.Draleren
         public void RenderPlot() { EnsureCtx(); KpCtx_RenderPlot(_ctx); }
         public bool SetPlotOrientation(PlotOrientation orientation) { EnsureCtx(); return KpCtx_SetPlotOrientation(_ctx, (int)orientation); }
         /// <summary>
-        /// Only a native value of 1 maps to Vertical. Any other value, including an unexpected one,
-        /// reads as Horizontal.
+        /// Only a native value of 1 maps to VerticalRecorder. Any other value, including an unexpected
+        /// one, reads as HorizontalTrend.
         /// </summary>
-        public PlotOrientation GetPlotOrientation() { EnsureCtx(); return KpCtx_GetPlotOrientation(_ctx) == 1 ? PlotOrientation.Vertical : PlotOrientation.Horizontal; }
+        public PlotOrientation GetPlotOrientation() { EnsureCtx(); return KpCtx_GetPlotOrientation(_ctx) == 1 ? PlotOrientation.VerticalRecorder : PlotOrientation.HorizontalTrend; }
         public bool SetVerticalTimeDirection(VerticalTimeDirection direction) { EnsureCtx(); return KpCtx_SetVerticalTimeDirection(_ctx, (int)direction); }
         /// <summary>
-        /// Only a native value of 1 maps to Upward. Every other value reads as Downward.
+        /// Only a native value of 1 maps to LatestAtBottom. Every other value reads as LatestAtTop.
         /// </summary>
-        public VerticalTimeDirection GetVerticalTimeDirection() { EnsureCtx(); return KpCtx_GetVerticalTimeDirection(_ctx) == 1 ? VerticalTimeDirection.Upward : VerticalTimeDirection.Downward; }
+        public VerticalTimeDirection GetVerticalTimeDirection() { EnsureCtx(); return KpCtx_GetVerticalTimeDirection(_ctx) == 1 ? VerticalTimeDirection.LatestAtBottom : VerticalTimeDirection.LatestAtTop; }
         public int CreateChannelWithId(int id, string name)
         {
             EnsureCtx();

@@ -11,7 +11,6 @@ using MelsecMcProtocolLibrary;
 using static MelsecMcProtocolLibrary.McProtocol;
 using static MelsecMcProtocolLibrary.McProtocol.Type3E_4E_Base;
 using SydeFen.Config;
-using SydeFen.Common.WinForms;
 using PlcDeviceUserControl;
 using Timer = System.Windows.Forms.Timer;
 
@@ -34,7 +33,7 @@ namespace SydeFen.Draleren
         private PlotOrientation _plotOrientation = PlotOrientation.HorizontalTrend;
         private VerticalTimeDirection _verticalTimeDirection = VerticalTimeDirection.LatestAtTop;
 
-        private const int AutoRenderFps = 30;
+        internal const int AutoRenderFps = 30;
         private int _lastW;
         private int _lastH;
 
@@ -215,7 +214,7 @@ namespace SydeFen.Draleren
                     catch { }
 
                     // Per-channel downsampling disabled: keep every sample.
-                    byChannel = FileController.Instance.QuerySamplesBlock(distinctIds, fromSec, endSec, maxSamples, keepAllSamples: true);
+                    byChannel = FileController.Instance.QuerySamplesBlock(distinctIds, fromSec, endSec, maxSamples, keepLatestWithinRange: true);
                 }
                 catch
                 {

@@ -1,6 +1,4 @@
 using System.Windows.Forms;
-using SydeFen.Controls;
-using SydeFen.Layouts;
 
 
 namespace SydeFen.Draleren
