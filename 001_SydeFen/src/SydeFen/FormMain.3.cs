@@ -161,10 +161,10 @@ namespace SydeFen
                 try
                 {
                     // Skipped under one-shot suppression, because the caller then applies the
-                    // history itself. skipDiskLoad keeps this as an in-memory reload from storage.
+                    // history itself.
                     if (_historyPlot != null && !suppressAutoApplyOnce)
                     {
-                        _historyPlot.ReloadConfigurationFromStorage(skipDiskLoad: true);
+                        _historyPlot.ReloadConfigurationFromStorage();
                         try
                         {
                             int desiredAfterReload = 0;
@@ -560,9 +560,9 @@ namespace SydeFen
                     if (snapshot.GroupOrder != null && snapshot.GroupOrder.Count > 0)
                     {
                         orderLv.SetGroupOrder(snapshot.GroupOrder);
-                        // applyNow:false only records the snapshot. The list order was already set
+                        // This only records the snapshot. The list order was already set
                         // on the line above.
-                        _historyPlot.UpdateGroupOrderSnapshot(snapshot.GroupOrder, applyNow: false);
+                        _historyPlot.UpdateGroupOrderSnapshot(snapshot.GroupOrder);
                     }
                 }
                 catch
@@ -1270,8 +1270,8 @@ namespace SydeFen
                     connected = false;
                 }
                 LampConnectionStatus.State = connected
-                    ? CircleLamp.LampState.Green
-                    : CircleLamp.LampState.Red;
+                    ? CircleLamp.LampState.On
+                    : CircleLamp.LampState.Error;
             }
             catch
             {

@@ -85,8 +85,8 @@ namespace SydeFen
             if (_suppressProjectGridEvents) return;
 
             try { EnsureDefaultFolderWhenNoProjects(); } catch { }
-            try { RefreshHistoryProjectComboItems(); } catch { }
-            try { SaveDataFolderTextToXml(); } catch { }
+            try { RefreshHistoryProjectComboItems(null); } catch { }
+            try { SaveDataFolderTextToXml(null); } catch { }
             try { UpdateFormTitleWithCurrentProjectName(); } catch { }
         }
 
@@ -213,14 +213,14 @@ namespace SydeFen
             // left with no projects falls back to a default folder before the folder list is
             // written to XML.
             try { EnsureDefaultFolderWhenNoProjects(); } catch { }
-            try { SaveDataFolderTextToXml(); } catch { }
+            try { SaveDataFolderTextToXml(null); } catch { }
         }
 
         private void dataGridViewProject_UserDeletedRow(object sender, DataGridViewRowEventArgs e)
         {
             if (_suppressProjectGridEvents) return;
             try { EnsureDefaultFolderWhenNoProjects(); } catch { }
-            try { SaveDataFolderTextToXml(); } catch { }
+            try { SaveDataFolderTextToXml(null); } catch { }
         }
 
         private void dataGridViewProject_CellClick(object sender, DataGridViewCellEventArgs e)
@@ -320,7 +320,7 @@ namespace SydeFen
                 }
                 catch { }
 
-                try { SaveDataFolderTextToXml(); } catch { }
+                try { SaveDataFolderTextToXml(null); } catch { }
             }
             catch { }
         }
@@ -706,7 +706,7 @@ namespace SydeFen
                 // Refresh topbar Project combobox so the new Project appears too.
                 try { RefreshHistoryProjectComboItems(name); } catch { }
 
-                try { SaveDataFolderTextToXml(); } catch { }
+                try { SaveDataFolderTextToXml(null); } catch { }
             }
             catch { }
         }
@@ -749,8 +749,8 @@ namespace SydeFen
                 // This is not wrapped, so a failure here skips the combo refresh, the XML save and
                 // the title update.
                 EnsureDefaultFolderWhenNoProjects();
-                try { RefreshHistoryProjectComboItems(); } catch { }
-                try { SaveDataFolderTextToXml(); } catch { }
+                try { RefreshHistoryProjectComboItems(null); } catch { }
+                try { SaveDataFolderTextToXml(null); } catch { }
                 try { UpdateFormTitleWithCurrentProjectName(); } catch { }
             }
             catch { }

@@ -1,14 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SQLite;
 using System.Drawing;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Windows.Forms;
 using BrightIdeasSoftware;
 using LampButtonLibrary;
-using MCProtocol;
-using static SydeFen.MelsecConnectionSettings;
 
 namespace SydeFen
 {

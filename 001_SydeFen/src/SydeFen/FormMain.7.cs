@@ -5,7 +5,6 @@ using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using BrightIdeasSoftware;
-using MelsecDriverControl;
 using SydeFen.Draleren;
 using LibrarySplitPanel;
 

@@ -26,7 +26,7 @@ namespace SydeFen
                     _historyMetaReloadPending = false;
 
                 double minStartSec, defaultWindowSec;
-                if (!TryBuildHistoryNavigationRange(preferForward: false, out minStartSec, out defaultWindowSec))
+                if (!TryBuildHistoryNavigationRange(forward: false, out minStartSec, out defaultWindowSec))
                     return;
 
                 // Loads the window that ends at the current earliest start, e.g. minStartSec 1000

@@ -149,7 +149,7 @@ namespace SydeFen
             var activeChannelIds = new List<int>();
             var restoredHeightWeightById = new Dictionary<int, float>();
             var restoredPlotOrderIds = new List<int>();
-            ChannelPersistenceDto snapshot = null;
+            SydeFen.Draleren.ChannelsFileDto snapshot = null;
             var needMeta = false;
             var hasAnyActiveOrPlotOrder = false;
             var selectedFromOnlineMemoryFallback = false;
@@ -271,7 +271,7 @@ namespace SydeFen
                 // is weak as well, the pre-switch selection memory.
                 if (needMeta && snapshot == null)
                 {
-                    ChannelPersistenceDto historyExtra = null;
+                    SydeFen.Draleren.ChannelsFileDto historyExtra = null;
                     try
                     {
                         historyExtra = ChannelPersistence.Load(
@@ -1193,7 +1193,7 @@ namespace SydeFen
                 {
                     var localEnd = DateTimeOffset.FromUnixTimeMilliseconds((long)Math.Round(endSec * 1000.0)).LocalDateTime;
                     // Milliseconds are dropped, because the picker holds whole seconds.
-                    pickerTime.Value = new DateTime(localEnd.Year, localEnd.Month, localEnd.Day, localEnd.Hour, localEnd.Minute, localEnd.Second);
+                    dateTimePickerHistoryTime.Value = new DateTime(localEnd.Year, localEnd.Month, localEnd.Day, localEnd.Hour, localEnd.Minute, localEnd.Second);
                 }
                 catch
                 {
@@ -1269,7 +1269,7 @@ namespace SydeFen
                         }
 
                         var endLocal = DateTimeOffset.FromUnixTimeMilliseconds((long)Math.Round(_historyCursorT1Sec * 1000.0)).LocalDateTime;
-                        pickerTime.Value = new DateTime(endLocal.Year, endLocal.Month, endLocal.Day, endLocal.Hour, endLocal.Minute, endLocal.Second);
+                        dateTimePickerHistoryTime.Value = new DateTime(endLocal.Year, endLocal.Month, endLocal.Day, endLocal.Hour, endLocal.Minute, endLocal.Second);
 
                         // Keep history sync baseline tied to the actual applied view.
                         if (applied)

@@ -12,15 +12,7 @@ using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 using System.Xml.Linq;
-using SydeFen.Configuration;
 using SydeFen.Draleren;
-using MbServerNW;
-using MelsecDriverControl;
-using MelsecDriverControl.Melsec;
-using MelsecDriverControl.PuLSE;
-using PlcBinaryNW;
-using PuLSE;
-using static MelsecDriverControl.CSharp.PuLSEDrive;
 
 namespace SydeFen
 {
@@ -76,7 +68,7 @@ namespace SydeFen
                     bool okb = false;
                     try
                     {
-                        oka = TryParseSampleDateFromFileName(Path.GetFileName(a), out da);
+                        oka = TryParseDbDateFromFileName(Path.GetFileName(a), out da);
                     }
                     catch
                     {
@@ -86,7 +78,7 @@ namespace SydeFen
 
                     try
                     {
-                        okb = TryParseSampleDateFromFileName(Path.GetFileName(b), out db);
+                        okb = TryParseDbDateFromFileName(Path.GetFileName(b), out db);
                     }
                     catch
                     {
@@ -140,7 +132,7 @@ namespace SydeFen
                 if (!string.IsNullOrWhiteSpace(p))
                 {
                     DateTime dt;
-                    if (TryParseSampleDateFromFileName(Path.GetFileName(p), out dt))
+                    if (TryParseDbDateFromFileName(Path.GetFileName(p), out dt))
                         return new DateTime(dt.Year, dt.Month, 1);
 
                     DateTime ct;

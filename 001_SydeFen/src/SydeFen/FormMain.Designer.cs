@@ -1,6 +1,83 @@
+using System.Windows.Forms;
+using BrightIdeasSoftware;
+using LampButtonLibrary;
+
 namespace SydeFen
 {
     partial class FormMain
     {
+        private ToolTip toolTipFormMain;
+        private Button buttonMelsecConnection;
+        private ImageList imageListFormMain;
+        private CheckBox checkBoxOnlyOneTime;
+        private Button buttonPing;
+        private Button buttonPingStop;
+        private CheckBox checkBoxOnlyOneAddress;
+        private Button buttonPortOpenTestStop;
+        private NumericUpDown numericUpDownPortNumberEnd;
+        private Button buttonPortOpenTest;
+        private NumericUpDown numericUpDownPortNumberStart;
+        private Button applyButton;
+        private Label labelOnlineRecordingDbFile;
+        private TabControl tabConPLC;
+        private TabPage TabOnline;
+        private Panel panelHost;
+        private Panel panel1;
+        private TabPage TabHistory;
+        private Panel panelHistoryHost;
+        private StatusStrip statusStripHistory;
+        private ToolStripStatusLabel toolStripStatusLabelHistory;
+        private Panel panelHistoryTopBar;
+        private FlowLayoutPanel flowLayoutPanelHistory;
+        private ComboBox CbProject;
+        private DateTimePicker dateTimePickerHistoryMonth;
+        private ComboBox CbHistoryDbFile;
+        private Label labelHistoryTime;
+        private DateTimePicker dateTimePickerHistoryTime;
+        private Button nowButton;
+        private Button bwdButton;
+        private Button fwdButton;
+        private ProgressBar applySpinner;
+        private Button buttonCSV;
+        private TabPage tabNetTool;
+        private GroupBox groupBoxPing;
+        private Label labelStartAddress;
+        private Label labelEndAddress;
+        private Label label2;
+        private TextBox IpAddressStart;
+        private TextBox IpAddressEnd;
+        private NumericUpDown numericUpDownInverval;
+        private GroupBox groupBoxPortTest;
+        private Label label1;
+        private StatusStrip statusStripNettools;
+        private ToolStripStatusLabel toolStripStatusLabelNettools;
+        private DataGridView dataGridViewPing;
+        private TabPage tabPageTools;
+        private SplitContainer splitContainerToolsTab;
+        private ObjectListView ObjectListViewTools;
+        private TabPage tabOption;
+        private GroupBox groupBoxVersion;
+        private TextBox textBoxVersionInfomation;
+        private GroupBox groupBoxLicense;
+        private Button buttonShowLicenseDialog;
+        private GroupBox groupBoxProjectAndFolder;
+        private DataGridView dataGridViewProject;
+        private DataGridViewTextBoxColumn ProjectName;
+        private DataGridViewTextBoxColumn Folder;
+        private DataGridViewComboBoxColumn PLCType;
+        private DataGridViewTextBoxColumn Scan;
+        private DataGridViewTextBoxColumn Description;
+        private GroupBox groupBoxLanguage;
+        private ComboBox comboBoxLanguage;
+        private GroupBox groupBox2;
+        private Label label14;
+        private NumericUpDown numericUpDownRemoveDayBefore;
+        private CheckBox checkBoxRemoveOldData;
+        private GroupBox groupBox1;
+        private RadioButton radioButtonThemeDark;
+        private RadioButton radioButtonThemeLight;
+        private CheckBox checkBoxApplyThemeOnRestart;
+        private TabPage tabLog;
+        private CircleLamp LampConnectionStatus;
     }
 }

@@ -10,11 +10,7 @@ using System.Threading;
 using System.Drawing;
 using System.Threading.Tasks;
 using SydeFen.Config;
-using SydeFen.Configs;
-using SydeFen.Defines;
 using SydeFen.Draleren;
-using SydeFen.Logs;
-using SydeFen.Tests;
 namespace SydeFen
 {
     partial class FormMain
@@ -167,7 +163,7 @@ namespace SydeFen
                 await RebuildOnlineChannelAndPlotSettingsForAppliedProjectAsync("ProjectApply");
 
                 try { RefreshHistoryProjectComboItems(nextProjectName); } catch { }
-                SaveDataFolderTextToXml();
+                SaveDataFolderTextToXml(null);
                 UpdateFormTitleWithCurrentProjectName();
 
                 // [ADDED] Project log: distinguish a real switch from a repeated same-project apply
@@ -762,7 +758,7 @@ namespace SydeFen
                         try
                         {
                             DateTime selectedMonth = GetSelectedHistoryYearMonth();
-                            RefreshHistoryDbFileComboItems(selectedMonth);
+                            RefreshHistoryDbFileComboItems(selectedMonth, null);
 
                             try
                             {
@@ -779,7 +775,7 @@ namespace SydeFen
                 catch
                 {
                     DateTime selectedMonth = GetSelectedHistoryYearMonth();
-                    RefreshHistoryDbFileComboItems(selectedMonth);
+                    RefreshHistoryDbFileComboItems(selectedMonth, null);
 
                     try
                     {

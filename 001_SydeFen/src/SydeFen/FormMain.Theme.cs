@@ -7,11 +7,7 @@ using static System.Windows.Forms.VisualStyles.VisualStyleElement;
 using static System.Windows.Forms.VisualStyles.VisualStyleElement.TrackBar;
 using System.Drawing;
 using SydeFen.Config;
-using SydeFen.Configs;
-using SydeFen.Defines;
 using SydeFen.Draleren;
-using SydeFen.Logs;
-using SydeFen.Tests;
 namespace SydeFen
 {
     partial class FormMain

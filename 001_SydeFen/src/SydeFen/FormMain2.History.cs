@@ -525,7 +525,7 @@ namespace SydeFen
             {
                 // The PLC control may sit on this form or inside the PLC dialog, so both are
                 // searched and updates are paused on whichever is found.
-                var plcUc = this.FindMelsecUC(this) ?? this.FindMelsecUC(_plcDialog);
+                var plcUc = FindMelsecUC(this) ?? FindMelsecUC(_plcDialog);
                 plcUc?.SetUiUpdatePaused(true);
             }
             catch
@@ -701,7 +701,7 @@ namespace SydeFen
                         // wantedChannels는 프로젝트 전환 시 비우고 graph.path 상태를 먼저 로드해 채널 체크/보호채널/선색을 반영한다.
                         try { _historyPlot.ApplyHistoryDataChannelSet(Array.Empty<int>()); } catch { }
                         try { _historyPlot.SetStateStorageDbPath((GetSelectedHistoryDbFilePath() ?? string.Empty).Trim()); } catch { }
-                        try { _historyPlot.ReloadConfigurationFromStorage(force: true); } catch { }
+                        try { _historyPlot.ReloadConfigurationFromStorage(); } catch { }
                         try { _historyPlot.SyncPseudoChecksNow(); } catch { }
                     }
 

@@ -1,7 +1,5 @@
 using SydeFen.Draleren;
 using LogLibrary;
-using MelsecDriverControl;
-using MelsecDriverControl.Driver;
 using System;
 using System.Drawing;
 using System.Threading;
@@ -537,7 +535,7 @@ namespace SydeFen
 
             // HISTORYタブに NativePlotHistory を実体化
             var hostForHistory = this.panelHistoryHost;
-            _historyPlot = new PlotPanelManager(hostForHistory, BufferCapacity, new NativePlotHistory(), panelName: "history");
+            _historyPlot = new PlotPanelManager(hostForHistory, BufferCapacity, new NativePlotHistory(), instanceName: "history");
             try
             {
                 UpdateHistoryStateStoragePolicy();

@@ -4,7 +4,7 @@ using System.Text;
 
 namespace SydeFen.Draleren
 {
-    internal sealed class NativePlotOnline : NativePlotBase, INativePlot
+    internal class NativePlotOnline : NativePlotBase, INativePlot
     {
         private const string DllName = "kp.dll";
         private IntPtr _ctx = IntPtr.Zero;
