@@ -1,0 +1,57 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace SydeFen.Tests
+{
+    /// <summary>
+    /// Starts FormMain as Program.Main does (created, shown, its message loop run), with the user's
+    /// settings folder and the working folder in a fresh temporary folder, and modal notices closed.
+    /// </summary>
+    internal static class FormMainHost
+    {
+        public static readonly string Home = Path.Combine(Path.GetTempPath(), "sydefen-tests-" + Guid.NewGuid().ToString("N"));
+
+        static FormMainHost()
+        {
+            Directory.CreateDirectory(Home);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "share"));
+            Environment.CurrentDirectory = Home;
+        }
+
+        public static void Init() { }
+
+        /// <summary>Shows a new FormMain, runs the action on it with the UI loop pumping, then closes it.</summary>
+        public static System.Collections.Generic.List<string> Run(Action<FormMain> action)
+        {
+            FormMain form = null;
+            var texts = UiHelpers.DismissingDialogs(() =>
+            {
+                form = new FormMain();
+                form.Show();
+                Pump(3000);
+                action?.Invoke(form);
+                form.Close();
+                Pump(300);
+            });
+            if (!form.IsDisposed) form.Dispose();
+            return texts;
+        }
+
+        public static void Pump(int ms)
+        {
+            var until = DateTime.UtcNow.AddMilliseconds(ms);
+            while (DateTime.UtcNow < until) { Application.DoEvents(); Thread.Sleep(10); }
+        }
+
+        public static T Get<T>(object o, string name) => LibraryTests.Field<T>(o, name);
+
+        public static object Call(object o, string name, params object[] args)
+        {
+            var m = o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public);
+            return m.Invoke(m.IsStatic ? null : o, args);
+        }
+    }
+}
