@@ -1012,7 +1012,7 @@ namespace SydeFen
             // FormMain
             // 
             AutoScaleDimensions = new SizeF(10F, 25F);
-            AutoScaleMode = AutoScaleMode.Font;
+            AutoScaleMode = AutoScaleMode.None;
             ClientSize = new Size(1174, 705);
             Controls.Add(tabConPLC);
             Font = new Font("Segoe UI", 9F, FontStyle.Regular, GraphicsUnit.Point);

@@ -35,8 +35,8 @@ namespace PlcDeviceUserControl
         private readonly NumericUpDown _timeout = new NumericUpDown { Minimum = 1, Maximum = 60, Value = 3, Width = 60 };
         private readonly CheckBox _autoReconnect = new CheckBox { Text = "Auto reconnect", AutoSize = true };
         private readonly CheckBox _simulation = new CheckBox { Text = "Signal simulation", AutoSize = true };
-        private readonly Button _connect = new Button { Text = "Connect", Width = 90 };
-        private readonly Button _disconnect = new Button { Text = "Disconnect", Width = 90 };
+        private readonly Button _connect = new Button { Text = "Connect", AutoSize = true };
+        private readonly Button _disconnect = new Button { Text = "Disconnect", AutoSize = true };
         private readonly Label _status = new Label { AutoSize = true, Text = "Disconnected" };
         private readonly Timer _statusTimer = new Timer { Interval = 500 };
         private string _projectFolder;
