@@ -106,7 +106,7 @@ namespace SydeFen.Draleren
             _listView.MouseClick += OnListMouseClick;
 
             // 默认的激活过滤器：允许编辑命中（除状态图标外的所有位置）。
-            ActivationFilter = ht => (ht.Location & ListViewHitTestLocations.StateImage) == 0;
+            ActivationFilter = ht => !PseudoCheckBoxBehavior.HitsPseudoCheck(ht.Location);
         }
 
         /// <summary>

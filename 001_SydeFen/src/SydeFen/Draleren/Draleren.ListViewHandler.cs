@@ -471,7 +471,7 @@ namespace SydeFen.Draleren
                     try
                     {
                         if (ht == null) return false;
-                        if ((ht.Location & ListViewHitTestLocations.StateImage) != 0) return false;
+                        if (PseudoCheckBoxBehavior.HitsPseudoCheck(ht.Location)) return false;
                         var it = ht.Item;
                         if (it == null) return false;
                         if (_listViewByOrder.IsHeaderItem(it)) return false;
@@ -2285,7 +2285,7 @@ namespace SydeFen.Draleren
             try
             {
                 var hit = _listViewByOrder.HitTest(e.Location);
-                _orderCtxOnStateImage = (hit.Location & ListViewHitTestLocations.StateImage) != 0;
+                _orderCtxOnStateImage = PseudoCheckBoxBehavior.HitsPseudoCheck(hit.Location);
 
                 // HitTest が取れない場合（ヘッダ行を含む）は SelectedItems[0] でフォールバック
                 var targetItem = (hit.Item ?? (_listViewByOrder.SelectedItems.Count > 0 ? _listViewByOrder.SelectedItems[0] : null));
@@ -2318,7 +2318,7 @@ namespace SydeFen.Draleren
                 try
                 {
                     var hit = _listViewByID.HitTest(e.Location);
-                    if ((hit.Location & ListViewHitTestLocations.StateImage) != 0)
+                    if (PseudoCheckBoxBehavior.HitsPseudoCheck(hit.Location))
                     {
                         return;
                     }
@@ -2332,7 +2332,7 @@ namespace SydeFen.Draleren
                 try
                 {
                     var hit = _listViewByID.HitTest(e.Location);
-                    _idCtxOnStateImage = (hit.Location & ListViewHitTestLocations.StateImage) != 0;
+                    _idCtxOnStateImage = PseudoCheckBoxBehavior.HitsPseudoCheck(hit.Location);
 
                     // HitTest が取れない場合は SelectedItems[0] でフォールバック
                     var targetItem = hit.Item ?? (_listViewByID.SelectedItems.Count > 0 ? _listViewByID.SelectedItems[0] : null);
@@ -2402,7 +2402,7 @@ namespace SydeFen.Draleren
             if (_owner == null) return;
             if (_owner.IsHistoryView()) return;
             var hit = _listViewByOrder.HitTest(e.Location);
-            if ((hit.Location & ListViewHitTestLocations.StateImage) != 0) return;
+            if (PseudoCheckBoxBehavior.HitsPseudoCheck(hit.Location)) return;
 
             var targetItem = hit.Item ?? (_listViewByOrder.SelectedItems.Count > 0 ? _listViewByOrder.SelectedItems[0] : null);
             if (targetItem == null) return;
@@ -2427,7 +2427,7 @@ namespace SydeFen.Draleren
             // HistoryView では無効
             if (_owner.IsHistoryView()) return;
             var hit = _listViewByID.HitTest(e.Location);
-            if ((hit.Location & ListViewHitTestLocations.StateImage) != 0) return; // active checkbox area
+            if (PseudoCheckBoxBehavior.HitsPseudoCheck(hit.Location)) return; // active checkbox area
 
             var targetItem = hit.Item ?? (_listViewByID.SelectedItems.Count > 0 ? _listViewByID.SelectedItems[0] : null);
             int id;

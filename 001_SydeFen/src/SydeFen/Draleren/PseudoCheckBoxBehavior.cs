@@ -15,6 +15,9 @@ namespace SydeFen.Draleren
         private readonly Func<ListViewItem, bool> _skipItem;
 
         private ImageList _stateImages;
+        // Mono's ListView neither draws nor hit-tests state images without CheckBoxes, so there the
+        // same images also serve as the item image (first column).
+        private static readonly bool MirrorToItemImage = Type.GetType("Mono.Runtime") != null;
         private Size _imageSize = new Size(16, 16);
 
         private PseudoCheckBoxBehavior(
@@ -34,6 +37,13 @@ namespace SydeFen.Draleren
             Initialize();
         }
 
+        /// <summary>True where a hit test lands on the on/off box.</summary>
+        internal static bool HitsPseudoCheck(ListViewHitTestLocations location)
+        {
+            return (location & ListViewHitTestLocations.StateImage) != 0
+                || (MirrorToItemImage && (location & ListViewHitTestLocations.Image) != 0);
+        }
+
         public static PseudoCheckBoxBehavior Attach(
             ListView lv,
             Func<ListViewItem, int> getIdFromItem,
@@ -50,6 +60,7 @@ namespace SydeFen.Draleren
             EnsureStateImages();
 
             try { _lv.StateImageList = _stateImages; } catch { }
+            if (MirrorToItemImage) try { _lv.SmallImageList = _stateImages; } catch { }
 
             try { _lv.KeyDown += OnKeyDownSuppress; } catch { }
 
@@ -88,7 +99,7 @@ namespace SydeFen.Draleren
                 if (_skipItem(it)) return;
 
                 // Double click'ом эмулируем toggle по state image
-                bool stateClicked = (hit.Location & ListViewHitTestLocations.StateImage) != 0;
+                bool stateClicked = HitsPseudoCheck(hit.Location);
                 if (!stateClicked) return;
 
                 // Если пользователь выбрал несколько строк — переключаем их все в одном шаге
@@ -227,6 +238,7 @@ namespace SydeFen.Draleren
                         }
 
                         try { it.StateImageIndex = wantIndex; } catch { }
+                        if (MirrorToItemImage) try { it.ImageIndex = wantIndex; } catch { }
                     }
                 }
                 catch { }
@@ -248,6 +260,7 @@ namespace SydeFen.Draleren
             // use the new size.
             EnsureStateImages(rebuild: true);
             try { _lv.StateImageList = _stateImages; } catch { }
+            if (MirrorToItemImage) try { _lv.SmallImageList = _stateImages; } catch { }
             SyncFromSource();
         }
 
@@ -325,6 +338,7 @@ namespace SydeFen.Draleren
                 int wantIndex = checkedState ? 2 : 1;
                 if (it.StateImageIndex == wantIndex) return;
                 it.StateImageIndex = wantIndex;
+                if (MirrorToItemImage) it.ImageIndex = wantIndex;
             }
             catch { }
         }
