@@ -1,0 +1,112 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using PlcDeviceUserControl;
+using SydeFen.Draleren;
+using Xunit;
+
+namespace SydeFen.Tests
+{
+    [Collection("Plc")]
+    public class OnlineTests
+    {
+        public OnlineTests() { FormMainHost.Init(); }
+
+        internal static double Now => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0;
+
+        /// <summary>Waits until the recorder's flush makes the samples readable.</summary>
+        internal static HistoryDbQuery.Result WaitForSamples(IReadOnlyList<int> ids, double t0, double t1, Func<HistoryDbQuery.Result, bool> done)
+        {
+            HistoryDbQuery.Result r = null;
+            for (int i = 0; i < 60; i++)
+            {
+                r = new HistoryDbQuery().FetchRangeAsync(ids, t0, t1, 0, null, CancellationToken.None).Result;
+                if (done(r)) break;
+                FormMainHost.Pump(100);
+            }
+            return r;
+        }
+
+        [Fact]
+        public void ChannelLayoutRoundTripsAndCorruptFileIsSetAside()
+        {
+            string dir = Path.Combine(FormMainHost.Home, "layout" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string path = Path.Combine(dir, "channels.online.xml");
+            var dto = new ChannelsFileDto { GroupOrder = { "Pumps", "DefaultGroup" }, GroupNames = { "Pumps" }, Order = { 3, 1, 2 }, PlotOrder = { 2, 3 }, PlotOnlyGroupName = "Pumps" };
+            dto.Channels.Add(new ChannelConfigDto { PlcAddress = "D100", Description = "Flow", GroupName = "Pumps", ViewMode = "Int16", Active = true });
+            dto.Channels.Add(new ChannelConfigDto { PlcAddress = "M5", GroupName = "DefaultGroup", ViewMode = "Bit" });
+            ChannelPersistence.Save(path, dto);
+
+            var back = ChannelPersistence.Load(path);
+            Assert.Equal("D100", back.Channels[0].PlcAddress);
+            Assert.True(back.Channels[0].Active);
+            Assert.Equal("Pumps", back.Channels[0].GroupName);
+            Assert.Equal(new[] { 3, 1, 2 }, back.Order);
+            Assert.Equal(new[] { 2, 3 }, back.PlotOrder);
+            Assert.Contains("Pumps", back.GroupOrder);
+            Assert.Equal("Pumps", back.PlotOnlyGroupName);
+
+            File.WriteAllText(path, "<ChannelsFileDto><Channels>broken");
+            var fallback = ChannelPersistence.Load(path);
+            Assert.NotNull(fallback);
+            var aside = Directory.GetFiles(dir).Where(f => f != path).ToArray();
+            Assert.Contains(aside, f => File.ReadAllText(f).Contains("broken"));
+        }
+
+        [Fact]
+        public void RecordedSamplesAreReadBackByRangeAndChannel()
+        {
+            string root = Path.Combine(FormMainHost.Home, "rec" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(root);
+            FileController.Instance.SetDataRootPath(root);
+            double t = Math.Floor(Now) - 30;
+            for (int i = 0; i < 10; i++)
+            {
+                FileController.Instance.AddSample(41, t + i, 100 + i);
+                FileController.Instance.AddSample(42, t + i, -i);
+            }
+            var r = WaitForSamples(new[] { 41, 42 }, t + 2, t + 5, x => x.TotalLoadedSamples >= 8);
+            Assert.Equal(new[] { 102f, 103f, 104f, 105f }, r.PerChannel[41].Select(s => s.V).ToArray());
+            Assert.Equal(4, r.PerChannel[42].Count);
+            Assert.Equal(t + 2, r.GlobalT0, 3);
+            Assert.Equal(t + 5, r.GlobalT1, 3);
+            Assert.False(new HistoryDbQuery().HasAnyDataInRangeAsync(new[] { 41 }, t - 500, t - 400, null, CancellationToken.None).Result);
+            Assert.True(new HistoryDbQuery().HasAnyDataInRangeAsync(new[] { 41 }, t, t + 1, null, CancellationToken.None).Result);
+        }
+
+        [Fact]
+        public void SimulationRecordsOnlyTheActiveChannels()
+        {
+            double start = Now;
+            FormMainHost.Run(f =>
+            {
+                var plot = FormMainHost.Get<PlotPanelManager>(f, "_onlinePlot");
+                foreach (int id in new[] { 3, 7 })
+                {
+                    var ea = new ItemCheckEventArgs(-1, CheckState.Checked, CheckState.Unchecked);
+                    plot.AddNewChannel(id, ref ea);
+                }
+                MelsecPlcRuntime.Current.SetSignalSimulationEnabled(true);
+                try { FormMainHost.Pump(3000); }
+                finally { MelsecPlcRuntime.Current.SetSignalSimulationEnabled(false); }
+            });
+            var r = WaitForSamples(Enumerable.Range(1, 90).ToList(), start, Now + 1, x => x.PerChannel.Count >= 2);
+            Assert.Equal(new[] { 3, 7 }, r.PerChannel.Keys.OrderBy(k => k).ToArray());
+        }
+
+        [Theory]
+        [InlineData(ViewMode.Int16, 65535, -1)]
+        [InlineData(ViewMode.UInt16, 65535, 65535)]
+        [InlineData(ViewMode.Bit, 65535, 1)]
+        [InlineData(ViewMode.Bit, 0, 0)]
+        public void ViewModeConvertsRawWord(ViewMode mode, double raw, float expected)
+        {
+            var m = typeof(PlotPanelManager).GetMethod("ConvertByViewMode", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            Assert.Equal(expected, (float)m.Invoke(null, new object[] { raw, mode }));
+        }
+    }
+}
