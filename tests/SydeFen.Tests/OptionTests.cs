@@ -1,0 +1,111 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using SydeFen.Config;
+using SydeFen.Draleren;
+using Xunit;
+
+namespace SydeFen.Tests
+{
+    [Collection("Plc")]
+    public class OptionTests
+    {
+        public OptionTests() { FormMainHost.Init(); }
+
+        [Fact]
+        public void ProjectAddedAndAppliedSwitchesFolderAndSurvivesRestart_DuplicateNameRefused()
+        {
+            string folder = Path.Combine(FormMainHost.Home, "proj" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            string applied = null;
+            var notices = FormMainHost.Run(f =>
+            {
+                var grid = FormMainHost.Get<DataGridView>(f, "dataGridViewProject");
+                FormMainHost.Call(f, "AddNewProjectRow");
+                var row = grid.Rows.Cast<DataGridViewRow>().Last(r => !r.IsNewRow);
+                row.Cells["Folder"].Value = folder;
+                grid.ClearSelection();
+                row.Selected = true;
+                grid.CurrentCell = row.Cells[0];
+                FormMainHost.Call(f, "ApplySelectedProjectFromMenu");
+                FormMainHost.Pump(1500);
+                applied = ConfigPath.GetConfigDirectory();
+
+                var ctor = typeof(DataGridViewCellValidatingEventArgs).GetConstructors(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
+                    .First(c => c.GetParameters().Length == 3);
+                var e = (DataGridViewCellValidatingEventArgs)ctor.Invoke(new object[] { 0, row.Index, (object)"Default Project" });
+                FormMainHost.Call(f, "dataGridViewProject_CellValidating", grid, e);
+                Assert.True(e.Cancel);
+            });
+            Assert.Equal(Path.Combine(folder, "config"), applied);
+            Assert.Contains(notices, t => t.Contains("must be unique"));
+
+            string[] folders = null;
+            FormMainHost.Run(f => folders = FormMainHost.Get<DataGridView>(f, "dataGridViewProject").Rows.Cast<DataGridViewRow>()
+                .Where(r => !r.IsNewRow).Select(r => Convert.ToString(r.Cells["Folder"].Value)).ToArray());
+            Assert.Contains(folder, folders);
+        }
+
+        [Fact]
+        public void RetentionPurgeDeletesOnlyFilesOlderThanTheDays()
+        {
+            string root = Path.Combine(FormMainHost.Home, "ret" + Guid.NewGuid().ToString("N"));
+            string Make(int daysAgo)
+            {
+                var d = DateTime.Now.Date.AddDays(-daysAgo);
+                string dir = Path.Combine(root, d.ToString("yyyyMM"), d.ToString("dd"));
+                Directory.CreateDirectory(dir);
+                string p = Path.Combine(dir, "samples_" + d.ToString("yyyyMMdd") + "_00001.bin");
+                File.WriteAllBytes(p, new byte[16]);
+                return p;
+            }
+            string old = Make(10), recent = Make(2);
+            FileController.Instance.SetDataRootPath(root);
+            FileController.Instance.PurgeOlderThanDaysAsync(5).Wait();
+            Assert.False(File.Exists(old));
+            Assert.True(File.Exists(recent));
+        }
+
+        [Fact]
+        public void ThemeChoiceIsStoredAndAppliedAndLogViewerShowsEntries()
+        {
+            string logText = null;
+            FormMainHost.Run(f =>
+            {
+                FormMainHost.Get<CheckBox>(f, "checkBoxApplyThemeOnRestart").Checked = false;
+                FormMainHost.Get<RadioButton>(f, "radioButtonThemeDark").Checked = true;
+                FormMainHost.Pump(300);
+                Assert.Equal("Dark", AppOptionsStore.LoadOrDefault().Theme);
+                Assert.Equal(SydeFen.Library.UI.Theming.ThemeKind.Dark,
+                    FormMainHost.Get<SydeFen.Library.UI.Theming.ThemeManager>(f, "_themeManager").Palette.Kind);
+                FormMainHost.Get<RadioButton>(f, "radioButtonThemeLight").Checked = true;
+
+                LogLibrary.Klog.Info("marker-entry-42");
+                FormMainHost.Pump(500);
+                var tabLog = FormMainHost.Get<TabPage>(f, "tabLog");
+                logText = string.Join("\n", All(tabLog).OfType<TextBox>().Select(t => t.Text));
+            });
+            Assert.Contains("marker-entry-42", logText);
+            Assert.Equal("Light", AppOptionsStore.LoadOrDefault().Theme);
+        }
+
+        private static System.Collections.Generic.IEnumerable<Control> All(Control c) =>
+            c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
+
+        [Fact]
+        public void ClosingSavesNetToolsSettingsThatTheNextStartReads()
+        {
+            FormMainHost.Run(f =>
+            {
+                FormMainHost.Get<TextBox>(f, "IpAddressStart").Text = "127.0.0.5";
+                FormMainHost.Get<TextBox>(f, "IpAddressEnd").Text = "127.0.0.6";
+            });
+            string start = null;
+            FormMainHost.Run(f => start = FormMainHost.Get<TextBox>(f, "IpAddressStart").Text);
+            Assert.Equal("127.0.0.5", start);
+        }
+    }
+}
