@@ -19,6 +19,14 @@ namespace SydeFen.Tests
             Directory.CreateDirectory(Home);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "share"));
             Environment.CurrentDirectory = Home;
+            // The project folder setting points at a folder of this machine (the default is a Windows path).
+            string project = Path.Combine(Home, "project");
+            string config = Path.Combine(Home, "share", "SydeFen", "config");
+            Directory.CreateDirectory(project);
+            Directory.CreateDirectory(config);
+            File.WriteAllText(Path.Combine(config, "Project.xml"),
+                "<DataFolder><Path>" + project + "</Path><Retention Enabled=\"false\" Days=\"5\" />" +
+                "<Projects SelectedIndex=\"0\" AppliedProjectName=\"Default Project\"><Project Name=\"Default Project\" Folder=\"" + project + "\" Description=\"\" /></Projects></DataFolder>");
         }
 
         public static void Init() { }

@@ -79,9 +79,10 @@ namespace SydeFen.Tests
         }
 
         [Fact]
-        public void SimulationRecordsOnlyTheActiveChannels()
+        public void SimulationRecordsOnlyTheActiveChannelsAndHistoryNowLoadsThem()
         {
             double start = Now;
+            string historyStatus = null;
             FormMainHost.Run(f =>
             {
                 var plot = FormMainHost.Get<PlotPanelManager>(f, "_onlinePlot");
@@ -93,7 +94,16 @@ namespace SydeFen.Tests
                 MelsecPlcRuntime.Current.SetSignalSimulationEnabled(true);
                 try { FormMainHost.Pump(3000); }
                 finally { MelsecPlcRuntime.Current.SetSignalSimulationEnabled(false); }
+                FormMainHost.Pump(1500);
+
+                // History: NOW loads the recorded window of today's file for the two channels.
+                FormMainHost.Get<TabControl>(f, "tabConPLC").SelectedTab = FormMainHost.Get<TabPage>(f, "TabHistory");
+                FormMainHost.Pump(1500);
+                FormMainHost.Get<Button>(f, "nowButton").PerformClick();
+                FormMainHost.Pump(3000);
+                historyStatus = FormMainHost.Get<ToolStripStatusLabel>(f, "toolStripStatusLabelHistory").Text;
             });
+            Assert.Matches(@"^\d+ samples loaded \(2 ch\)", historyStatus);
             var r = WaitForSamples(Enumerable.Range(1, 90).ToList(), start, Now + 1, x => x.PerChannel.Count >= 2);
             Assert.Equal(new[] { 3, 7 }, r.PerChannel.Keys.OrderBy(k => k).ToArray());
         }
