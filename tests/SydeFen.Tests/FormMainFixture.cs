@@ -24,6 +24,7 @@ namespace SydeFen.Tests
             string config = Path.Combine(Home, "share", "SydeFen", "config");
             Directory.CreateDirectory(project);
             Directory.CreateDirectory(config);
+            File.WriteAllText(Path.Combine(config, "DataFolder.XML"), "<DataFolder><Path>" + project + "</Path></DataFolder>");
             File.WriteAllText(Path.Combine(config, "Project.xml"),
                 "<DataFolder><Path>" + project + "</Path><Retention Enabled=\"false\" Days=\"5\" />" +
                 "<Projects SelectedIndex=\"0\" AppliedProjectName=\"Default Project\"><Project Name=\"Default Project\" Folder=\"" + project + "\" Description=\"\" /></Projects></DataFolder>");
@@ -31,20 +32,48 @@ namespace SydeFen.Tests
 
         public static void Init() { }
 
+        private static readonly System.Collections.Concurrent.BlockingCollection<Action> _uiWork = new System.Collections.Concurrent.BlockingCollection<Action>();
+        private static Thread _uiThread;
+
+        /// <summary>Runs the action on the one thread that owns every FormMain, as the program has one UI thread.</summary>
+        public static void OnUi(Action action)
+        {
+            lock (_uiWork)
+            {
+                if (_uiThread == null)
+                {
+                    _uiThread = new Thread(() => { foreach (var a in _uiWork.GetConsumingEnumerable()) a(); }) { IsBackground = true };
+                    _uiThread.SetApartmentState(ApartmentState.STA);
+                    _uiThread.Start();
+                }
+            }
+            Exception error = null;
+            using (var done = new ManualResetEventSlim())
+            {
+                _uiWork.Add(() => { try { action(); } catch (Exception e) { error = e; } finally { done.Set(); } });
+                done.Wait();
+            }
+            if (error != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
+        }
+
         /// <summary>Shows a new FormMain, runs the action on it with the UI loop pumping, then closes it.</summary>
         public static System.Collections.Generic.List<string> Run(Action<FormMain> action)
         {
-            FormMain form = null;
-            var texts = UiHelpers.DismissingDialogs(() =>
+            System.Collections.Generic.List<string> texts = null;
+            OnUi(() =>
             {
-                form = new FormMain();
-                form.Show();
-                Pump(3000);
-                action?.Invoke(form);
-                form.Close();
-                Pump(300);
+                FormMain form = null;
+                texts = UiHelpers.DismissingDialogs(() =>
+                {
+                    form = new FormMain();
+                    form.Show();
+                    Pump(3000);
+                    action?.Invoke(form);
+                    form.Close();
+                    Pump(300);
+                });
+                if (!form.IsDisposed) form.Dispose();
             });
-            if (!form.IsDisposed) form.Dispose();
             return texts;
         }
 

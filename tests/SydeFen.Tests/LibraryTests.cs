@@ -13,6 +13,7 @@ using Xunit;
 
 namespace SydeFen.Tests
 {
+    [Collection("App")]
     public class LibraryTests
     {
         internal static int FreePort()
@@ -113,32 +114,38 @@ namespace SydeFen.Tests
         [Fact]
         public void ImTabFormAddsSheetsAndPromptReturnsDefault()
         {
-            using (var f = new LibImTab.ImTabForm())
+            FormMainHost.OnUi(() =>
             {
-                var sheets = Field<IList>(f, "_sheets");
-                int before = sheets.Count;
-                Call(f, "btnAddSheet_Click", null, EventArgs.Empty);
-                Assert.Equal(before + 1, sheets.Count);
-            }
+                using (var f = new LibImTab.ImTabForm())
+                {
+                    var sheets = Field<IList>(f, "_sheets");
+                    int before = sheets.Count;
+                    Call(f, "btnAddSheet_Click", null, EventArgs.Empty);
+                    Assert.Equal(before + 1, sheets.Count);
+                }
+            });
         }
 
         [Fact]
         public void SplitControlsCollapseAndExpand()
         {
-            using (var form = new Form { Width = 600, Height = 400 })
+            FormMainHost.OnUi(() =>
             {
-                var split = new LibSplitContainer.ImSplitContainer { Dock = DockStyle.Fill };
-                form.Controls.Add(split);
-                form.Show();
-                split.SplitterDistance = 200;
-                var toggle = new LibrarySplitPanel.SplitPanelToggleController(split, form);
-                toggle.Toggle();
-                Assert.True(split.Panel1Collapsed);
-                Assert.Equal(200, toggle.LastExpandedDistance);
-                toggle.Toggle();
-                Assert.False(split.Panel1Collapsed);
-                form.Close();
-            }
+                using (var form = new Form { Width = 600, Height = 400 })
+                {
+                    var split = new LibSplitContainer.ImSplitContainer { Dock = DockStyle.Fill };
+                    form.Controls.Add(split);
+                    form.Show();
+                    split.SplitterDistance = 200;
+                    var toggle = new LibrarySplitPanel.SplitPanelToggleController(split, form);
+                    toggle.Toggle();
+                    Assert.True(split.Panel1Collapsed);
+                    Assert.Equal(200, toggle.LastExpandedDistance);
+                    toggle.Toggle();
+                    Assert.False(split.Panel1Collapsed);
+                    form.Close();
+                }
+            });
         }
 
         [Theory]
@@ -147,48 +154,57 @@ namespace SydeFen.Tests
         [InlineData(typeof(LibForms.FormVolumeConverter))]
         public void ConverterConvertsBetweenUnits(Type formType)
         {
-            using (var f = (Form)Activator.CreateInstance(formType))
+            FormMainHost.OnUi(() =>
             {
-                var from = Field<ComboBox>(f, "comboBoxFrom");
-                var to = Field<ComboBox>(f, "comboBoxTo");
-                var value = Field<NumericUpDown>(f, "numericUpDownValue");
-                var result = Field<TextBox>(f, "textBoxResult");
-                from.SelectedIndex = 0;
-                to.SelectedIndex = 0;
-                value.Value = 2;
-                Call(f, "ConvertNow");
-                Assert.Equal("2", result.Text);
-                to.SelectedIndex = 1;
-                Call(f, "ConvertNow");
-                Assert.NotEqual("2", result.Text);
-            }
+                using (var f = (Form)Activator.CreateInstance(formType))
+                {
+                    var from = Field<ComboBox>(f, "comboBoxFrom");
+                    var to = Field<ComboBox>(f, "comboBoxTo");
+                    var value = Field<NumericUpDown>(f, "numericUpDownValue");
+                    var result = Field<TextBox>(f, "textBoxResult");
+                    from.SelectedIndex = 0;
+                    to.SelectedIndex = 0;
+                    value.Value = 2;
+                    Call(f, "ConvertNow");
+                    Assert.Equal("2", result.Text);
+                    to.SelectedIndex = 1;
+                    Call(f, "ConvertNow");
+                    Assert.NotEqual("2", result.Text);
+                }
+            });
         }
 
         [Fact]
         public void CircleLampTakesStateFromAnyThread()
         {
-            using (var lamp = new LampButtonLibrary.CircleLamp())
+            FormMainHost.OnUi(() =>
             {
-                lamp.SetStateSafe(LampButtonLibrary.CircleLamp.LampState.On, false);
-                Assert.Equal(LampButtonLibrary.CircleLamp.LampState.On, lamp.State);
-            }
+                using (var lamp = new LampButtonLibrary.CircleLamp())
+                {
+                    lamp.SetStateSafe(LampButtonLibrary.CircleLamp.LampState.On, false);
+                    Assert.Equal(LampButtonLibrary.CircleLamp.LampState.On, lamp.State);
+                }
+            });
         }
 
         [Fact]
         public void ColumnSizerAppliesAndCapturesByHeader()
         {
-            using (var lv = new ListView { View = View.Details })
+            FormMainHost.OnUi(() =>
             {
-                lv.Columns.Add("Name", 50);
-                lv.Columns.Add("Value", 50);
-                LibListViewDataGridColumnSizer.ColumnSizer.Apply(lv, new[] { "value", "Name" }, new[] { 120, 80 });
-                Assert.Equal(new[] { 80, 120 }, LibListViewDataGridColumnSizer.ColumnSizer.Capture(lv, new[] { "Name", "Value" }));
-                var restorer = new LibListViewDataGridColumnSizer.ListViewColumnRestorer();
-                restorer.Attach(lv);
-                restorer.SetSaved(new[] { "Name" }, new[] { 33 });
-                restorer.ApplyIfAvailable();
-                Assert.Equal(33, lv.Columns[0].Width);
-            }
+                using (var lv = new ListView { View = View.Details })
+                {
+                    lv.Columns.Add("Name", 50);
+                    lv.Columns.Add("Value", 50);
+                    LibListViewDataGridColumnSizer.ColumnSizer.Apply(lv, new[] { "value", "Name" }, new[] { 120, 80 });
+                    Assert.Equal(new[] { 80, 120 }, LibListViewDataGridColumnSizer.ColumnSizer.Capture(lv, new[] { "Name", "Value" }));
+                    var restorer = new LibListViewDataGridColumnSizer.ListViewColumnRestorer();
+                    restorer.Attach(lv);
+                    restorer.SetSaved(new[] { "Name" }, new[] { 33 });
+                    restorer.ApplyIfAvailable();
+                    Assert.Equal(33, lv.Columns[0].Width);
+                }
+            });
         }
     }
 }

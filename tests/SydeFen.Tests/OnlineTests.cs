@@ -10,7 +10,7 @@ using Xunit;
 
 namespace SydeFen.Tests
 {
-    [Collection("Plc")]
+    [Collection("App")]
     public class OnlineTests
     {
         public OnlineTests() { FormMainHost.Init(); }

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace SydeFen.Tests
 {
-    [Collection("Plc")]
+    [Collection("App")]
     public class OptionTests
     {
         public OptionTests() { FormMainHost.Init(); }

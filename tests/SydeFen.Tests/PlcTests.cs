@@ -8,7 +8,7 @@ using Xunit;
 
 namespace SydeFen.Tests
 {
-    [Collection("Plc")]
+    [Collection("App")]
     public class PlcTests
     {
         [Theory]

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace SydeFen.Tests
 {
-    [Collection("Plc")]
+    [Collection("App")]
     public class StartupTests
     {
         [Fact]

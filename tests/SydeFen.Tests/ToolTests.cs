@@ -8,6 +8,7 @@ using Xunit;
 
 namespace SydeFen.Tests
 {
+    [Collection("App")]
     public class ToolTests
     {
         [Theory]
@@ -31,14 +32,17 @@ namespace SydeFen.Tests
         [Fact]
         public void ThermoCoupleFormListsTheTypesRange()
         {
-            using (var f = new FormThermoCouple())
+            FormMainHost.OnUi(() =>
             {
-                var grid = LibraryTests.Field<System.Windows.Forms.DataGridView>(f, "dgvTable");
-                LibraryTests.Field<System.Windows.Forms.ComboBox>(f, "comboBoxType").SelectedItem = TcType.T;
-                Assert.Equal("-270", grid.Rows[0].Cells[0].Value);
-                Assert.Equal("400", grid.Rows[grid.Rows.Count - 1].Cells[0].Value);
-                Assert.Equal("4.279", grid.Rows[37].Cells[1].Value);
-            }
+                using (var f = new FormThermoCouple())
+                {
+                    var grid = LibraryTests.Field<System.Windows.Forms.DataGridView>(f, "dgvTable");
+                    LibraryTests.Field<System.Windows.Forms.ComboBox>(f, "comboBoxType").SelectedItem = TcType.T;
+                    Assert.Equal("-270", grid.Rows[0].Cells[0].Value);
+                    Assert.Equal("400", grid.Rows[grid.Rows.Count - 1].Cells[0].Value);
+                    Assert.Equal("4.279", grid.Rows[37].Cells[1].Value);
+                }
+            });
         }
 
         [Theory]
@@ -68,23 +72,26 @@ namespace SydeFen.Tests
         [Fact]
         public void FileExplorerConvertsPngToIcoAndReportsMissingFile()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "ico" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            string png = Path.Combine(dir, "logo.png");
-            using (var bmp = new Bitmap(40, 40))
+            FormMainHost.OnUi(() =>
             {
-                using (var g = Graphics.FromImage(bmp)) g.Clear(Color.Red);
-                bmp.Save(png, ImageFormat.Png);
-            }
-            using (var f = new FormFileExplorer())
-            {
-                var texts = UiHelpers.DismissingDialogs(() => f.ConvertFilesToIco(new[] { png, Path.Combine(dir, "missing.png") }));
-                Assert.Contains(texts, t => t.Contains("1") && t.Contains("missing.png"));
-            }
-            using (var icon = new Icon(Path.Combine(dir, "logo.ico"), 32, 32))
-            using (var bmp = icon.ToBitmap())
-                Assert.Equal(Color.Red.ToArgb(), bmp.GetPixel(16, 16).ToArgb());
-            Directory.Delete(dir, true);
+                string dir = Path.Combine(Path.GetTempPath(), "ico" + Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(dir);
+                string png = Path.Combine(dir, "logo.png");
+                using (var bmp = new Bitmap(40, 40))
+                {
+                    using (var g = Graphics.FromImage(bmp)) g.Clear(Color.Red);
+                    bmp.Save(png, ImageFormat.Png);
+                }
+                using (var f = new FormFileExplorer())
+                {
+                    var texts = UiHelpers.DismissingDialogs(() => f.ConvertFilesToIco(new[] { png, Path.Combine(dir, "missing.png") }));
+                    Assert.Contains(texts, t => t.Contains("1") && t.Contains("missing.png"));
+                }
+                using (var icon = new Icon(Path.Combine(dir, "logo.ico"), 32, 32))
+                using (var bmp = icon.ToBitmap())
+                    Assert.Equal(Color.Red.ToArgb(), bmp.GetPixel(16, 16).ToArgb());
+                Directory.Delete(dir, true);
+            });
         }
     }
 }
