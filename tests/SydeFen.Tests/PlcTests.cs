@@ -65,6 +65,34 @@ namespace SydeFen.Tests
             await rt.DisconnectAsync(false);
         }
 
+        [Fact]
+        public void DialogConnectReadsStandInAndRefusesNonDevices()
+        {
+            using (var plc = new PlcStandInServer())
+            {
+                plc.Start(0, new[] { "D100=1234", "M5=1" });
+                FormMainHost.OnUi(() =>
+                {
+                    using (var dlg = new SydeFen.FormPlcDialog())
+                    {
+                        var uc = dlg.PlcDriverControl;
+                        LibraryTests.Field<System.Windows.Forms.NumericUpDown>(uc, "_port").Value = plc.Port;
+                        var connect = (System.Threading.Tasks.Task)LibraryTests.Call(uc, "ConnectFromUiAsync");
+                        while (!connect.IsCompleted) FormMainHost.Pump(50);
+                        Assert.True(uc.IsConneted());
+                        var values = MelsecPlcRuntime.Current.ReadRawWordsAsync(new List<string> { "D100", "M5" }).Result;
+                        Assert.Equal(new ushort[] { 1234, 1 }, values);
+                        MelsecPlcRuntime.Current.DisconnectAsync(false).Wait();
+
+                        Assert.False(uc.IsAddressAllowedForCurrentPlc("hello"));
+                        Assert.False(uc.IsAddressAllowedForCurrentPlc("LTN10"));
+                        uc.SetProjectPlcTypeLock("Melsec_IQ_R", true);
+                        Assert.True(uc.IsAddressAllowedForCurrentPlc("LTN10"));
+                    }
+                });
+            }
+        }
+
         [Theory]
         [InlineData("W1C0", "W")]
         [InlineData("ZR10", "ZR")]
