@@ -108,6 +108,26 @@ namespace SydeFen.Tests
             Assert.Equal(new[] { 3, 7 }, r.PerChannel.Keys.OrderBy(k => k).ToArray());
         }
 
+        [Fact]
+        public void GroupAddedRenamedAndAssignedSurvivesRestart()
+        {
+            FormMainHost.Run(f =>
+            {
+                var plot = FormMainHost.Get<PlotPanelManager>(f, "_onlinePlot");
+                var handler = FormMainHost.Get<object>(plot, "_listHandler");
+                var order = FormMainHost.Get<OrderListView>(handler, "_listViewByOrder");
+                FormMainHost.Call(handler, "AddGroup");
+                var header = (ListViewItem)FormMainHost.Call(handler, "FindHeaderItem", order, "Group");
+                FormMainHost.Call(handler, "RenameGroupName", header, "Pumps");
+                foreach (ListViewItem it in order.Items) it.Selected = it.Tag is int id && id == 4;
+                var group = (ListViewGroup)FormMainHost.Call(handler, "GetOrCreateOrderGroup", "Pumps");
+                FormMainHost.Call(handler, "AssignSelectedToGroup", group);
+            });
+            string groupOf4 = null;
+            FormMainHost.Run(f => groupOf4 = FormMainHost.Get<ChannelMeta[]>(FormMainHost.Get<PlotPanelManager>(f, "_onlinePlot"), "_channels")[3].GroupName);
+            Assert.Equal("Pumps", groupOf4);
+        }
+
         [Theory]
         [InlineData(ViewMode.Int16, 65535, -1)]
         [InlineData(ViewMode.UInt16, 65535, 65535)]
