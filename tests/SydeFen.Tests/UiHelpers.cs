@@ -16,6 +16,9 @@ namespace SydeFen.Tests
             {
                 timer.Tick += (s, e) =>
                 {
+                    // A file dialog is accepted with the file name it proposes.
+                    foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && !f.GetType().Name.Contains("MessageBox")).ToList())
+                        Buttons(f).FirstOrDefault(b => b.Text == "Save" || b.Text == "OK")?.PerformClick();
                     foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.GetType().Name.Contains("MessageBox")).ToList())
                     {
                         var field = f.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
@@ -29,5 +32,8 @@ namespace SydeFen.Tests
             }
             return texts;
         }
+
+        private static IEnumerable<Button> Buttons(Control c) =>
+            c.Controls.OfType<Button>().Concat(c.Controls.Cast<Control>().SelectMany(Buttons));
     }
 }
