@@ -510,16 +510,8 @@ namespace SydeFen
                 await RunHistoryButtonActionAsync("Fwd", runFwdAsync);
             };
 
-            Func<Task> runBwdAsync = async () =>
-            {
-                if (!TryBuildHistoryNavigationRange(false, out double targetEndSec, out double windowSec))
-                    return;
-                await loadRangeAsync(targetEndSec - windowSec, targetEndSec, false);
-            };
-            bwdButton.Click += async (s, e) =>
-            {
-                await RunHistoryButtonActionAsync("Bwd", runBwdAsync);
-            };
+            // BWD steps back and, at the start of the selected file, rolls over to the previous file.
+            bwdButton.Click += OnHistoryBwdClick;
 
             // onlineタブと同じCSVボタン（history描画域=シート全体をCSV出力）
             try
