@@ -102,17 +102,8 @@ namespace SydeFen.Tests
                 FormMainHost.Get<Button>(f, "nowButton").PerformClick();
                 FormMainHost.Pump(3000);
                 historyStatus = FormMainHost.Get<ToolStripStatusLabel>(f, "toolStripStatusLabelHistory").Text;
-
-                // CSV of the shown range: the header names both channels, one row per time stamp.
-                FormMainHost.Get<Button>(f, "buttonCSV").PerformClick();
-                FormMainHost.Pump(2000);
             });
             Assert.Matches(@"^\d+ samples loaded \(2 ch\)", historyStatus);
-            string csv = Directory.GetFiles(FormMainHost.Home, "*.csv").Single();
-            var lines = File.ReadAllLines(csv);
-            Assert.Equal("dateTime,\"M3(3, Channel 3)\",\"M7(7, Channel 7)\"", lines[0].TrimStart('\uFEFF'));
-            Assert.True(lines.Length > 5);
-            Assert.All(lines.Skip(1), l => Assert.Matches(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d\.\d{3},[-\d.]+,[-\d.]+$", l));
             var r = WaitForSamples(Enumerable.Range(1, 90).ToList(), start, Now + 1, x => x.PerChannel.Count >= 2);
             Assert.Equal(new[] { 3, 7 }, r.PerChannel.Keys.OrderBy(k => k).ToArray());
         }

@@ -1,0 +1,99 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using SydeFen.Draleren;
+using Xunit;
+
+namespace SydeFen.Tests
+{
+    [Collection("App")]
+    public class HistoryTests
+    {
+        public HistoryTests() { FormMainHost.Init(); }
+
+        private static double Sec(DateTime local) => new DateTimeOffset(local).ToUnixTimeMilliseconds() / 1000.0;
+
+        internal static string NewestCsv() => new DirectoryInfo(FormMainHost.Home).GetFiles("*.csv").OrderBy(f => f.LastWriteTimeUtc).Last().FullName;
+
+        /// <summary>A day's samples file as FileController lays it out: channel id, epoch ms, value per record.</summary>
+        private static string WriteDayFile(DateTime day, int id, DateTime first, int count, float value)
+        {
+            string dir = Path.Combine(FormMainHost.Home, "project", day.ToString("yyyyMM"), day.ToString("dd"));
+            Directory.CreateDirectory(dir);
+            string path = Path.Combine(dir, "samples_" + day.ToString("yyyyMMdd") + "_00001.bin");
+            using (var bw = new BinaryWriter(File.Create(path)))
+                for (int i = 0; i < count; i++) { bw.Write(id); bw.Write((long)(Sec(first.AddSeconds(i)) * 1000)); bw.Write(value); }
+            return path;
+        }
+
+        private static void PickFile(FormMain f, DateTime day, string path)
+        {
+            FormMainHost.Get<TabControl>(f, "tabConPLC").SelectedTab = FormMainHost.Get<TabPage>(f, "TabHistory");
+            FormMainHost.Pump(1000);
+            FormMainHost.Get<DateTimePicker>(f, "dateTimePickerHistoryMonth").Value = new DateTime(day.Year, day.Month, 1);
+            FormMainHost.Pump(1000);
+            var combo = FormMainHost.Get<ComboBox>(f, "CbHistoryDbFile");
+            combo.SelectedItem = combo.Items.Cast<object>().First(it => string.Equals((string)it.GetType().GetProperty("FullPath").GetValue(it), path));
+            FormMainHost.Pump(2000);
+        }
+
+        private static string Status(FormMain f) => FormMainHost.Get<ToolStripStatusLabel>(f, "toolStripStatusLabelHistory").Text;
+
+        [Fact]
+        public void ApplyLoadsExactlyTheRecordedSamplesOfThePickedWindowAndCsvExportsThem()
+        {
+            var end = DateTime.Today.AddSeconds(Math.Floor(Math.Max(11, (DateTime.Now - DateTime.Today).TotalSeconds - 3600)));
+            string status = null, csv = null;
+            FormMainHost.Run(f =>
+            {
+                for (int i = 0; i < 10; i++)
+                {
+                    FileController.Instance.AddSample(21, Sec(end.AddSeconds(i - 10)), i % 3);
+                    if (i < 4) FileController.Instance.AddSample(22, Sec(end.AddSeconds(i - 10)), 0);
+                }
+                OnlineTests.WaitForSamples(new[] { 21, 22 }, Sec(end) - 10, Sec(end), r => r.TotalLoadedSamples >= 14);
+                string today = Directory.GetFiles(Path.Combine(FormMainHost.Home, "project"), "samples_" + DateTime.Today.ToString("yyyyMMdd") + "_*.bin", SearchOption.AllDirectories).Single();
+                PickFile(f, DateTime.Today, today);
+
+                FormMainHost.Get<DateTimePicker>(f, "dateTimePickerHistoryTime").Value = end;
+                FormMainHost.Get<Button>(f, "applyButton").PerformClick();
+                FormMainHost.Pump(3000);
+                status = Status(f);
+                FormMainHost.Get<Button>(f, "buttonCSV").PerformClick();
+                FormMainHost.Pump(2000);
+                csv = NewestCsv();
+            });
+            Assert.StartsWith("14 samples loaded (2 ch)", status);
+            var lines = File.ReadAllLines(csv);
+            Assert.Equal("dateTime,\"M21(21, Channel 21)\",\"M22(22, Channel 22)\"", lines[0].TrimStart('\uFEFF'));
+            // M devices show as bits: raw 2 is exported as 1; a channel without a sample at a time stamp leaves its cell empty.
+            var expected = Enumerable.Range(0, 10).Select(i => end.AddSeconds(i - 10).ToString("yyyy-MM-dd HH:mm:ss.fff") + "," + (i % 3 == 0 ? 0 : 1) + "," + (i < 4 ? "0" : ""));
+            Assert.Equal(expected, lines.Skip(1));
+        }
+
+        [Fact]
+        public void BwdAtTheStartOfAFileMovesToThePreviousDaysFile()
+        {
+            DateTime day = DateTime.Today.AddDays(-1), previousDay = day.AddDays(-1);
+            string current = WriteDayFile(day, 31, day.AddHours(12), 10, 1);
+            string previous = WriteDayFile(previousDay, 31, previousDay.AddHours(18), 5, 2);
+            string applied = null, moved = null, selected = null;
+            FormMainHost.Run(f =>
+            {
+                PickFile(f, day, current);
+                FormMainHost.Get<DateTimePicker>(f, "dateTimePickerHistoryTime").Value = day.AddHours(12).AddSeconds(10);
+                FormMainHost.Get<Button>(f, "applyButton").PerformClick();
+                FormMainHost.Pump(3000);
+                applied = Status(f);
+                FormMainHost.Get<Button>(f, "bwdButton").PerformClick();
+                FormMainHost.Pump(3000);
+                moved = Status(f);
+                selected = (string)FormMainHost.Call(f, "GetSelectedHistoryDbFilePath");
+            });
+            Assert.StartsWith("10 samples loaded (1 ch)", applied);
+            Assert.Equal(previous, selected);
+            Assert.StartsWith("5 samples loaded (1 ch)", moved);
+        }
+    }
+}
