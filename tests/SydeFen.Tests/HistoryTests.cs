@@ -14,12 +14,14 @@ namespace SydeFen.Tests
 
         private static double Sec(DateTime local) => new DateTimeOffset(local).ToUnixTimeMilliseconds() / 1000.0;
 
-        internal static string NewestCsv() => new DirectoryInfo(FormMainHost.Home).GetFiles("*.csv").OrderBy(f => f.LastWriteTimeUtc).Last().FullName;
+        private static string NewestCsv() => new DirectoryInfo(FormMainHost.Home).GetFiles("*.csv").OrderBy(f => f.LastWriteTimeUtc).Last().FullName;
+
+        private static string DayDir(DateTime day) => Path.Combine(FormMainHost.Home, "project", day.ToString("yyyyMM"), day.ToString("dd"));
 
         /// <summary>A day's samples file as FileController lays it out: channel id, epoch ms, value per record.</summary>
         private static string WriteDayFile(DateTime day, int id, DateTime first, int count, float value)
         {
-            string dir = Path.Combine(FormMainHost.Home, "project", day.ToString("yyyyMM"), day.ToString("dd"));
+            string dir = DayDir(day);
             Directory.CreateDirectory(dir);
             string path = Path.Combine(dir, "samples_" + day.ToString("yyyyMMdd") + "_00001.bin");
             using (var bw = new BinaryWriter(File.Create(path)))
@@ -53,7 +55,7 @@ namespace SydeFen.Tests
                     if (i < 4) FileController.Instance.AddSample(22, Sec(end.AddSeconds(i - 10)), 0);
                 }
                 OnlineTests.WaitForSamples(new[] { 21, 22 }, Sec(end) - 10, Sec(end), r => r.TotalLoadedSamples >= 14);
-                string today = Directory.GetFiles(Path.Combine(FormMainHost.Home, "project"), "samples_" + DateTime.Today.ToString("yyyyMMdd") + "_*.bin", SearchOption.AllDirectories).Single();
+                string today = Path.Combine(DayDir(DateTime.Today), FileController.Instance.GetCurrentRecordingDbFileName());
                 PickFile(f, DateTime.Today, today);
 
                 FormMainHost.Get<DateTimePicker>(f, "dateTimePickerHistoryTime").Value = end;
