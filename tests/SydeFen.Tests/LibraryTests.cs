@@ -63,6 +63,8 @@ namespace SydeFen.Tests
                 var bad = await client.ReadMultipleHoldingRegistersAsync(1, 65535, 2);
                 Assert.Null(bad.ushortArrayResponse);
                 Assert.Equal("IllegalDataAddress02", bad.ReturnString);
+                var badInputs = await client.ReadDiscreteInputs(1, 65530, 10);
+                Assert.Equal("IllegalDataAddress02", badInputs.ReturnString);
                 client.StopClient();
             }
             finally { server.StopServer(); }

@@ -25,6 +25,13 @@ namespace SydeFen.Tests
                 FormMainHost.Pump(3000);
                 rows = FormMainHost.Get<PingLibrary>(f, "_pingLib").Rows.ToArray();
 
+                // A range across two /24 networks is refused: the refusal stays and no ping runs.
+                FormMainHost.Get<TextBox>(f, "IpAddressEnd").Text = "127.0.1.5";
+                FormMainHost.Call(f, "ButtonPing_Click", null, EventArgs.Empty);
+                FormMainHost.Pump(1000);
+                Assert.StartsWith("Start and end must be in the same /24", FormMainHost.Get<ToolStripStatusLabel>(f, "toolStripStatusLabelNettools").Text);
+                Assert.Equal(3, FormMainHost.Get<PingLibrary>(f, "_pingLib").Rows.Count());
+
                 var list = FormMainHost.Get<BrightIdeasSoftware.ObjectListView>(f, "ObjectListViewTools");
                 Assert.Equal(new[] { "Group", "Name", "Description" }, list.Columns.Cast<ColumnHeader>().Select(c => c.Text).ToArray());
                 var tabs = FormMainHost.Get<TabControl>(f, "tabConPLC");

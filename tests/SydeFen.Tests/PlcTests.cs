@@ -93,6 +93,30 @@ namespace SydeFen.Tests
             }
         }
 
+        [Fact]
+        public void ConnectAndFailedConnectReachTheLog()
+        {
+            string log = null;
+            using (var plc = new PlcStandInServer())
+            {
+                plc.Start(0, new[] { "D100=1" });
+                FormMainHost.Run(f =>
+                {
+                    var uc = ((SydeFen.FormPlcDialog)FormMainHost.Call(f, "EnsurePlcDialogInstance")).PlcDriverControl;
+                    foreach (int port in new[] { LibraryTests.FreePort(), plc.Port })
+                    {
+                        LibraryTests.Field<System.Windows.Forms.NumericUpDown>(uc, "_port").Value = port;
+                        var connect = (Task)LibraryTests.Call(uc, "ConnectFromUiAsync");
+                        while (!connect.IsCompleted) FormMainHost.Pump(50);
+                    }
+                    MelsecPlcRuntime.Current.DisconnectAsync(false).Wait();
+                    log = LogLibrary.Klog.GetLog();
+                });
+                Assert.Contains("MC Protocol connect failed", log);
+                Assert.Contains("Connect completed: 127.0.0.1:" + plc.Port, log);
+            }
+        }
+
         [Theory]
         [InlineData("W1C0", "W")]
         [InlineData("ZR10", "ZR")]

@@ -328,7 +328,7 @@ namespace LIbIpChange {
                         string settingId = null, description = null;
                         if (indexer != null) {
                             settingId = indexer.GetValue(item, new object[] { "SettingID" }) as string;
-                            description = indexer.GetValue(item, new object[] { "NetworkInterfaceDescription" }) as string;
+                            description = indexer.GetValue(item, new object[] { "Description" }) as string;
                         }
 
                         // When an Id is known, only SettingID is compared. Description matching is
@@ -383,7 +383,7 @@ namespace LIbIpChange {
                     if (propsObj != null) {
                         foreach (var p in propsObj) {
                             var pType = p.GetType();
-                            var name = pType.GetProperty("Backup_Name")?.GetValue(p) as string;
+                            var name = pType.GetProperty("Name")?.GetValue(p) as string;
                             if (string.Equals(name, "ReturnValue", StringComparison.OrdinalIgnoreCase)) {
                                 var pValueProp = pType.GetProperty("Value");
                                 var pVal = pValueProp?.GetValue(p);
@@ -427,7 +427,7 @@ namespace LIbIpChange {
                         string settingId = null, description = null;
                         if (indexer != null) {
                             settingId = indexer.GetValue(item, new object[] { "SettingID" }) as string;
-                            description = indexer.GetValue(item, new object[] { "NetworkInterfaceDescription" }) as string;
+                            description = indexer.GetValue(item, new object[] { "Description" }) as string;
                         }
 
                         if (!string.IsNullOrEmpty(adapterId)) {
@@ -464,7 +464,7 @@ namespace LIbIpChange {
                     if (propsObj != null) {
                         foreach (var p in propsObj) {
                             var pType = p.GetType();
-                            var name = pType.GetProperty("Backup_Name")?.GetValue(p) as string;
+                            var name = pType.GetProperty("Name")?.GetValue(p) as string;
                             if (string.Equals(name, "ReturnValue", StringComparison.OrdinalIgnoreCase)) {
                                 var pValueProp = pType.GetProperty("Value");
                                 var pVal = pValueProp?.GetValue(p);

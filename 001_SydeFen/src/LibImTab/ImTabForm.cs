@@ -206,7 +206,7 @@ namespace LibImTab
             Button button = new Button();
             button.Text = title;
             button.Width = 100;
-            button.Height = 20;
+            button.Height = 22;
             button.Margin = new Padding(2, 6, 2, 6);
             button.FlatStyle = FlatStyle.Flat;
             button.FlatAppearance.BorderColor = Color.Silver;
@@ -216,7 +216,7 @@ namespace LibImTab
             //Ortalama 
             button.TextAlign = ContentAlignment.MiddleCenter;
             // Needed together with the one-pixel top padding for the text to look centred in the
-            // 20-pixel-high button.
+            // 22-pixel-high button.
             button.UseCompatibleTextRendering = true;
             button.Padding = new Padding(0, 1, 0, 0);
 

@@ -655,7 +655,7 @@ namespace ModbusTCPServerLibrary
             byte[] sendBuffer = new byte[MBAPbyteSize + FunctionCodeByteSize + ByteCountByteSize + (byte)byteCount];
             if (nStartAddr < 0 || nStartAddr + nCoilQuantity - 1 > maxAddress)
             {
-                return Get_mb_excep_rsp_pdu(sendBuffer[7], ModbusDefines.ExceptionCode.IllegalDataAddress02);
+                return Get_mb_excep_rsp_pdu(CommBuf[7], ModbusDefines.ExceptionCode.IllegalDataAddress02);
             }
             int nMBAP_length = 3 + (nCoilQuantity - 1) / 8 + 1;
             nMBAP_length = UnitIdByteSize + FunctionCodeByteSize + ByteCountByteSize + (byte)byteCount;

@@ -357,6 +357,8 @@ namespace SydeFen
             catch { }
             finally
             {
+                // "Ping finished." follows only a ping that ran; a refused range keeps its message.
+                bool pingRan = _pingTask != null;
                 if (_pingTask != null && _pingTask.IsCompleted)
                 {
                     _pingTask = null;
@@ -365,7 +367,7 @@ namespace SydeFen
                 // Refresh once to ensure Stop button reverts to gray after rapid start/stop toggles.
                 try { _lastPingRunning = false; } catch { }
                 try { SetPingRunningUi(false); } catch { }
-                try { SetNetToolsStatusText("Ping finished.", false); } catch { }
+                if (pingRan) try { SetNetToolsStatusText("Ping finished.", false); } catch { }
             }
         }
 
