@@ -108,24 +108,63 @@ namespace SydeFen.Tests
             Assert.Equal(new[] { 3, 7 }, r.PerChannel.Keys.OrderBy(k => k).ToArray());
         }
 
-        [Fact]
-        public void GroupAddedRenamedAndAssignedSurvivesRestart()
+        private static OrderListView OrderList(FormMain f, out object handler)
         {
+            handler = FormMainHost.Get<object>(FormMainHost.Get<PlotPanelManager>(f, "_onlinePlot"), "_listHandler");
+            return FormMainHost.Get<OrderListView>(handler, "_listViewByOrder");
+        }
+
+        private static int[] OrderIds(OrderListView order) =>
+            order.Items.Cast<ListViewItem>().Where(it => it.Tag is int).Select(it => (int)it.Tag).ToArray();
+
+        [Fact]
+        public void GroupRenameAssignSelectedAndCollapsedOrderSurviveRestart()
+        {
+            string cfg = Path.Combine(FormMainHost.Home, "project", "config", "channels.online.xml");
             FormMainHost.Run(f =>
             {
-                var plot = FormMainHost.Get<PlotPanelManager>(f, "_onlinePlot");
-                var handler = FormMainHost.Get<object>(plot, "_listHandler");
-                var order = FormMainHost.Get<OrderListView>(handler, "_listViewByOrder");
+                var order = OrderList(f, out object handler);
                 FormMainHost.Call(handler, "AddGroup");
                 var header = (ListViewItem)FormMainHost.Call(handler, "FindHeaderItem", order, "Group");
                 FormMainHost.Call(handler, "RenameGroupName", header, "Pumps");
-                foreach (ListViewItem it in order.Items) it.Selected = it.Tag is int id && id == 4;
+                // Channels 3, 5 and 8 selected, right-click on 8, Assign Selected To Group > Pumps.
+                foreach (ListViewItem it in order.Items) it.Selected = it.Tag is int id && (id == 3 || id == 5 || id == 8);
+                var eight = order.Items.Cast<ListViewItem>().First(it => it.Tag is int id && id == 8);
+                var at = new System.Drawing.Point(eight.Bounds.X + 40, eight.Bounds.Y + eight.Bounds.Height / 2);
+                FormMainHost.Call(order, "OnMouseDown", new MouseEventArgs(MouseButtons.Right, 1, at.X, at.Y, 0));
                 var group = (ListViewGroup)FormMainHost.Call(handler, "GetOrCreateOrderGroup", "Pumps");
                 FormMainHost.Call(handler, "AssignSelectedToGroup", group);
             });
-            string groupOf4 = null;
-            FormMainHost.Run(f => groupOf4 = FormMainHost.Get<ChannelMeta[]>(FormMainHost.Get<PlotPanelManager>(f, "_onlinePlot"), "_channels")[3].GroupName);
-            Assert.Equal("Pumps", groupOf4);
+            var saved = ChannelPersistence.Load(cfg);
+            Assert.DoesNotContain("Group", saved.GroupOrder.Concat(saved.GroupNames));
+            Assert.Equal(new[] { "Pumps" }, Enumerable.Range(1, 90).Where(id => new[] { 3, 5, 8 }.Contains(id)).Select(id => saved.Channels[id - 1].GroupName).Distinct());
+
+            // DefaultGroup ordered 20, 21, 1, 2, ... (as a drag leaves it), then collapsed when the window closes.
+            saved.Order = new List<int> { 20, 21 }.Concat(saved.Order.Where(id => id != 20 && id != 21)).ToList();
+            ChannelPersistence.Save(cfg, saved);
+            int[] before = null;
+            FormMainHost.Run(f =>
+            {
+                var order = OrderList(f, out _);
+                before = OrderIds(order);
+                FormMainHost.Call(order, "ToggleGroup", order.Items.Cast<ListViewItem>().First(it => order.IsHeaderItem(it) && it.Text.EndsWith("DefaultGroup")));
+                FormMainHost.Pump(300);
+            });
+            Assert.Equal(new[] { 20, 21, 1, 2, 4 }, before.Take(5));
+            Assert.Equal(90, ChannelPersistence.Load(cfg).Order.Count);
+
+            string[] groups = null;
+            int[] after = null;
+            FormMainHost.Run(f =>
+            {
+                var order = OrderList(f, out _);
+                groups = order.GetAllGroupNames().ToArray();
+                FormMainHost.Call(order, "ToggleGroup", order.Items.Cast<ListViewItem>().First(it => order.IsHeaderItem(it) && it.Text.EndsWith("DefaultGroup")));
+                FormMainHost.Pump(300);
+                after = OrderIds(order);
+            });
+            Assert.DoesNotContain("Group", groups);
+            Assert.Equal(before, after);
         }
 
         [Theory]

@@ -33,6 +33,11 @@ namespace SydeFen.Tests
                 FormMainHost.Call(f, "ApplySelectedProjectFromMenu");
                 FormMainHost.Pump(1500);
                 applied = ConfigPath.GetConfigDirectory();
+                // The next samples are recorded under the applied project's folder.
+                FileController.Instance.AddSample(61, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0, 1);
+                for (int i = 0; i < 60 && Directory.GetFiles(folder, "samples_*.bin", SearchOption.AllDirectories).Length == 0; i++) FormMainHost.Pump(100);
+                string recording = Directory.GetFiles(folder, "samples_*.bin", SearchOption.AllDirectories).Single();
+                Assert.Equal("Recording DB: " + Path.GetFileName(recording), FormMainHost.Get<Label>(f, "labelOnlineRecordingDbFile").Text);
 
                 var ctor = typeof(DataGridViewCellValidatingEventArgs).GetConstructors(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
                     .First(c => c.GetParameters().Length == 3);
@@ -47,6 +52,37 @@ namespace SydeFen.Tests
             FormMainHost.Run(f => folders = FormMainHost.Get<DataGridView>(f, "dataGridViewProject").Rows.Cast<DataGridViewRow>()
                 .Where(r => !r.IsNewRow).Select(r => Convert.ToString(r.Cells["Folder"].Value)).ToArray());
             Assert.Contains(folder, folders);
+        }
+
+        [Fact]
+        public void ProjectCellEditIsKeptAndSaved_ScanOutOfRangeRefused()
+        {
+            string name = "Alpha" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            object scan = null;
+            var notices = FormMainHost.Run(f =>
+            {
+                var grid = FormMainHost.Get<DataGridView>(f, "dataGridViewProject");
+                FormMainHost.Call(f, "AddNewProjectRow");
+                var row = grid.Rows.Cast<DataGridViewRow>().Last(r => !r.IsNewRow);
+                void Type(string column, string text)
+                {
+                    grid.CurrentCell = row.Cells[column];
+                    grid.BeginEdit(true);
+                    grid.EditingControl.Text = text;
+                    grid.NotifyCurrentCellDirty(true);
+                    grid.EndEdit();
+                    FormMainHost.Pump(300);
+                }
+                Type("ProjectName", name);
+                scan = row.Cells["Scan"].Value;
+                Type("Scan", "5");
+                grid.CancelEdit();
+                Assert.Equal(scan, row.Cells["Scan"].Value);
+                Assert.Equal(name, row.Cells["ProjectName"].Value);
+            });
+            Assert.Contains(notices, t => t.Contains("Scan range: 20 ~ 300000 ms."));
+            var saved = System.Xml.Linq.XDocument.Load(Path.Combine(FormMainHost.Home, "share", "SydeFen", "config", "Project.xml"));
+            Assert.Single(saved.Descendants("Project"), p => (string)p.Attribute("Name") == name);
         }
 
         [Fact]

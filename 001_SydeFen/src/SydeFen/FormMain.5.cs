@@ -356,8 +356,8 @@ namespace SydeFen
         }
 
         /// <summary>
-        /// Each column has its own try block. Leaving the name check by returning ends the whole
-        /// handler, so only the block for the edited column can cancel the edit.
+        /// Each column has its own try block, which checks only the edited cell of its own column;
+        /// a block that cancels the edit returns from the handler.
         /// </summary>
         private void dataGridViewProject_CellValidating(object sender, DataGridViewCellValidatingEventArgs e)
         {
@@ -370,23 +370,24 @@ namespace SydeFen
                 if (row == null || row.IsNewRow) return;
 
                 var col = dataGridViewProject.Columns[e.ColumnIndex];
-                if (col == null || !string.Equals(col.Name, this.ProjectName.Name, StringComparison.Ordinal)) return;
-
-                // FormattedValue is the text the user is about to commit. Cell.Value still holds
-                // the old value at this point.
-                var newValue = (Convert.ToString(e.FormattedValue ?? string.Empty) ?? string.Empty).Trim();
-                if (string.IsNullOrWhiteSpace(newValue))
+                if (col != null && string.Equals(col.Name, this.ProjectName.Name, StringComparison.Ordinal))
                 {
-                    e.Cancel = true;
-                    try { MessageBox.Show(this, "Project name cannot be empty.", "Project", MessageBoxButtons.OK, MessageBoxIcon.Warning); } catch { }
-                    return;
-                }
+                    // FormattedValue is the text the user is about to commit. Cell.Value still holds
+                    // the old value at this point.
+                    var newValue = (Convert.ToString(e.FormattedValue ?? string.Empty) ?? string.Empty).Trim();
+                    if (string.IsNullOrWhiteSpace(newValue))
+                    {
+                        e.Cancel = true;
+                        try { MessageBox.Show(this, "Project name cannot be empty.", "Project", MessageBoxButtons.OK, MessageBoxIcon.Warning); } catch { }
+                        return;
+                    }
 
-                if (ProjectNameExistsExceptRow(newValue, e.RowIndex))
-                {
-                    e.Cancel = true;
-                    try { MessageBox.Show(this, "Project name must be unique.", "Project", MessageBoxButtons.OK, MessageBoxIcon.Warning); } catch { }
-                    return;
+                    if (ProjectNameExistsExceptRow(newValue, e.RowIndex))
+                    {
+                        e.Cancel = true;
+                        try { MessageBox.Show(this, "Project name must be unique.", "Project", MessageBoxButtons.OK, MessageBoxIcon.Warning); } catch { }
+                        return;
+                    }
                 }
             }
             catch { }
@@ -401,26 +402,27 @@ namespace SydeFen
                 if (row == null || row.IsNewRow) return;
 
                 var col = dataGridViewProject.Columns[e.ColumnIndex];
-                if (col == null || !string.Equals(col.Name, "Scan", StringComparison.Ordinal)) return;
-
-                var raw = (Convert.ToString(e.FormattedValue ?? string.Empty) ?? string.Empty).Trim();
-                int v;
-                if (!int.TryParse(raw, out v))
+                if (col != null && string.Equals(col.Name, "Scan", StringComparison.Ordinal))
                 {
-                    e.Cancel = true;
-                    try { MessageBox.Show(this, "Scan must be a number (ms).", "Project", MessageBoxButtons.OK, MessageBoxIcon.Warning); } catch { }
-                    return;
-                }
+                    var raw = (Convert.ToString(e.FormattedValue ?? string.Empty) ?? string.Empty).Trim();
+                    int v;
+                    if (!int.TryParse(raw, out v))
+                    {
+                        e.Cancel = true;
+                        try { MessageBox.Show(this, "Scan must be a number (ms).", "Project", MessageBoxButtons.OK, MessageBoxIcon.Warning); } catch { }
+                        return;
+                    }
 
-                // Values outside the range are rejected rather than silently clamped, so the grid
-                // never shows a value different from the one in use. The upper limit 300000 here
-                // must stay equal to the limit used by ClampProjectScanIntervalMs.
-                int cl = ClampProjectScanIntervalMs(v);
-                if (v != cl)
-                {
-                    e.Cancel = true;
-                    try { MessageBox.Show(this, string.Format("Scan range: {0} ~ {1} ms.", ProjectScanMinIntervalMs, 300000), "Project", MessageBoxButtons.OK, MessageBoxIcon.Warning); } catch { }
-                    return;
+                    // Values outside the range are rejected rather than silently clamped, so the grid
+                    // never shows a value different from the one in use. The upper limit 300000 here
+                    // must stay equal to the limit used by ClampProjectScanIntervalMs.
+                    int cl = ClampProjectScanIntervalMs(v);
+                    if (v != cl)
+                    {
+                        e.Cancel = true;
+                        try { MessageBox.Show(this, string.Format("Scan range: {0} ~ {1} ms.", ProjectScanMinIntervalMs, 300000), "Project", MessageBoxButtons.OK, MessageBoxIcon.Warning); } catch { }
+                        return;
+                    }
                 }
             }
             catch { }
@@ -435,22 +437,23 @@ namespace SydeFen
                 if (row == null || row.IsNewRow) return;
 
                 var col = dataGridViewProject.Columns[e.ColumnIndex];
-                if (col == null || !string.Equals(col.Name, "PLCType", StringComparison.Ordinal)) return;
-
-                var raw = (Convert.ToString(e.FormattedValue ?? string.Empty) ?? string.Empty).Trim();
-                if (string.IsNullOrWhiteSpace(raw))
+                if (col != null && string.Equals(col.Name, "PLCType", StringComparison.Ordinal))
                 {
-                    e.Cancel = true;
-                    return;
-                }
+                    var raw = (Convert.ToString(e.FormattedValue ?? string.Empty) ?? string.Empty).Trim();
+                    if (string.IsNullOrWhiteSpace(raw))
+                    {
+                        e.Cancel = true;
+                        return;
+                    }
 
-                // Only exact PLC type names are accepted, ignoring case. Anything that
-                // normalization would rewrite is refused without a message.
-                var normalized = NormalizeProjectPlcTypeValue(raw);
-                if (!string.Equals(normalized, raw, StringComparison.OrdinalIgnoreCase))
-                {
-                    e.Cancel = true;
-                    return;
+                    // Only exact PLC type names are accepted, ignoring case. Anything that
+                    // normalization would rewrite is refused without a message.
+                    var normalized = NormalizeProjectPlcTypeValue(raw);
+                    if (!string.Equals(normalized, raw, StringComparison.OrdinalIgnoreCase))
+                    {
+                        e.Cancel = true;
+                        return;
+                    }
                 }
             }
             catch { }

@@ -1024,6 +1024,10 @@ namespace SydeFen
                 //   마지막 셀 수정값이 Rows[*].Cells[*].Value 및 CurrentRow 조회값에 즉시 반영되지 않는 경우가 있어
                 //   Rows[2].PLCType 스캔 실패를 유발함
                 // - 처리 방식: DataGridView 커밋/종료 후 BindingManager까지 확정하여 즉시 저장 대상값을 갱신함
+                // EndEdit raises the grid's validation events again under Mono; the guard keeps
+                // their handlers from saving (and ending the edit) again, without end.
+                bool wasSuppressed = _suppressProjectGridEvents;
+                _suppressProjectGridEvents = true;
                 try
                 {
                     if (dataGridViewProject != null)
@@ -1042,6 +1046,7 @@ namespace SydeFen
                 catch
                 {
                 }
+                finally { _suppressProjectGridEvents = wasSuppressed; }
 
                 string path = GetDataFolderXmlPath();
 

@@ -144,6 +144,10 @@ namespace SydeFen
                 // 4) 更新当前 project 行颜色
                 MarkAppliedProjectRow(selectedRowIndex);
 
+                // The next samples are recorded under the applied project's folder.
+                try { ValidateHistoryStorageConnectionAfterProjectLoad(); } catch { }
+                try { UpdateOnlineRecordingDbFileLabel(); } catch { }
+
                 // [ADDED] Apply project-isolated communication settings to PLC UI/driver
                 try
                 {

@@ -2290,7 +2290,8 @@ namespace SydeFen.Draleren
                 // HitTest が取れない場合（ヘッダ行を含む）は SelectedItems[0] でフォールバック
                 var targetItem = (hit.Item ?? (_listViewByOrder.SelectedItems.Count > 0 ? _listViewByOrder.SelectedItems[0] : null));
 
-                if (hit.Item != null)
+                // A right-click on a selected row keeps the selection, so the menu acts on all of it.
+                if (hit.Item != null && !hit.Item.Selected)
                 {
                     foreach (ListViewItem li in _listViewByOrder.Items) li.Selected = false;
                     hit.Item.Selected = true;
@@ -3374,7 +3375,7 @@ namespace SydeFen.Draleren
                         }
                         catch { }
                 
-                        try { _owner.UpdateGroupOrderSnapshot(BuildCurrentGroupHeaderOrder(), true); } catch { }
+                        try { _owner.UpdateGroupOrderSnapshot(BuildCurrentGroupHeaderOrder(), false); } catch { }
                         try { _listViewByOrder.EndUpdate(); } catch { }
                         try { ReapplyPlotOnlyGroupFilter(); } catch { }
                         try { PersistHistoryStateNow(); } catch { }

@@ -3226,12 +3226,21 @@ namespace SydeFen.Draleren
                     if (olvOrd != null)
                     {
                         var order = new List<int>();
+                        var collapsed = new HashSet<string>(olvOrd.GetCollapsedGroups(), StringComparer.OrdinalIgnoreCase);
                         for (int i = 0; i < olvOrd.Items.Count; i++)
                         {
-                            var it = olvOrd.Items[i];
-                            if (olvOrd.IsHeaderItem(it)) continue;
-                            int id = (it.Tag is int) ? (int)it.Tag : (int.TryParse(it.Text, out var v) ? v : -1);
-                            if (id > 0 && id <= 90) order.Add(id);
+                            var rows = new List<ListViewItem> { olvOrd.Items[i] };
+                            if (olvOrd.IsHeaderItem(rows[0]))
+                            {
+                                // A collapsed group's rows are not in Items; the group keeps them in order.
+                                string gn = olvOrd.ExtractGroupNameFromHeaderItem(rows[0]);
+                                rows = gn != null && collapsed.Contains(gn) ? olvOrd.GetItemsInGroup(gn) : new List<ListViewItem>();
+                            }
+                            foreach (var it in rows)
+                            {
+                                int id = (it.Tag is int) ? (int)it.Tag : (int.TryParse(it.Text, out var v) ? v : -1);
+                                if (id > 0 && id <= 90) order.Add(id);
+                            }
                         }
                         try { UpdateChannelListOrderSnapshot(order); } catch { }
                         dto.Order = order;
