@@ -97,5 +97,70 @@ namespace SydeFen.Tests
             Assert.Equal(previous, selected);
             Assert.StartsWith("5 samples loaded (1 ch)", moved);
         }
+
+        /// <summary>The count and the range of a "N samples loaded (k ch). Range: a ~ b" status.</summary>
+        private static (int Count, DateTime From, DateTime To) Loaded(string status)
+        {
+            var m = System.Text.RegularExpressions.Regex.Match(status, @"^(\d+) samples loaded .*Range: (\S+ \S+) ~ (\S+)");
+            var from = DateTime.ParseExact(m.Groups[2].Value, "yyyy-MM-dd HH:mm:ss.fff", null);
+            return (int.Parse(m.Groups[1].Value), from, from.Date + TimeSpan.Parse(m.Groups[3].Value));
+        }
+
+        [Fact]
+        public void BwdStepsShowEveryRecordOfAFileBeforeMovingToThePreviousFile()
+        {
+            DateTime day = DateTime.Today.AddDays(-3), first = day.AddHours(10).AddMilliseconds(250);
+            string current = WriteDayFile(day, 33, first, 1500, 1);
+            string previous = WriteDayFile(day.AddDays(-1), 33, day.AddDays(-1).AddHours(18), 5, 2);
+            var shown = new System.Collections.Generic.List<string>();
+            string selected = null, last = null;
+            FormMainHost.Run(f =>
+            {
+                PickFile(f, day, current);
+                FormMainHost.Get<DateTimePicker>(f, "dateTimePickerHistoryTime").Value = day.AddHours(10).AddMinutes(25);
+                FormMainHost.Get<Button>(f, "applyButton").PerformClick();
+                FormMainHost.Pump(3000);
+                for (int i = 0; i < 10 && (selected = (string)FormMainHost.Call(f, "GetSelectedHistoryDbFilePath")) == current; i++)
+                {
+                    shown.Add(Status(f));
+                    FormMainHost.Get<Button>(f, "bwdButton").PerformClick();
+                    FormMainHost.Pump(3000);
+                }
+                last = Status(f);
+            });
+            // Each step's count is that of the file's records in its range; each range overlaps the one after it,
+            // and the last one on this file holds its first record.
+            var ranges = shown.Select(Loaded).ToList();
+            foreach (var r in ranges)
+                Assert.Equal(Enumerable.Range(0, 1500).Count(i => first.AddSeconds(i) >= r.From && first.AddSeconds(i) <= r.To), r.Count);
+            Assert.True(ranges.Count >= 3);
+            for (int i = 1; i < ranges.Count; i++) Assert.True(ranges[i].To > ranges[i - 1].From, shown[i - 1] + " / " + shown[i]);
+            Assert.True(ranges.Last().From <= first);
+            Assert.Equal(previous, selected);
+            Assert.StartsWith("5 samples loaded (1 ch)", last);
+        }
+
+        [Fact]
+        public void ApplyAfterTheDataShowsTheEarlierDataThatItLoads()
+        {
+            DateTime day = DateTime.Today.AddDays(-5), first = day.AddHours(9).AddMilliseconds(250);
+            string current = WriteDayFile(day, 34, first, 100, 1);
+            string status = null, csv = null;
+            FormMainHost.Run(f =>
+            {
+                PickFile(f, day, current);
+                FormMainHost.Get<DateTimePicker>(f, "dateTimePickerHistoryTime").Value = day.AddHours(9).AddMinutes(45);
+                FormMainHost.Get<Button>(f, "applyButton").PerformClick();
+                FormMainHost.Pump(3000);
+                status = Status(f);
+                FormMainHost.Get<Button>(f, "buttonCSV").PerformClick();
+                FormMainHost.Pump(2000);
+                csv = NewestCsv();
+            });
+            var r = Loaded(status);
+            Assert.True(r.From <= first && r.To >= first.AddSeconds(99), status);
+            Assert.Equal(100, r.Count);
+            Assert.Equal(101, File.ReadAllLines(csv).Length);
+        }
     }
 }

@@ -29,8 +29,8 @@ namespace SydeFen
                 if (!TryBuildHistoryNavigationRange(forward: false, out minStartSec, out defaultWindowSec))
                     return;
 
-                // Loads the window that ends at the current earliest start, e.g. minStartSec 1000
-                // with a 300 s window fetches 700 to 1000.
+                // Loads the window that ends at the stepped end, e.g. minStartSec 1000 with a
+                // 300 s window fetches 700 to 1000.
                 await FetchHistoryRangeIntoPaneAsync(minStartSec - defaultWindowSec, minStartSec, preferForward: false);
 
                 try
@@ -44,9 +44,9 @@ namespace SydeFen
                     bool likelyAtBeginning = false;
                     try
                     {
-                        // The check uses the new window's start, 700 in the example, not the start
-                        // before the step.
-                        likelyAtBeginning = TryIsAtOrBeforeSelectedHistoryDbStart(minStartSec - defaultWindowSec);
+                        // The check uses the new window's end, 1000 in the example: a window that
+                        // still reaches the file's first record is shown, and the next BWD moves on.
+                        likelyAtBeginning = TryIsAtOrBeforeSelectedHistoryDbStart(minStartSec);
                     }
                     catch { likelyAtBeginning = false; }
 

@@ -908,6 +908,14 @@ namespace SydeFen
                                 globalT1 = result.GlobalT1;
                                 perChannel = result.PerChannel;
                             }
+
+                            // The view, the cursor, the status and CSV take the range the earlier
+                            // data was loaded from, not the empty range that was asked for.
+                            if (totalLoadedSamples > 0)
+                            {
+                                startSec = efficientTailQueryAvailable ? scanRangeStartSec : globalT0;
+                                endSec = efficientTailQueryAvailable ? scanRangeEndSec : globalT1;
+                            }
                         }
                         catch (OperationCanceledException)
                         {
@@ -1201,8 +1209,9 @@ namespace SydeFen
 
                 try
                 {
-                    // Both branches set the same values. The cursor always equals the clamped
-                    // requested range, whatever span the data actually covers.
+                    // Both branches set the same values. The cursor equals the range that was
+                    // loaded (the requested one, or the earlier one the backward search found),
+                    // whatever span the data actually covers.
                     if (IsFiniteDouble(globalT0) && IsFiniteDouble(globalT1) && globalT1 > globalT0)
                     {
                         _historyCursorT0Sec = startSec;

@@ -689,6 +689,8 @@ namespace SydeFen
                     DateTime selectedMonth = GetSelectedHistoryYearMonth();
                     RefreshHistoryDbFileComboItems(selectedMonth, null);
                 }
+                // Without a change event the one-time flag would swallow the user's next pick.
+                _suppressHistoryDbFileAutoApplyOnce = false;
 
                 try { UpdateHistoryStateStoragePolicy(); }
                 catch { }
@@ -884,6 +886,8 @@ namespace SydeFen
 
                 // 일반 DB 선택 로직과 같은 기준으로 Db File 드롭다운 목록/선택을 갱신한다.
                 RefreshHistoryDbFileComboItems(targetMonth, target);
+                // Without a change event the one-time flag would swallow the user's next pick.
+                _suppressHistoryDbFileAutoApplyOnce = false;
 
                 try
                 {

@@ -292,9 +292,9 @@ namespace SydeFen
 
                 if (hasView)
                 {
-                    // BWD's new end is the view's start minus the step, not the end, so it moves
-                    // left by one window plus the step.
-                    targetEndSec = forward ? (curViewEnd + deltaSec) : (curViewStart - deltaSec);
+                    // Both directions step the view's end by the step, so the new window overlaps
+                    // the view by about 1.5 s on either side.
+                    targetEndSec = forward ? (curViewEnd + deltaSec) : (curViewEnd - deltaSec);
                 }
                 else if (hasCursor)
                 {
