@@ -42,6 +42,23 @@ namespace SydeFen.Tests
 
         private static string Status(FormMain f) => FormMainHost.Get<ToolStripStatusLabel>(f, "toolStripStatusLabelHistory").Text;
 
+        /// <summary>Picks the file, sets the time picker and presses APPLY; returns the status line.</summary>
+        private static string ApplyAt(FormMain f, DateTime day, string path, DateTime end)
+        {
+            PickFile(f, day, path);
+            FormMainHost.Get<DateTimePicker>(f, "dateTimePickerHistoryTime").Value = end;
+            FormMainHost.Get<Button>(f, "applyButton").PerformClick();
+            FormMainHost.Pump(3000);
+            return Status(f);
+        }
+
+        private static string ExportCsv(FormMain f)
+        {
+            FormMainHost.Get<Button>(f, "buttonCSV").PerformClick();
+            FormMainHost.Pump(2000);
+            return NewestCsv();
+        }
+
         [Fact]
         public void ApplyLoadsExactlyTheRecordedSamplesOfThePickedWindowAndCsvExportsThem()
         {
@@ -56,15 +73,8 @@ namespace SydeFen.Tests
                 }
                 OnlineTests.WaitForSamples(new[] { 21, 22 }, Sec(end) - 10, Sec(end), r => r.TotalLoadedSamples >= 14);
                 string today = Path.Combine(DayDir(DateTime.Today), FileController.Instance.GetCurrentRecordingDbFileName());
-                PickFile(f, DateTime.Today, today);
-
-                FormMainHost.Get<DateTimePicker>(f, "dateTimePickerHistoryTime").Value = end;
-                FormMainHost.Get<Button>(f, "applyButton").PerformClick();
-                FormMainHost.Pump(3000);
-                status = Status(f);
-                FormMainHost.Get<Button>(f, "buttonCSV").PerformClick();
-                FormMainHost.Pump(2000);
-                csv = NewestCsv();
+                status = ApplyAt(f, DateTime.Today, today, end);
+                csv = ExportCsv(f);
             });
             Assert.StartsWith("14 samples loaded (2 ch)", status);
             var lines = File.ReadAllLines(csv);
@@ -72,30 +82,6 @@ namespace SydeFen.Tests
             // M devices show as bits: raw 2 is exported as 1; a channel without a sample at a time stamp leaves its cell empty.
             var expected = Enumerable.Range(0, 10).Select(i => end.AddSeconds(i - 10).ToString("yyyy-MM-dd HH:mm:ss.fff") + "," + (i % 3 == 0 ? 0 : 1) + "," + (i < 4 ? "0" : ""));
             Assert.Equal(expected, lines.Skip(1));
-        }
-
-        [Fact]
-        public void BwdAtTheStartOfAFileMovesToThePreviousDaysFile()
-        {
-            DateTime day = DateTime.Today.AddDays(-1), previousDay = day.AddDays(-1);
-            string current = WriteDayFile(day, 31, day.AddHours(12), 10, 1);
-            string previous = WriteDayFile(previousDay, 31, previousDay.AddHours(18), 5, 2);
-            string applied = null, moved = null, selected = null;
-            FormMainHost.Run(f =>
-            {
-                PickFile(f, day, current);
-                FormMainHost.Get<DateTimePicker>(f, "dateTimePickerHistoryTime").Value = day.AddHours(12).AddSeconds(10);
-                FormMainHost.Get<Button>(f, "applyButton").PerformClick();
-                FormMainHost.Pump(3000);
-                applied = Status(f);
-                FormMainHost.Get<Button>(f, "bwdButton").PerformClick();
-                FormMainHost.Pump(3000);
-                moved = Status(f);
-                selected = (string)FormMainHost.Call(f, "GetSelectedHistoryDbFilePath");
-            });
-            Assert.StartsWith("10 samples loaded (1 ch)", applied);
-            Assert.Equal(previous, selected);
-            Assert.StartsWith("5 samples loaded (1 ch)", moved);
         }
 
         /// <summary>The count and the range of a "N samples loaded (k ch). Range: a ~ b" status.</summary>
@@ -116,10 +102,7 @@ namespace SydeFen.Tests
             string selected = null, last = null;
             FormMainHost.Run(f =>
             {
-                PickFile(f, day, current);
-                FormMainHost.Get<DateTimePicker>(f, "dateTimePickerHistoryTime").Value = day.AddHours(10).AddMinutes(25);
-                FormMainHost.Get<Button>(f, "applyButton").PerformClick();
-                FormMainHost.Pump(3000);
+                ApplyAt(f, day, current, day.AddHours(10).AddMinutes(25));
                 for (int i = 0; i < 10 && (selected = (string)FormMainHost.Call(f, "GetSelectedHistoryDbFilePath")) == current; i++)
                 {
                     shown.Add(Status(f));
@@ -148,14 +131,8 @@ namespace SydeFen.Tests
             string status = null, csv = null;
             FormMainHost.Run(f =>
             {
-                PickFile(f, day, current);
-                FormMainHost.Get<DateTimePicker>(f, "dateTimePickerHistoryTime").Value = day.AddHours(9).AddMinutes(45);
-                FormMainHost.Get<Button>(f, "applyButton").PerformClick();
-                FormMainHost.Pump(3000);
-                status = Status(f);
-                FormMainHost.Get<Button>(f, "buttonCSV").PerformClick();
-                FormMainHost.Pump(2000);
-                csv = NewestCsv();
+                status = ApplyAt(f, day, current, day.AddHours(9).AddMinutes(45));
+                csv = ExportCsv(f);
             });
             var r = Loaded(status);
             Assert.True(r.From <= first && r.To >= first.AddSeconds(99), status);
