@@ -30,7 +30,7 @@ namespace SydeFen.Tests
                 FormMainHost.Call(f, "ButtonPing_Click", null, EventArgs.Empty);
                 FormMainHost.Pump(1000);
                 Assert.StartsWith("Start and end must be in the same /24", FormMainHost.Get<ToolStripStatusLabel>(f, "toolStripStatusLabelNettools").Text);
-                Assert.Equal(3, FormMainHost.Get<PingLibrary>(f, "_pingLib").Rows.Count());
+                Assert.Equal(3, FormMainHost.Get<PingLibrary>(f, "_pingLib").Rows.Count);
 
                 var list = FormMainHost.Get<BrightIdeasSoftware.ObjectListView>(f, "ObjectListViewTools");
                 Assert.Equal(new[] { "Group", "Name", "Description" }, list.Columns.Cast<ColumnHeader>().Select(c => c.Text).ToArray());

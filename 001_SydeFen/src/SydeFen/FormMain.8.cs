@@ -25,13 +25,13 @@ namespace SydeFen
                 if (!historyDbSelectionChanged)
                     _historyMetaReloadPending = false;
 
-                double minStartSec, defaultWindowSec;
-                if (!TryBuildHistoryNavigationRange(forward: false, out minStartSec, out defaultWindowSec))
+                double targetEndSec, defaultWindowSec;
+                if (!TryBuildHistoryNavigationRange(forward: false, out targetEndSec, out defaultWindowSec))
                     return;
 
-                // Loads the window that ends at the stepped end, e.g. minStartSec 1000 with a
+                // Loads the window that ends at the stepped end, e.g. targetEndSec 1000 with a
                 // 300 s window fetches 700 to 1000.
-                await FetchHistoryRangeIntoPaneAsync(minStartSec - defaultWindowSec, minStartSec, preferForward: false);
+                await FetchHistoryRangeIntoPaneAsync(targetEndSec - defaultWindowSec, targetEndSec, preferForward: false);
 
                 try
                 {
@@ -46,7 +46,7 @@ namespace SydeFen
                     {
                         // The check uses the new window's end, 1000 in the example: a window that
                         // still reaches the file's first record is shown, and the next BWD moves on.
-                        likelyAtBeginning = TryIsAtOrBeforeSelectedHistoryDbStart(minStartSec);
+                        likelyAtBeginning = TryIsAtOrBeforeSelectedHistoryDbStart(targetEndSec);
                     }
                     catch { likelyAtBeginning = false; }
 

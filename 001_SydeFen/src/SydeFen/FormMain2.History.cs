@@ -688,9 +688,9 @@ namespace SydeFen
                     // 현재 idPC, recorderNumber와 무관하게, 인자로 넘어가는 프로젝트 경로의 접두사(2026-04 등) DB 전체 선택/표시
                     DateTime selectedMonth = GetSelectedHistoryYearMonth();
                     RefreshHistoryDbFileComboItems(selectedMonth, null);
+                    // Without a change event the one-time flag would swallow the user's next pick.
+                    _suppressHistoryDbFileAutoApplyOnce = false;
                 }
-                // Without a change event the one-time flag would swallow the user's next pick.
-                _suppressHistoryDbFileAutoApplyOnce = false;
 
                 try { UpdateHistoryStateStoragePolicy(); }
                 catch { }
