@@ -144,8 +144,8 @@ namespace LibImTab
             {
                 flowTabs.Dock = DockStyle.Top;
 
-                this.Controls.SetChildIndex(flowTabs, 0);
-                this.Controls.SetChildIndex(panelContent, 1);
+                this.Controls.SetChildIndex(panelContent, 0);
+                this.Controls.SetChildIndex(flowTabs, 1);
             }
             else
             {
