@@ -147,11 +147,23 @@ namespace LibSaveLoadOptions
             lock (_sync)
             {
                 var p = path ?? GetDefaultPath();
-                var opts = LoadOrDefault(p);
-                // Exceptions from the callback are swallowed, so whatever it changed before
-                // throwing is still saved.
-                try { update(opts); } catch { }
+                var opts = LoadForUpdate(p);
+                // Exceptions from the callback propagate to the caller and nothing is saved.
+                update(opts);
                 Save(opts, p);
+            }
+        }
+
+        // Like LoadOrDefault, but a file that exists and cannot be read is reported to the
+        // caller instead of being replaced by defaults; only malformed content yields defaults.
+        private static AppOptions LoadForUpdate(string path)
+        {
+            if (!File.Exists(path)) return new AppOptions();
+            var ser = new XmlSerializer(typeof(AppOptions));
+            using (var fs = File.OpenRead(path))
+            {
+                try { return (AppOptions)ser.Deserialize(fs); }
+                catch (InvalidOperationException) { return new AppOptions(); }
             }
         }
     }
