@@ -191,7 +191,7 @@ namespace LibraryBackupZip
                     }
                     else if (System.IO.Directory.Exists(full))
                     {
-                        var contained = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.IO.Directory.GetFiles(full, "*", System.IO.SearchOption.AllDirectories), (System.Func<string, string>)((p) => System.IO.Path.GetFullPath(p))));
+                        var contained = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(ListFilesSkippingUnreadable(full), (System.Func<string, string>)((p) => System.IO.Path.GetFullPath(p))));
                         if (contained.Length == 0)
                         {
                             emptyDirs.Add(full);
@@ -362,6 +362,16 @@ namespace LibraryBackupZip
         }
 
         // ---------- 내부 유틸 ----------
+        private static List<string> ListFilesSkippingUnreadable(string dir)
+        {
+            var result = new List<string>();
+            try { result.AddRange(Directory.GetFiles(dir)); } catch (UnauthorizedAccessException) { }
+            string[] subs;
+            try { subs = Directory.GetDirectories(dir); } catch (UnauthorizedAccessException) { return result; }
+            foreach (var s in subs) result.AddRange(ListFilesSkippingUnreadable(s));
+            return result;
+        }
+
         private static string GetUniqueNameForPrefix(string destDir, string prefix, string date)
         {
             // prefix 정리: 파일명에 사용할 수 없는 문자 제거/치환
@@ -464,7 +474,7 @@ namespace LibraryBackupZip
             var splits = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(paths, (System.Func<string, string[]>)((p) => System.IO.Path.GetFullPath(p).TrimEnd(System.IO.Path.DirectorySeparatorChar).Split(System.IO.Path.DirectorySeparatorChar))));
             int minLen = System.Linq.Enumerable.Min(splits, (System.Func<string[], int>)((s) => s.Length));
             var parts = new List<string>();
-            for (int i = 0; i < minLen; i++)
+            for (int i = 0; i < minLen - 1; i++)
             {
                 string part = splits[0][i];
                 bool all = System.Linq.Enumerable.All(splits, (System.Func<string[], bool>)((s) => string.Equals(s[i], part, StringComparison.OrdinalIgnoreCase)));
