@@ -54,7 +54,7 @@ namespace ModbusTCPServerLibrary
 
             StopTCPserver = true;
             
-            tcpLisnerServer.Stop();
+            if (tcpLisnerServer != null) tcpLisnerServer.Stop();
             modbusMainThread.Abort();
 
             if (clienThreadList != null) clienThreadList.AbortAllThread();
@@ -117,7 +117,7 @@ namespace ModbusTCPServerLibrary
                             clienThreadList.AddNewThreadInList(threadClient, newClient);
                             threadClient.Start();
                          
-                            while (!threadClient.IsAlive) 
+                            while (!threadClient.IsAlive && (threadClient.ThreadState & ThreadState.Stopped) == 0) 
                             { 
                             
                             }
