@@ -267,7 +267,7 @@ namespace SydeFen.Draleren
                     // With DropDownList style, assigning a value not in Items leaves no selection
                     // rather than adding it, so a starting value must be one of the choices to
                     // appear selected.
-                    try { _combo.SelectedItem = initVal; }
+                    try { _combo.SelectedIndex = -1; _combo.SelectedItem = initVal; }
                     catch { _combo.Text = initVal ?? string.Empty; }
                 }
                 catch { }
