@@ -280,8 +280,8 @@ namespace SydeFen.Draleren
 
             // Order側の基本ハンドラ
             _listViewByOrder.ItemDrag += OrderList_ItemDrag;
-            _listViewByOrder.DragEnter += (s, e) => { e.Effect = DragDropEffects.Move; try { bool hasListViewItem = false; try { hasListViewItem = e.Data != null && (e.Data.GetDataPresent(typeof(ListViewItem)) || e.Data.GetDataPresent("ListViewItem")); } catch { } } catch { } };
-            _listViewByOrder.DragOver += (s, e) => { e.Effect = DragDropEffects.Move; try { Point cd = _listViewByOrder.PointToClient(new Point(e.X, e.Y)); AutoScrollListViewDuringDrag(_listViewByOrder, cd); ListViewItem itemAt = _listViewByOrder.GetItemAt(cd.X, cd.Y); int destIndex = itemAt?.Index ?? -1; } catch { } };
+            _listViewByOrder.DragEnter += (s, e) => { e.Effect = DragDropEffects.None; try { bool hasListViewItem = false; try { hasListViewItem = e.Data != null && (e.Data.GetDataPresent(typeof(ListViewItem)) || e.Data.GetDataPresent("ListViewItem")); } catch { } if (hasListViewItem && _dragIndex >= 0) e.Effect = DragDropEffects.Move; } catch { } };
+            _listViewByOrder.DragOver += (s, e) => { e.Effect = DragDropEffects.None; try { bool hasListViewItem = e.Data != null && (e.Data.GetDataPresent(typeof(ListViewItem)) || e.Data.GetDataPresent("ListViewItem")); if (hasListViewItem && _dragIndex >= 0) e.Effect = DragDropEffects.Move; Point cd = _listViewByOrder.PointToClient(new Point(e.X, e.Y)); AutoScrollListViewDuringDrag(_listViewByOrder, cd); ListViewItem itemAt = _listViewByOrder.GetItemAt(cd.X, cd.Y); int destIndex = itemAt?.Index ?? -1; } catch { } };
             _listViewByOrder.DragDrop += OrderList_DragDrop;
             try { _listViewByOrder.ItemCheck -= OnOrderItemCheck; } catch { }
             _listViewByOrder.MouseDown += OnOrderMouseDown;
@@ -908,6 +908,9 @@ namespace SydeFen.Draleren
                 // Cleared after DoDragDrop returns, so ids from a finished drag cannot leak into a
                 // later drop.
                 _draggingChannelIdsForPlot = null;
+                _dragIndex = -1;
+                _draggingHeader = false;
+                _dragSelectedItems = null;
             }
         }
 
