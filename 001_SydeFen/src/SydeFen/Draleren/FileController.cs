@@ -1205,12 +1205,14 @@ namespace SydeFen.Draleren
             var fastLastT = new double[maxChannel + 1];
             var fastNeedSort = new bool[maxChannel + 1];
             ulong reqMaskLo = 0UL, reqMaskHi = 0UL;
+            bool reqHasUnmaskedChannel = false;
             foreach (var kv in map)
             {
                 if (kv.Key >= 1 && kv.Key <= maxChannel)
                 {
                     fastByChannel[kv.Key] = kv.Value;
                 }
+                if (kv.Key > 128) reqHasUnmaskedChannel = true;
                 SetChannelMaskBit(kv.Key, ref reqMaskLo, ref reqMaskHi);
             }
 
@@ -1269,8 +1271,8 @@ namespace SydeFen.Draleren
                                 if (b.MaxTsMs < t0Ms || b.MinTsMs > t1Ms) continue;
                                 // A block is read only if its channel mask shares a bit with the
                                 // requested channels. Requested ids above 128 contribute no mask
-                                // bit, so blocks that only hold such ids are skipped here.
-                                if (!HasAnyRequestedChannel(b.ChannelMaskLo, b.ChannelMaskHi, reqMaskLo, reqMaskHi)) continue;
+                                // bit, so when any such id is requested the mask test is not used.
+                                if (!reqHasUnmaskedChannel && !HasAnyRequestedChannel(b.ChannelMaskLo, b.ChannelMaskHi, reqMaskLo, reqMaskHi)) continue;
 
                                 int byteCount = b.RecordCount * recSize;
                                 if (byteCount <= 0) continue;
@@ -1872,9 +1874,10 @@ namespace SydeFen.Draleren
                     try
                     {
                         string monthDir = Path.Combine(_dataRootPath, DateTime.Now.ToString("yyyyMM"));
+                        string dayDir = Path.Combine(monthDir, DateTime.Now.ToString("dd"));
                         string namePrefix = "samples_" + DateTime.Now.ToString("yyyyMMdd") + "_*.bin";
-                        string[] cands = Directory.Exists(monthDir)
-                            ? Directory.GetFiles(monthDir, namePrefix)
+                        string[] cands = Directory.Exists(dayDir)
+                            ? Directory.GetFiles(dayDir, namePrefix)
                             : new string[0];
 
                         // Names are sorted descending, so the highest version suffix is tried
