@@ -206,6 +206,14 @@ namespace SydeFen.Draleren
                 _attemptLog.Add("  -> LoadLibrary/Ex 실패 Win32Error=" + err);
             }
 
+            IntPtr hDefault = IntPtr.Zero;
+            try { hDefault = LoadLibrary(dllFileName); } catch { /* ignore */ }
+            if (hDefault != IntPtr.Zero)
+            {
+                _loaded = true;
+                _loadedPath = dllFileName + " (OS default search)";
+                return;
+            }
             _attemptLog.Add("OS 기본 검색 실패: " + dllFileName);
         }
 
