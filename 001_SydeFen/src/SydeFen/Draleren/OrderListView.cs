@@ -529,6 +529,7 @@ namespace SydeFen.Draleren
 
             // Next fresh appearance index to keep stable synthetic positions
             int nextAppearanceIdx = 0;
+            var visibleSet = new HashSet<ListViewItem>(preservedPrior);
 
             foreach (var it in preservedPrior)
             {
@@ -547,6 +548,11 @@ namespace SydeFen.Draleren
                         Collapsed = collapsedSet.Contains(name)
                     };
                     _groups.Add(name, gs);
+                    if (gs.Collapsed && bucketsByName.TryGetValue(name, out var hidden))
+                    {
+                        foreach (var h in hidden)
+                            if (!visibleSet.Contains(h)) gs.Items.Add(h);
+                    }
                 }
                 gs.Items.Add(it);
             }
