@@ -238,6 +238,12 @@ namespace SydeFen.Draleren
                         int desiredFront = maxCount + 64; // small headroom
                         if (desiredFront > 0) _native.SetDefaultBufferCapacity(desiredFront);
 
+                        // Recreating channels can change the displayed order, so it is captured here and reapplied afterwards.
+                        int[] orderBefore = GetNativeChannelOrderSnapshot();
+                        var verticalBefore = new int[90];
+                        int verticalCount = 0;
+                        try { verticalCount = _native.GetVerticalChannelOrder(verticalBefore, verticalBefore.Length); } catch { verticalCount = 0; }
+
                         // Keep per-channel productive buffers capacity-aligned (create/remove allocations).
                         for (int i = 0; i < distinctIds.Count; i++)
                         {
@@ -247,6 +253,9 @@ namespace SydeFen.Draleren
                             if (!IsChannelPresent(id2)) continue;
                             RecreateChannelBuffer(id2);
                         }
+
+                        try { if (orderBefore != null && orderBefore.Length > 0) ApplyChannelOrder(orderBefore); } catch { }
+                        try { if (verticalCount > 0) ApplyVerticalChannelOrder(verticalBefore.Take(Math.Min(verticalCount, verticalBefore.Length)).ToArray()); } catch { }
                     }
                 }
                 catch { }
@@ -1286,7 +1295,7 @@ namespace SydeFen.Draleren
                 UpdateToggleButtonPosition();
             };
             // Feeds stop with the host, even when Dispose is never called.
-            _host.Disposed += (s, e) => { StopAllFeeds(); };
+            _host.Disposed += (s, e) => { StopAllFeeds(); StopPreciseSampler(); };
 
             TryInitMelsecUC();
 
