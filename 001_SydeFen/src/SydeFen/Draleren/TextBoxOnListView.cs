@@ -157,11 +157,11 @@ namespace SydeFen.Draleren
                 }
                 catch { }
 
-                // Hiding clears _columnIndex, but the invocation below reads it. The value passed
-                // is therefore -1, not the edited column.
+                // Hiding clears _columnIndex, so the edited column is read before hiding.
+                int column = _columnIndex;
                 HideEditor();
 
-                EditCommitted?.Invoke(item, _columnIndex, newVal);
+                EditCommitted?.Invoke(item, column, newVal);
             }
             catch { HideEditor(); }
         }
@@ -172,10 +172,10 @@ namespace SydeFen.Draleren
             {
                 if (!IsEditing) { HideEditor(); return; }
                 var item = (_editingItemIndex >= 0 && _editingItemIndex < _listView.Items.Count) ? _listView.Items[_editingItemIndex] : null;
-                // Hiding clears _columnIndex, but the invocation below reads it. The value passed
-                // is therefore -1, not the edited column.
+                // Hiding clears _columnIndex, so the edited column is read before hiding.
+                int column = _columnIndex;
                 HideEditor();
-                EditCanceled?.Invoke(item, _columnIndex);
+                EditCanceled?.Invoke(item, column);
             }
             catch { HideEditor(); }
         }
