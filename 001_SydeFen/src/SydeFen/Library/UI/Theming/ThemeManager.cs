@@ -12,6 +12,7 @@ namespace SydeFen.Library.UI.Theming
     {
         private readonly SynchronizationContext _ui; // captured on creation (UI thread when constructed in UI)
         private int _applyVersion;
+        private readonly List<ThemePalette> _pendingDispose = new List<ThemePalette>();
 
         public ThemePalette Palette { get; private set; }
 
@@ -91,13 +92,7 @@ namespace SydeFen.Library.UI.Theming
                     finally
                     {
                         // Dispose the previous palette off the UI thread to avoid blocking UI
-                        if (old != null)
-                        {
-                            _ = System.Threading.Tasks.Task.Run(() =>
-                            {
-                                try { old.Dispose(); } catch { }
-                            });
-                        }
+                        DisposeOldPalette(old, myVersion);
                     }
                 }, null);
             }
@@ -124,14 +119,35 @@ namespace SydeFen.Library.UI.Theming
                     catch { }
                     finally
                     {
-                        if (old != null)
-                        {
-                            // schedule palette disposal on a background thread
-                            _ = System.Threading.Tasks.Task.Run(() => { try { old.Dispose(); } catch { } });
-                        }
+                        // schedule palette disposal on a background thread
+                        DisposeOldPalette(old, myVersion);
                     }
                 });
             }
+        }
+
+        /// <summary>
+        /// Queues an old palette and disposes all queued palettes once the latest apply has finished,
+        /// since visuals may still use palettes from superseded applies.
+        /// </summary>
+        private void DisposeOldPalette(ThemePalette old, int version)
+        {
+            ThemePalette[] toDispose;
+            lock (_pendingDispose)
+            {
+                if (old != null) _pendingDispose.Add(old);
+                if (version != Volatile.Read(ref _applyVersion)) return;
+                toDispose = _pendingDispose.ToArray();
+                _pendingDispose.Clear();
+            }
+
+            _ = System.Threading.Tasks.Task.Run(() =>
+            {
+                foreach (var p in toDispose)
+                {
+                    try { p.Dispose(); } catch { }
+                }
+            });
         }
 
         /// <summary>
