@@ -25,7 +25,8 @@ namespace LibraryIP
             if (!IPAddress.TryParse(input, out ip))
                 return false;
 
-            return ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork;
+            return ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork
+                && input.Split('.').Length == 4;
         }
     }
 }
