@@ -340,6 +340,7 @@ namespace PlcDeviceUserControl
             // reused instance; they reach it through Connect.
             if (CanReuseDriverInstance(existing, use4E))
             {
+                DisconnectDriver(existing);
                 existing.PlcType = plcType;
                 existing.SetAccessOptions(comm, transport, netNo, null, null, staNo, timeoutSec);
                 existing.LocalBindIp = string.IsNullOrWhiteSpace(localBindIp) ? null : localBindIp;
