@@ -178,11 +178,23 @@ namespace SydeFen.Config
             lock (_sync)
             {
                 string p = path ?? GetDefaultPath();
-                var cur = LoadOrDefault(p);
-                // An exception in the callback is swallowed and the partly modified options are
-                // still saved.
-                try { update(cur); } catch { }
+                var cur = LoadForUpdate(p);
+                // An exception in the callback propagates to the caller and nothing is saved.
+                update(cur);
                 Save(cur, p);
+            }
+        }
+
+        // Like LoadOrDefault, but a file that exists and cannot be read is reported to the caller
+        // instead of being replaced by defaults; only malformed content yields defaults.
+        private static AppOptions LoadForUpdate(string path)
+        {
+            if (!File.Exists(path)) return new AppOptions();
+            var ser = new XmlSerializer(typeof(AppOptions));
+            using (var fs = File.OpenRead(path))
+            {
+                try { return (AppOptions)ser.Deserialize(fs); }
+                catch (InvalidOperationException) { return new AppOptions(); }
             }
         }
 
