@@ -134,6 +134,16 @@ namespace SydeFen.Tests
                 FormMainHost.Call(order, "OnMouseDown", new MouseEventArgs(MouseButtons.Right, 1, at.X, at.Y, 0));
                 var group = (ListViewGroup)FormMainHost.Call(handler, "GetOrCreateOrderGroup", "Pumps");
                 FormMainHost.Call(handler, "AssignSelectedToGroup", group);
+
+                // Pumps collapsed, channel 10 assigned to it, Pumps expanded: 3, 5 and 8 are still there.
+                Func<ListViewItem> pumps = () => (ListViewItem)FormMainHost.Call(handler, "FindHeaderItem", order, "Pumps");
+                FormMainHost.Call(order, "ToggleGroup", pumps());
+                FormMainHost.Pump(300);
+                foreach (ListViewItem it in order.Items) it.Selected = it.Tag is int id && id == 10;
+                FormMainHost.Call(handler, "AssignSelectedToGroup", group);
+                FormMainHost.Call(order, "ToggleGroup", pumps());
+                FormMainHost.Pump(300);
+                Assert.Equal(new[] { 3, 5, 8, 10 }, order.GetItemsInGroup("Pumps").Select(it => (int)it.Tag).OrderBy(id => id));
             });
             var saved = ChannelPersistence.Load(cfg);
             Assert.DoesNotContain("Group", saved.GroupOrder.Concat(saved.GroupNames));

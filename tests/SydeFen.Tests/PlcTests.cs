@@ -56,9 +56,11 @@ namespace SydeFen.Tests
         }
 
         [Fact]
-        public async Task ConnectToClosedPortLeavesNoSession()
+        public async Task ConnectToClosedPortOrShortAddressLeavesNoSession()
         {
             var rt = MelsecPlcRuntime.Current;
+            // "127.1" would parse as 127.0.0.1; a device address needs all four parts.
+            await Assert.ThrowsAsync<System.InvalidOperationException>(() => rt.ConnectAsync("127.1", 5000, false, false, "Melsec_Q", false, null, 0, 255, 1, true));
             await rt.ConnectAsync("127.0.0.1", LibraryTests.FreePort(), false, false, "Melsec_Q", false, null, 0, 255, 1, true);
             Assert.False(rt.IsConnected());
             Assert.False(MelsecDriverSharedState.IsConnected);
@@ -69,19 +71,25 @@ namespace SydeFen.Tests
         public void DialogConnectReadsStandInAndRefusesNonDevices()
         {
             using (var plc = new PlcStandInServer())
+            using (var other = new PlcStandInServer())
             {
                 plc.Start(0, new[] { "D100=1234", "M5=1" });
+                other.Start(0, new[] { "D100=42" });
                 FormMainHost.OnUi(() =>
                 {
                     using (var dlg = new SydeFen.FormPlcDialog())
                     {
                         var uc = dlg.PlcDriverControl;
-                        LibraryTests.Field<System.Windows.Forms.NumericUpDown>(uc, "_port").Value = plc.Port;
-                        var connect = (System.Threading.Tasks.Task)LibraryTests.Call(uc, "ConnectFromUiAsync");
-                        while (!connect.IsCompleted) FormMainHost.Pump(50);
-                        Assert.True(uc.IsConneted());
-                        var values = MelsecPlcRuntime.Current.ReadRawWordsAsync(new List<string> { "D100", "M5" }).Result;
-                        Assert.Equal(new ushort[] { 1234, 1 }, values);
+                        // Connect, then Connect again to another PLC while still connected.
+                        foreach (int port in new[] { plc.Port, other.Port })
+                        {
+                            LibraryTests.Field<System.Windows.Forms.NumericUpDown>(uc, "_port").Value = port;
+                            var connect = (System.Threading.Tasks.Task)LibraryTests.Call(uc, "ConnectFromUiAsync");
+                            while (!connect.IsCompleted) FormMainHost.Pump(50);
+                            Assert.True(uc.IsConneted());
+                            var values = MelsecPlcRuntime.Current.ReadRawWordsAsync(new List<string> { "D100", "M5" }).Result;
+                            Assert.Equal(port == plc.Port ? new ushort[] { 1234, 1 } : new ushort[] { 42, 0 }, values);
+                        }
                         MelsecPlcRuntime.Current.DisconnectAsync(false).Wait();
 
                         Assert.False(uc.IsAddressAllowedForCurrentPlc("hello"));
