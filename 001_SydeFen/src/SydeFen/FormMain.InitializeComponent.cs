@@ -1020,7 +1020,7 @@ namespace SydeFen
             Name = "FormMain";
             Text = "SydeFen - vendor.example";
             FormClosing += FormMain_FormClosing;
-            Load += Form1_Load;
+            Load += FormMain_Load;
             ((System.ComponentModel.ISupportInitialize)numericUpDownPortNumberEnd).EndInit();
             ((System.ComponentModel.ISupportInitialize)numericUpDownPortNumberStart).EndInit();
             tabConPLC.ResumeLayout(false);
