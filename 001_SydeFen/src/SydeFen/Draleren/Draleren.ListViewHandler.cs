@@ -281,7 +281,7 @@ namespace SydeFen.Draleren
             // Order側の基本ハンドラ
             _listViewByOrder.ItemDrag += OrderList_ItemDrag;
             _listViewByOrder.DragEnter += (s, e) => { e.Effect = DragDropEffects.None; try { bool hasListViewItem = false; try { hasListViewItem = e.Data != null && (e.Data.GetDataPresent(typeof(ListViewItem)) || e.Data.GetDataPresent("ListViewItem")); } catch { } if (hasListViewItem && _dragIndex >= 0) e.Effect = DragDropEffects.Move; } catch { } };
-            _listViewByOrder.DragOver += (s, e) => { e.Effect = DragDropEffects.None; try { bool hasListViewItem = e.Data != null && (e.Data.GetDataPresent(typeof(ListViewItem)) || e.Data.GetDataPresent("ListViewItem")); if (hasListViewItem && _dragIndex >= 0) e.Effect = DragDropEffects.Move; Point cd = _listViewByOrder.PointToClient(new Point(e.X, e.Y)); AutoScrollListViewDuringDrag(_listViewByOrder, cd); ListViewItem itemAt = _listViewByOrder.GetItemAt(cd.X, cd.Y); int destIndex = itemAt?.Index ?? -1; } catch { } };
+            _listViewByOrder.DragOver += (s, e) => { e.Effect = DragDropEffects.None; try { bool hasListViewItem = e.Data != null && (e.Data.GetDataPresent(typeof(ListViewItem)) || e.Data.GetDataPresent("ListViewItem")); if (hasListViewItem && _dragIndex >= 0) e.Effect = DragDropEffects.Move; Point cd = _listViewByOrder.PointToClient(new Point(e.X, e.Y)); AutoScrollListViewDuringDrag(_listViewByOrder, cd); } catch { } };
             _listViewByOrder.DragDrop += OrderList_DragDrop;
             try { _listViewByOrder.ItemCheck -= OnOrderItemCheck; } catch { }
             _listViewByOrder.MouseDown += OnOrderMouseDown;
@@ -799,9 +799,6 @@ namespace SydeFen.Draleren
                     // A header drag carries every channel id in its group, in display order.
                     _draggingHeader = item != null && _listViewByOrder.IsHeaderItem(item);
 
-                    int tid = -1;
-                    try { tid = (item?.Tag is int t) ? t : (int.TryParse(item?.Text, out int id) ? id : -1); } catch { }
-
                     // Ctrl+Shift / Shift の複数選択対応
                     _dragSelectedItems = new List<ListViewItem>();
                     try
@@ -893,7 +890,7 @@ namespace SydeFen.Draleren
                         }
                         catch { }
 
-                        var res = _listViewByOrder.DoDragDrop(data, DragDropEffects.Copy | DragDropEffects.Move);
+                        _listViewByOrder.DoDragDrop(data, DragDropEffects.Copy | DragDropEffects.Move);
                     }
                 }
                 catch (Exception )
@@ -920,16 +917,6 @@ namespace SydeFen.Draleren
         /// </summary>
         private void OrderList_DragDrop(object sender, DragEventArgs e)
         {
-            try
-            {
-                var lvo = _listViewByOrder;
-                var cp = lvo.PointToClient(new Point(e.X, e.Y));
-                var destItemUnlocked = lvo.GetItemAt(cp.X, cp.Y);
-                int destIndexUnlocked = destItemUnlocked?.Index ?? -1;
-                bool isHeaderDestUnlocked = destItemUnlocked != null && lvo.IsHeaderItem(destItemUnlocked);
-            }
-            catch { }
-
             // A locked group layout rejects the drop and clears the drag state, so a later drop
             // cannot reuse stale indexes.
             if (!EnsureGroupEditUnlocked()) { try { _dragIndex = -1; _draggingHeader = false; _dragSelectedItems = null; } catch { } return; }
