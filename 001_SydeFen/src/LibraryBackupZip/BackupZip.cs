@@ -191,7 +191,7 @@ namespace LibraryBackupZip
                     }
                     else if (System.IO.Directory.Exists(full))
                     {
-                        var contained = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(ListFilesSkippingUnreadable(full), (System.Func<string, string>)((p) => System.IO.Path.GetFullPath(p))));
+                        var contained = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(ListFilesSkippingUnreadable(full), (p) => System.IO.Path.GetFullPath(p)));
                         if (contained.Length == 0)
                         {
                             emptyDirs.Add(full);
@@ -219,7 +219,7 @@ namespace LibraryBackupZip
                 var allPaths = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Concat(fileSet, emptyDirs));
                 // Only paths outside zipRoot share a common ancestor; paths inside keep names
                 // relative to zipRoot.
-                var externals = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(allPaths, (System.Func<string, bool>)((p) => !IsPathUnderRoot(zipRoot, p))));
+                var externals = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(allPaths, (p) => !IsPathUnderRoot(zipRoot, p)));
                 if (externals.Count > 0) commonAncestorForExternal = GetCommonAncestor(externals);
             }
             catch { commonAncestorForExternal = null; }
@@ -471,13 +471,13 @@ namespace LibraryBackupZip
         private static string GetCommonAncestor(List<string> paths)
         {
             if (paths == null || paths.Count == 0) return null;
-            var splits = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(paths, (System.Func<string, string[]>)((p) => System.IO.Path.GetFullPath(p).TrimEnd(System.IO.Path.DirectorySeparatorChar).Split(System.IO.Path.DirectorySeparatorChar))));
-            int minLen = System.Linq.Enumerable.Min(splits, (System.Func<string[], int>)((s) => s.Length));
+            var splits = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(paths, (p) => System.IO.Path.GetFullPath(p).TrimEnd(System.IO.Path.DirectorySeparatorChar).Split(System.IO.Path.DirectorySeparatorChar)));
+            int minLen = System.Linq.Enumerable.Min(splits, (s) => s.Length);
             var parts = new List<string>();
             for (int i = 0; i < minLen - 1; i++)
             {
                 string part = splits[0][i];
-                bool all = System.Linq.Enumerable.All(splits, (System.Func<string[], bool>)((s) => string.Equals(s[i], part, StringComparison.OrdinalIgnoreCase)));
+                bool all = System.Linq.Enumerable.All(splits, (s) => string.Equals(s[i], part, StringComparison.OrdinalIgnoreCase));
                     // The scan stops at the first differing segment, so C:\a\b\x.txt and
                     // C:\a\c\y.txt share C:\a.
                     if (all) parts.Add(part); else break;
