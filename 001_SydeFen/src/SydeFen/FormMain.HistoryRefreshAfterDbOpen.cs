@@ -453,7 +453,7 @@ namespace SydeFen
                                 var id = onlineDesiredIds[i];
                                 // Channel ids are valid only in the range 1 to 90. Duplicates are
                                 // skipped, so the first occurrence sets the position.
-                                if (id >= 1 && id <= 90 && !activeChannelIds.Contains(id))
+                                if (id >= 1 && id <= ChannelConstants.MaxChannels && !activeChannelIds.Contains(id))
                                 {
                                     activeChannelIds.Add(id);
                                     selectedFromOnlineMemoryFallback = true;
@@ -476,7 +476,7 @@ namespace SydeFen
                         for (int i = 0; i < historyDesiredIds.Count; i++)
                         {
                             var id = historyDesiredIds[i];
-                            if (id >= 1 && id <= 90 && !activeChannelIds.Contains(id)) activeChannelIds.Add(id);
+                            if (id >= 1 && id <= ChannelConstants.MaxChannels && !activeChannelIds.Contains(id)) activeChannelIds.Add(id);
                         }
                     }
                 }
@@ -517,7 +517,7 @@ namespace SydeFen
                             for (int i = 0; i < snapshot.PlotOrder.Count; i++)
                             {
                                 var id = snapshot.PlotOrder[i];
-                                if (id >= 1 && id <= 90 && !restoredPlotOrderIds.Contains(id)) restoredPlotOrderIds.Add(id);
+                                if (id >= 1 && id <= ChannelConstants.MaxChannels && !restoredPlotOrderIds.Contains(id)) restoredPlotOrderIds.Add(id);
                             }
                         }
                     }
@@ -629,7 +629,7 @@ namespace SydeFen
                                     for (int i = 0; i < activeChannelIds.Count; i++)
                                     {
                                         var addId = activeChannelIds[i];
-                                        if (addId < 1 || addId > 90) continue;
+                                        if (addId < 1 || addId > ChannelConstants.MaxChannels) continue;
                                         // The index is -1 because the event is synthetic and does
                                         // not come from a list row. It marks a transition from
                                         // Unchecked to Checked.
@@ -656,7 +656,7 @@ namespace SydeFen
                                 var dtoCh = snapshot.Channels[i];
                                 if (dtoCh == null) continue;
                                 var cid = i + 1;
-                                if (cid < 1 || cid > 90) continue;
+                                if (cid < 1 || cid > ChannelConstants.MaxChannels) continue;
                                 var hw = dtoCh.HeightWeight;
                                 if (hw > 0f) restoredHeightWeightById[cid] = hw;
                             }
@@ -667,7 +667,7 @@ namespace SydeFen
                             for (int i = 0; i < snapshot.PlotOrder.Count; i++)
                             {
                                 var id = snapshot.PlotOrder[i];
-                                if (id >= 1 && id <= 90 && !restoredPlotOrderIds.Contains(id)) restoredPlotOrderIds.Add(id);
+                                if (id >= 1 && id <= ChannelConstants.MaxChannels && !restoredPlotOrderIds.Contains(id)) restoredPlotOrderIds.Add(id);
                             }
                         }
 
@@ -711,7 +711,7 @@ namespace SydeFen
 
             // The DB is queried for all 90 channels, not only the checked ones. The set of
             // channels actually plotted is then taken from whichever ids return data (Step 4.5).
-            selectedIds = Enumerable.Range(1, 90).ToList();
+            selectedIds = Enumerable.Range(1, ChannelConstants.MaxChannels).ToList();
             var dbPathForQuery = (GetSelectedHistoryDbFilePath() ?? string.Empty).Trim();
             try { SetHistoryStatusText("Querying...", Color.DarkOrange); } catch { }
 
@@ -805,7 +805,7 @@ namespace SydeFen
                                 for (int i = 0; i < selectedIds.Count; i++)
                                 {
                                     var cid = selectedIds[i];
-                                    if (cid < 1 || cid > 90) continue;
+                                    if (cid < 1 || cid > ChannelConstants.MaxChannels) continue;
                                     try { _historyPlot.RecreateChannelBuffer(cid); } catch { }
                                 }
                             }
@@ -942,7 +942,7 @@ namespace SydeFen
                     // channel set then matches the DB exactly, so channels with no data are
                     // removed even if they were checked.
                     var distinctIds = (perChannel ?? new Dictionary<int, List<FileController.Sample>>())
-                        .Where(kv => kv.Key >= 1 && kv.Key <= 90 && kv.Value != null && kv.Value.Count > 0)
+                        .Where(kv => kv.Key >= 1 && kv.Key <= ChannelConstants.MaxChannels && kv.Value != null && kv.Value.Count > 0)
                         .Select(kv => kv.Key)
                         .Distinct()
                         .OrderBy(id => id)
@@ -986,7 +986,7 @@ namespace SydeFen
                                     for (int i = 0; i < liveHistoryCount; i++)
                                     {
                                         var id = liveHistoryOrder[i];
-                                        if (id < 1 || id > 90) continue;
+                                        if (id < 1 || id > ChannelConstants.MaxChannels) continue;
                                         if (selectedIdSet.Count > 0 && !selectedIdSet.Contains(id)) continue;
                                         if (!restoredPlotOrderIds.Contains(id)) restoredPlotOrderIds.Add(id);
                                     }

@@ -96,9 +96,9 @@ namespace SydeFen
             try
             {
                 if (dto.PlotOrder == null) dto.PlotOrder = new List<int>();
-                dto.Channels = new List<SydeFen.Draleren.ChannelConfigDto>(90);
+                dto.Channels = new List<SydeFen.Draleren.ChannelConfigDto>(ChannelConstants.MaxChannels);
 
-                for (int i = 0; i < 90; i++)
+                for (int i = 0; i < ChannelConstants.MaxChannels; i++)
                 {
                     dto.Channels.Add(new SydeFen.Draleren.ChannelConfigDto
                     {
@@ -116,7 +116,7 @@ namespace SydeFen
                     for (int i = 0; i < ids.Count; i++)
                     {
                         int id = ids[i];
-                        if (id < 1 || id > 90) continue;
+                        if (id < 1 || id > ChannelConstants.MaxChannels) continue;
                         dto.Channels[id - 1].Active = true;
                         if (!dto.PlotOrder.Contains(id)) dto.PlotOrder.Add(id);
                     }
@@ -188,7 +188,7 @@ namespace SydeFen
                 for (int i = 0; i < desired.Count; i++)
                 {
                     int id = desired[i];
-                    if (id < 1 || id > 90) continue;
+                    if (id < 1 || id > ChannelConstants.MaxChannels) continue;
                     if (!restoredIds.Contains(id)) restoredIds.Add(id);
                 }
 
@@ -289,7 +289,7 @@ namespace SydeFen
                     for (int i = 0; i < ids.Count; i++)
                     {
                         int id = ids[i];
-                        if (id < 1 || id > 90) continue;
+                        if (id < 1 || id > ChannelConstants.MaxChannels) continue;
                         if (!selectedIds.Contains(id)) selectedIds.Add(id);
                     }
                 }
@@ -394,7 +394,7 @@ namespace SydeFen
                                 // skipped.
                                 if (tag is int) cid = (int)tag;
                                 else if (!int.TryParse(it.Text, out cid)) cid = -1;
-                                if (cid < 1 || cid > 90) continue;
+                                if (cid < 1 || cid > ChannelConstants.MaxChannels) continue;
 
                                 string cname = string.Empty;
                                 string cdesc = string.Empty;

@@ -743,7 +743,7 @@ namespace SydeFen
                             int id = orderBuffer[i];
                             // Only IDs 1 to 90 are accepted, with duplicates removed, so a corrupt
                             // snapshot cannot inject invalid channels.
-                            if (id >= 1 && id <= 90 && !prefetchPlotOrder.Contains(id))
+                            if (id >= 1 && id <= ChannelConstants.MaxChannels && !prefetchPlotOrder.Contains(id))
                                 prefetchPlotOrder.Add(id);
                         }
                     }
@@ -766,7 +766,7 @@ namespace SydeFen
                     for (int i = 0; i < ids.Count; i++)
                     {
                         int id = ids[i];
-                        if (id < 1 || id > 90) continue;
+                        if (id < 1 || id > ChannelConstants.MaxChannels) continue;
                         try { _historyPlot?.RecreateChannelBuffer(id); }
                         catch { }
                     }

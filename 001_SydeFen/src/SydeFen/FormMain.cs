@@ -765,7 +765,7 @@ namespace SydeFen
                             {
                                 int id = prevDesiredIds[i];
                                 // Only ids 1 to 90 are kept, and duplicates are dropped.
-                                if (id >= 1 && id <= 90 && !targetIds.Contains(id)) targetIds.Add(id);
+                                if (id >= 1 && id <= ChannelConstants.MaxChannels && !targetIds.Contains(id)) targetIds.Add(id);
                             }
                         }
                     }
@@ -787,7 +787,7 @@ namespace SydeFen
                                 // Channel ids are 1-based list positions, so entry 0 in the config
                                 // is channel 1.
                                 int ch = i + 1;
-                                if (ch >= 1 && ch <= 90 && !targetIds.Contains(ch)) targetIds.Add(ch);
+                                if (ch >= 1 && ch <= ChannelConstants.MaxChannels && !targetIds.Contains(ch)) targetIds.Add(ch);
                             }
                         }
                     }
@@ -804,7 +804,7 @@ namespace SydeFen
                             for (int i = 0; i < snapshotIds.Count; i++)
                             {
                                 int id = snapshotIds[i];
-                                if (id >= 1 && id <= 90 && !targetIds.Contains(id)) targetIds.Add(id);
+                                if (id >= 1 && id <= ChannelConstants.MaxChannels && !targetIds.Contains(id)) targetIds.Add(id);
                             }
                         }
                     }
@@ -869,7 +869,7 @@ namespace SydeFen
                         for (int i = 0; i < desired.Count; i++)
                         {
                             int id = desired[i];
-                            if (id < 1 || id > 90) continue;
+                            if (id < 1 || id > ChannelConstants.MaxChannels) continue;
                             if (!desiredIds.Contains(id)) desiredIds.Add(id);
                         }
                     }

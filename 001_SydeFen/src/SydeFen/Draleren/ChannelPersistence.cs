@@ -506,11 +506,11 @@ namespace SydeFen.Draleren
             }
         }
 
-        internal static ChannelMeta[] BuildDefaultChannels(int max = 90)
+        internal static ChannelMeta[] BuildDefaultChannels(int max = ChannelConstants.MaxChannels)
         {
             // Zero or negative sizes fall back to 90 channels. Ids run from 1 to max, so index i
             // holds Id i+1.
-            if (max < 1) max = 90;
+            if (max < 1) max = ChannelConstants.MaxChannels;
             var arr = new ChannelMeta[max];
             for (int i = 1; i <= max; i++)
             {
@@ -529,7 +529,7 @@ namespace SydeFen.Draleren
             return arr;
         }
 
-        internal static ChannelMeta[] LoadChannelsWithDefaults(string path, int max = 90)
+        internal static ChannelMeta[] LoadChannelsWithDefaults(string path, int max = ChannelConstants.MaxChannels)
         {
             ChannelMeta[] arr = BuildDefaultChannels(max);
             ChannelsFileDto dto = null;
@@ -566,7 +566,7 @@ namespace SydeFen.Draleren
 
         private static ChannelsFileDto Sanitize(ChannelsFileDto dto)
         {
-            const int max = 90;
+            const int max = ChannelConstants.MaxChannels;
             if (dto == null) dto = new ChannelsFileDto();
             dto.Channels = dto.Channels ?? new List<ChannelConfigDto>();
             // Channels past 90 are cut off. Order lists keep only Ids 1 to 90, dropping duplicates

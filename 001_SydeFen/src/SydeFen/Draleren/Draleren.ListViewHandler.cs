@@ -574,7 +574,7 @@ namespace SydeFen.Draleren
 
                 bool isHeader = it != null && _listViewByOrder.IsHeaderItem(it);
 
-                bool hasChannelTarget = !isHeader && _owner != null && !_owner.IsHistoryView() && !_orderCtxOnStateImage && _orderCtxTargetId >= 1 && _orderCtxTargetId <= 90;
+                bool hasChannelTarget = !isHeader && _owner != null && !_owner.IsHistoryView() && !_orderCtxOnStateImage && _orderCtxTargetId >= 1 && _orderCtxTargetId <= ChannelConstants.MaxChannels;
                 _miEditChannelInOrder.Visible = true;
                 _miEditChannelInOrder.Enabled = hasChannelTarget;
 
@@ -646,7 +646,7 @@ namespace SydeFen.Draleren
                             foreach (ListViewItem selected in _listViewByID.SelectedItems)
                             {
                                 int id = selected.Tag is int t ? t : (int.TryParse(selected.Text, out int selectedId) ? selectedId : -1);
-                                if (id >= 1 && id <= 90 && !ids.Contains(id))
+                                if (id >= 1 && id <= ChannelConstants.MaxChannels && !ids.Contains(id))
                                     ids.Add(id);
                             }
                         }
@@ -656,7 +656,7 @@ namespace SydeFen.Draleren
                     if (ids.Count == 0)
                     {
                         int id = item.Tag is int t0 ? t0 : (int.TryParse(item.Text, out int parsedId) ? parsedId : -1);
-                        if (id >= 1 && id <= 90)
+                        if (id >= 1 && id <= ChannelConstants.MaxChannels)
                             ids.Add(id);
                     }
 
@@ -839,7 +839,7 @@ namespace SydeFen.Draleren
                                                 var li = groupItems[gi];
                                                 if (li == null || _listViewByOrder.IsHeaderItem(li)) continue;
                                                 int id = li.Tag is int t2 ? t2 : (int.TryParse(li.Text, out int parsedId) ? parsedId : -1);
-                                                if (id >= 1 && id <= 90 && !ids.Contains(id))
+                                                if (id >= 1 && id <= ChannelConstants.MaxChannels && !ids.Contains(id))
                                                     ids.Add(id);
                                             }
                                         }
@@ -855,7 +855,7 @@ namespace SydeFen.Draleren
                                 {
                                     var li = _dragSelectedItems[mi];
                                     int t = li?.Tag is int tt ? tt : (int.TryParse(li?.Text, out int parsedId) ? parsedId : -1);
-                                    if (t >= 1 && t <= 90 && !ids.Contains(t))
+                                    if (t >= 1 && t <= ChannelConstants.MaxChannels && !ids.Contains(t))
                                         ids.Add(t);
                                 }
                             }
@@ -863,7 +863,7 @@ namespace SydeFen.Draleren
                             if (ids.Count == 0)
                             {
                                 int t = item?.Tag is int t2 ? t2 : (int.TryParse(item?.Text, out int id2) ? id2 : -1);
-                                if (t >= 1 && t <= 90) ids.Add(t);
+                                if (t >= 1 && t <= ChannelConstants.MaxChannels) ids.Add(t);
                             }
 
                             // DoDragDrop 呼び出し前に ID 一覧を保存
@@ -1142,7 +1142,7 @@ namespace SydeFen.Draleren
                        .Cast<ListViewItem>()
                        .Where(it => it != null && !lvo.IsHeaderItem(it))
                        .Select(it => { int rid = it.Tag is int t1 ? t1 : (int.TryParse(it.Text, out int parsedRid) ? parsedRid : -1); return rid; })
-                       .Where(id => id >= 1 && id <= 90)
+                       .Where(id => id >= 1 && id <= ChannelConstants.MaxChannels)
                        .ToArray();
 
                     _owner.UpdateChannelListOrderSnapshot(displayIds);
@@ -1160,7 +1160,7 @@ namespace SydeFen.Draleren
                                .Cast<ListViewItem>()
                                .Where(it => it != null && !_listViewByOrder.IsHeaderItem(it))
                                .Select(it => { int oid = it.Tag is int t2 ? t2 : (int.TryParse(it.Text, out int parsedOid) ? parsedOid : -1); return oid; })
-                               .Where(id => id >= 1 && id <= 90)
+                               .Where(id => id >= 1 && id <= ChannelConstants.MaxChannels)
                                .ToArray();
 
                             _owner.UpdateChannelListOrderSnapshot(orderIds);
@@ -1326,7 +1326,7 @@ namespace SydeFen.Draleren
                     return;
 
                 int id = e.Item.Tag is int tag ? tag : (int.TryParse(e.Item.Text, out int parsed) ? parsed : -1);
-                if (id < 1 || id > 90) return;
+                if (id < 1 || id > ChannelConstants.MaxChannels) return;
 
                 _owner?.CenterSelectedChannelInChartView(id);
             }
@@ -1339,7 +1339,7 @@ namespace SydeFen.Draleren
         /// </summary>
         internal void SelectChannelIdFromChartView(int id)
         {
-            if (id < 1 || id > 90) return;
+            if (id < 1 || id > ChannelConstants.MaxChannels) return;
             try
             {
                 _suppressSelectionCenterRequest = true;
@@ -1819,7 +1819,7 @@ namespace SydeFen.Draleren
                             continue;
 
                         int cid = it.Tag is int t ? t : (int.TryParse(it.Text, out int parsedTag) ? parsedTag : -1);
-                        if (cid < 1 || cid > 90) continue;
+                        if (cid < 1 || cid > ChannelConstants.MaxChannels) continue;
 
                         bool active = false;
                         try { active = _owner.GetDesiredActive(cid); }
@@ -1906,7 +1906,7 @@ namespace SydeFen.Draleren
                 if (it.Tag is int t) id = t;
                 else if (!int.TryParse(it.Text, out id)) return;
 
-                if (id < 1 || id > 90) return;
+                if (id < 1 || id > ChannelConstants.MaxChannels) return;
 
                 _listViewByID.BeginUpdate();
                 try
@@ -2080,7 +2080,7 @@ namespace SydeFen.Draleren
                 try { _listViewByOrder.Groups.Add(_groupByOrder); } catch { }
 
                 // 左リスト未構築ならビルド
-                if (_listViewByID.Items.Count < 90)
+                if (_listViewByID.Items.Count < ChannelConstants.MaxChannels)
                 {
                     try { _owner.RefreshChannelList(); } catch { }
                 }
@@ -2088,7 +2088,7 @@ namespace SydeFen.Draleren
 
                 // At most 90 rows are copied. This matches the 1..90 channel id range checked
                 // throughout this class.
-                int copyCount = Math.Min(90, _listViewByID.Items.Count);
+                int copyCount = Math.Min(ChannelConstants.MaxChannels, _listViewByID.Items.Count);
                 // Order 側の Group 列を優先し、無ければ左リストの Group 列を使う
                 int idxGroup = FindOrderGroupColumnIndex();
                 int idxGroupIdList = FindIdGroupColumnIndex();
@@ -2353,7 +2353,7 @@ namespace SydeFen.Draleren
             bool hasTarget = false;
             try
             {
-                hasTarget = _owner != null && !_owner.IsHistoryView() && !_idCtxOnStateImage && _idCtxTargetId >= 1 && _idCtxTargetId <= 90;
+                hasTarget = _owner != null && !_owner.IsHistoryView() && !_idCtxOnStateImage && _idCtxTargetId >= 1 && _idCtxTargetId <= ChannelConstants.MaxChannels;
             }
             catch { hasTarget = false; }
             try { _miEditChannel.Enabled = hasTarget; } catch { }
@@ -2365,7 +2365,7 @@ namespace SydeFen.Draleren
             if (_owner == null) return;
             if (_owner.IsHistoryView()) return;
             int id = _idCtxTargetId;
-            if (id < 1 || id > 90) return;
+            if (id < 1 || id > ChannelConstants.MaxChannels) return;
             _owner.EditChannelViaDialog(id);
         }
 
@@ -2377,7 +2377,7 @@ namespace SydeFen.Draleren
             if (_owner == null) return;
             if (_owner.IsHistoryView()) return;
             int id = _orderCtxTargetId;
-            if (id < 1 || id > 90) return;
+            if (id < 1 || id > ChannelConstants.MaxChannels) return;
             _owner.EditChannelViaDialog(id);
             // Addressの変更が Order 表示にも反映されるよう再構築
             try
@@ -2401,7 +2401,7 @@ namespace SydeFen.Draleren
             int id;
             if (targetItem.Tag is int tag) id = tag;
             else if (!int.TryParse(targetItem.Text, out id)) return;
-            if (id < 1 || id > 90) return;
+            if (id < 1 || id > ChannelConstants.MaxChannels) return;
 
             _owner.EditChannelViaDialog(id);
             try
@@ -2425,7 +2425,7 @@ namespace SydeFen.Draleren
             if (targetItem == null) return;
             if (!(targetItem.Tag is int tag)) return;
             id = tag;
-            if (id < 1 || id > 90) return;
+            if (id < 1 || id > ChannelConstants.MaxChannels) return;
 
             _owner.EditChannelViaDialog(id);
         }

@@ -69,7 +69,7 @@ namespace SydeFen.Draleren
 
         private readonly ItemCheckGate _itemCheckGate = new ItemCheckGate();
 
-        private readonly ChannelMeta[] _channels = new ChannelMeta[90];
+        private readonly ChannelMeta[] _channels = new ChannelMeta[ChannelConstants.MaxChannels];
 
         // Column width persistence (channels list + order list)
         private readonly LibListViewDataGridColumnSizer.ListViewColumnRestorer _channelsColumnsRestorer = new LibListViewDataGridColumnSizer.ListViewColumnRestorer();
@@ -161,7 +161,7 @@ namespace SydeFen.Draleren
                     for (int i = 0; i < ids.Count; i++)
                     {
                         int id = ids[i];
-                        if (id < 1 || id > 90) continue;
+                        if (id < 1 || id > ChannelConstants.MaxChannels) continue;
                         if (!distinctIds.Contains(id)) distinctIds.Add(id);
                     }
                 }
@@ -240,7 +240,7 @@ namespace SydeFen.Draleren
 
                         // Recreating channels can change the displayed order, so it is captured here and reapplied afterwards.
                         int[] orderBefore = GetNativeChannelOrderSnapshot();
-                        var verticalBefore = new int[90];
+                        var verticalBefore = new int[ChannelConstants.MaxChannels];
                         int verticalCount = 0;
                         try { verticalCount = _native.GetVerticalChannelOrder(verticalBefore, verticalBefore.Length); } catch { verticalCount = 0; }
 
@@ -248,7 +248,7 @@ namespace SydeFen.Draleren
                         for (int i = 0; i < distinctIds.Count; i++)
                         {
                             int id2 = distinctIds[i];
-                            if (id2 < 1 || id2 > 90) continue;
+                            if (id2 < 1 || id2 > ChannelConstants.MaxChannels) continue;
                             if (!GetDesiredActive(id2)) continue;
                             if (!IsChannelPresent(id2)) continue;
                             RecreateChannelBuffer(id2);
@@ -382,7 +382,7 @@ namespace SydeFen.Draleren
                 {
                     if (item == null) return;
                     int id = GetItemIdSafe(item);
-                    if (id < 1 || id > 90) return;
+                    if (id < 1 || id > ChannelConstants.MaxChannels) return;
 
                     ViewMode mode;
                     if (!Enum.TryParse<ViewMode>(selectedText, out mode)) mode = ViewMode.UInt16;
@@ -598,7 +598,7 @@ namespace SydeFen.Draleren
                         for (int i = 0; i < arr.Length; i++)
                         {
                             int id = arr[i];
-                            if (id >= 1 && id <= 90 && !filtered.Contains(id)) filtered.Add(id);
+                            if (id >= 1 && id <= ChannelConstants.MaxChannels && !filtered.Contains(id)) filtered.Add(id);
                         }
                         if (filtered.Count > 0)
                         {
@@ -661,7 +661,7 @@ namespace SydeFen.Draleren
                         for (int i = 0; i < parts.Length; i++)
                         {
                             int id;
-                            if (int.TryParse(parts[i].Trim(), out id) && id >= 1 && id <= 90 && !parsed.Contains(id))
+                            if (int.TryParse(parts[i].Trim(), out id) && id >= 1 && id <= ChannelConstants.MaxChannels && !parsed.Contains(id))
                                 parsed.Add(id);
                         }
                         if (parsed.Count > 0)
@@ -684,7 +684,7 @@ namespace SydeFen.Draleren
                         for (int i = 0; i < parts.Length; i++)
                         {
                             int id;
-                            if (int.TryParse(parts[i].Trim(), out id) && id >= 1 && id <= 90 && !parsed.Contains(id))
+                            if (int.TryParse(parts[i].Trim(), out id) && id >= 1 && id <= ChannelConstants.MaxChannels && !parsed.Contains(id))
                                 parsed.Add(id);
                         }
                         if (parsed.Count > 0)
@@ -726,7 +726,7 @@ namespace SydeFen.Draleren
         {
             try
             {
-                if (idNumber < 1 || idNumber > 90) return;
+                if (idNumber < 1 || idNumber > ChannelConstants.MaxChannels) return;
 
                 // Guard: non-bit must not keep Bit. If configured as Bit, coerce to UInt16.
                 try
@@ -781,7 +781,7 @@ namespace SydeFen.Draleren
         {
             try
             {
-                if (idNumber < 1 || idNumber > 90) return;
+                if (idNumber < 1 || idNumber > ChannelConstants.MaxChannels) return;
                 if (!_channels[idNumber - 1].DesiredActive) return;
                 if (!(IsInitialized && Panel != null) || !Panel.IsHandleCreated) return;
 
@@ -857,7 +857,7 @@ namespace SydeFen.Draleren
         {
             try
             {
-                if (idNumber < 1 || idNumber > 90) return;
+                if (idNumber < 1 || idNumber > ChannelConstants.MaxChannels) return;
                 if (!IsFinite(fromSec) || !IsFinite(toSec)) return;
 
                 if (fromSec > toSec)
@@ -1040,7 +1040,7 @@ namespace SydeFen.Draleren
         {
             try
             {
-                if (id < 1 || id > 90) return false;
+                if (id < 1 || id > ChannelConstants.MaxChannels) return false;
                 return _channels[id - 1]?.DesiredActive ?? false;
             }
             catch { return false; }
@@ -1074,10 +1074,10 @@ namespace SydeFen.Draleren
         internal void RemoveChannel(int id, ref ItemCheckEventArgs e)
         {
             bool wasActive = false;
-            try { wasActive = (id >= 1 && id <= 90) ? (_channels[id - 1]?.DesiredActive ?? false) : false; }
+            try { wasActive = (id >= 1 && id <= ChannelConstants.MaxChannels) ? (_channels[id - 1]?.DesiredActive ?? false) : false; }
             catch { }
 
-            try { if (id >= 1 && id <= 90) _channels[id - 1].DesiredActive = false; }
+            try { if (id >= 1 && id <= ChannelConstants.MaxChannels) _channels[id - 1].DesiredActive = false; }
             catch { }
 
             if (IsOnline) _addrCacheDirty = true;
@@ -1160,7 +1160,7 @@ namespace SydeFen.Draleren
         {
             try
             {
-                for (int id = 1; id <= 90; id++)
+                for (int id = 1; id <= ChannelConstants.MaxChannels; id++)
                 {
                     try
                     {
@@ -1611,7 +1611,7 @@ namespace SydeFen.Draleren
         {
             if (!IsHistory) return;
             var visible = new HashSet<int>();
-            if (ids != null) for (int i = 0; i < ids.Count; i++) { int id = ids[i]; if (id >= 1 && id <= 90) visible.Add(id); }
+            if (ids != null) for (int i = 0; i < ids.Count; i++) { int id = ids[i]; if (id >= 1 && id <= ChannelConstants.MaxChannels) visible.Add(id); }
 
             var targetOrder = new List<int>();
             var seenTarget = new HashSet<int>();
@@ -1638,7 +1638,7 @@ namespace SydeFen.Draleren
                     catch { cleared = false; }
                     if (!cleared)
                     {
-                        for (int id = 1; id <= 90; id++)
+                        for (int id = 1; id <= ChannelConstants.MaxChannels; id++)
                         {
                             var e = new ItemCheckEventArgs(-1, CheckState.Unchecked, CheckState.Checked);
                             try { RemoveChannel(id, ref e); } catch { }
@@ -1982,7 +1982,7 @@ namespace SydeFen.Draleren
                     {
                         int id = idListSnapshot[i];
                         ushort raw = rawWords[i];
-                        ViewMode mode = (id >= 1 && id <= 90) ? _channels[id - 1].Mode : ViewMode.UInt16;
+                        ViewMode mode = (id >= 1 && id <= ChannelConstants.MaxChannels) ? _channels[id - 1].Mode : ViewMode.UInt16;
                         float val = ConvertByViewMode(raw, mode);
 
                         // Every cached channel is recorded to storage, even when it is not plotted
@@ -2003,7 +2003,7 @@ namespace SydeFen.Draleren
 
         internal void EditChannelViaDialog(int id)
         {
-            if (id < 1 || id > 90) return;
+            if (id < 1 || id > ChannelConstants.MaxChannels) return;
             Control owner = _host.FindForm() ?? (Control)_host;
             var m = _channels[id - 1];
 
@@ -2013,7 +2013,7 @@ namespace SydeFen.Draleren
             {
                 if (IsInitialized)
                 {
-                    var buf = new int[90];
+                    var buf = new int[ChannelConstants.MaxChannels];
                     int n = 0;
                     try { n = _native.GetChannelOrder(buf, buf.Length); } catch { n = 0; }
                     if (n > 0)
@@ -2140,7 +2140,7 @@ namespace SydeFen.Draleren
                     {
                         // Restores the pre-edit order without ids that disappeared while the
                         // dialog was open.
-                        var present = preservedOrder.Where(v => v >= 1 && v <= 90).Distinct().Where(v => IsChannelPresent(v)).ToArray();
+                        var present = preservedOrder.Where(v => v >= 1 && v <= ChannelConstants.MaxChannels).Distinct().Where(v => IsChannelPresent(v)).ToArray();
                         if (present.Length > 0 && _native.SetChannelOrder(present, present.Length))
                         {
                             lock (_plotOrderIds)
@@ -2172,7 +2172,7 @@ namespace SydeFen.Draleren
         internal void AddNewChannel(int id, ref ItemCheckEventArgs e)
         {
             bool wasActive = false;
-            try { wasActive = (id >= 1 && id <= 90) ? (_channels[id - 1]?.DesiredActive ?? false) : false; }
+            try { wasActive = (id >= 1 && id <= ChannelConstants.MaxChannels) ? (_channels[id - 1]?.DesiredActive ?? false) : false; }
             catch { }
 
             // Before the native plot exists, the check is refused in the UI and the id is queued.
@@ -2370,7 +2370,7 @@ namespace SydeFen.Draleren
                 for (int i = 0; i < ids.Count; i++)
                 {
                     int id = ids[i];
-                    if (id < 1 || id > 90) continue;
+                    if (id < 1 || id > ChannelConstants.MaxChannels) continue;
                     if (!seen.Add(id)) continue;
                     desired.Add(id);
                     try
@@ -2462,7 +2462,7 @@ namespace SydeFen.Draleren
 
         private void EnqueueHistoryBackfill(int id)
         {
-            if (id < 1 || id > 90) return;
+            if (id < 1 || id > ChannelConstants.MaxChannels) return;
             // Many adds share one UI dispatch. Ids accumulate in the set, and only the first
             // caller posts the BeginInvoke.
             bool queueDispatch = false;
@@ -2506,7 +2506,7 @@ namespace SydeFen.Draleren
                     {
                         // Channels removed or deactivated between queueing and dispatch are
                         // dropped here.
-                        ids = ids.Where(v => v >= 1 && v <= 90)
+                        ids = ids.Where(v => v >= 1 && v <= ChannelConstants.MaxChannels)
                                  .Where(v => GetDesiredActive(v))
                                  .Where(v => IsChannelPresent(v))
                                  .Distinct()
@@ -2614,15 +2614,15 @@ namespace SydeFen.Draleren
             try
             {
                 // Anchor on the explicit anchor, then the last insertion anchor, then the current selection.
-                if (!IsInitialized || newId < 1 || newId > 90) return;
+                if (!IsInitialized || newId < 1 || newId > ChannelConstants.MaxChannels) return;
 
                 var anchor = anchorId;
-                if (anchor < 1 || anchor > 90)
+                if (anchor < 1 || anchor > ChannelConstants.MaxChannels)
                 {
                     anchor = _lastInsertionAnchorPlotId;
-                    if (anchor < 1 || anchor > 90) anchor = -1;
+                    if (anchor < 1 || anchor > ChannelConstants.MaxChannels) anchor = -1;
                 }
-                if (anchor < 1 || anchor > 90) anchor = GetCurrentSelectedPlotId();
+                if (anchor < 1 || anchor > ChannelConstants.MaxChannels) anchor = GetCurrentSelectedPlotId();
                 if (anchor == newId) anchor = -1;
                 int[] seedOrder = GetSeedPlotOrderSnapshot();
 
@@ -2659,15 +2659,15 @@ namespace SydeFen.Draleren
         {
             try
             {
-                if (!IsInitialized || newId < 1 || newId > 90) return;
+                if (!IsInitialized || newId < 1 || newId > ChannelConstants.MaxChannels) return;
 
                 var anchor = anchorId;
-                if (anchor < 1 || anchor > 90)
+                if (anchor < 1 || anchor > ChannelConstants.MaxChannels)
                 {
                     anchor = _lastInsertionAnchorPlotId;
-                    if (anchor < 1 || anchor > 90) anchor = -1;
+                    if (anchor < 1 || anchor > ChannelConstants.MaxChannels) anchor = -1;
                 }
-                if (anchor < 1 || anchor > 90) anchor = GetCurrentSelectedPlotId();
+                if (anchor < 1 || anchor > ChannelConstants.MaxChannels) anchor = GetCurrentSelectedPlotId();
                 if (anchor == newId) anchor = -1;
 
                 bool ok = false;
@@ -2676,7 +2676,7 @@ namespace SydeFen.Draleren
 
                 if (ok)
                 {
-                    int[] current = new int[90];
+                    int[] current = new int[ChannelConstants.MaxChannels];
                     int n = 0;
                     try { n = _native.GetVerticalChannelOrder(current, current.Length); }
                     catch { n = 0; }
@@ -2686,7 +2686,7 @@ namespace SydeFen.Draleren
                         for (int i = 0; i < n; i++)
                         {
                             int id = current[i];
-                            if (id >= 1 && id <= 90 && !_verticalPlotOrderIds.Contains(id)) _verticalPlotOrderIds.Add(id);
+                            if (id >= 1 && id <= ChannelConstants.MaxChannels && !_verticalPlotOrderIds.Contains(id)) _verticalPlotOrderIds.Add(id);
                         }
                     }
                 }
@@ -2751,7 +2751,7 @@ namespace SydeFen.Draleren
                 {
                     if (IsInitialized && Panel != null && Panel.IsHandleCreated)
                     {
-                        var buf = new int[90];
+                        var buf = new int[ChannelConstants.MaxChannels];
                         int n = 0;
                         try { n = _native.GetChannelOrder(buf, buf.Length); } catch { n = 0; }
                         if (n > 0)
@@ -2762,7 +2762,7 @@ namespace SydeFen.Draleren
                                 for (int i = 0; i < n; i++)
                                 {
                                     int id = buf[i];
-                                    if (id >= 1 && id <= 90) _plotOrderIds.Add(id);
+                                    if (id >= 1 && id <= ChannelConstants.MaxChannels) _plotOrderIds.Add(id);
                                 }
                             }
                         }
@@ -2894,7 +2894,7 @@ namespace SydeFen.Draleren
                 {
                     if (IsInitialized && Panel != null && Panel.IsHandleCreated)
                     {
-                        for (int id = 1; id <= 90; id++)
+                        for (int id = 1; id <= ChannelConstants.MaxChannels; id++)
                         {
                             if (IsChannelPresent(id))
                             {
@@ -2932,7 +2932,7 @@ namespace SydeFen.Draleren
                     catch { ok = true; }
                     if (ok && IsInitialized && Panel != null && Panel.IsHandleCreated)
                     {
-                        var buf = new int[90];
+                        var buf = new int[ChannelConstants.MaxChannels];
                         int n = 0;
                         try { n = _native.GetChannelOrder(buf, buf.Length); }
                         catch { n = 0; }
@@ -2944,7 +2944,7 @@ namespace SydeFen.Draleren
                                 for (int i = 0; i < n; i++)
                                 {
                                     int id = buf[i];
-                                    if (id >= 1 && id <= 90) _plotOrderIds.Add(id);
+                                    if (id >= 1 && id <= ChannelConstants.MaxChannels) _plotOrderIds.Add(id);
                                 }
                             }
                         }
@@ -3248,7 +3248,7 @@ namespace SydeFen.Draleren
                             foreach (var it in rows)
                             {
                                 int id = (it.Tag is int) ? (int)it.Tag : (int.TryParse(it.Text, out var v) ? v : -1);
-                                if (id > 0 && id <= 90) order.Add(id);
+                                if (id > 0 && id <= ChannelConstants.MaxChannels) order.Add(id);
                             }
                         }
                         try { UpdateChannelListOrderSnapshot(order); } catch { }
@@ -3268,7 +3268,7 @@ namespace SydeFen.Draleren
                             var buf = new List<int>();
                             // An empty plot order is never saved. Present channels in id order are
                             // written instead.
-                            for (int id = 1; id <= 90; id++)
+                            for (int id = 1; id <= ChannelConstants.MaxChannels; id++)
                             {
                                 try { if (IsChannelPresent(id)) buf.Add(id); } catch { }
                             }
@@ -3597,12 +3597,12 @@ namespace SydeFen.Draleren
                 {
                     try
                     {
-                        var buf = new int[90];
+                        var buf = new int[ChannelConstants.MaxChannels];
                         int n = _native.GetChannelOrder(buf, buf.Length);
                         if (n > 0)
                         {
                             var nativeOrder = buf.Take(n)
-                                .Where(id => id >= 1 && id <= 90)
+                                .Where(id => id >= 1 && id <= ChannelConstants.MaxChannels)
                                 .Distinct()
                                 .ToArray();
                             if (nativeOrder.Length > 0)
@@ -3653,7 +3653,7 @@ namespace SydeFen.Draleren
                 try { sel = _native.GetSelectedChannelId(); }
                 catch { sel = -1; }
 
-                if (sel < 1 || sel > 90) sel = -1;
+                if (sel < 1 || sel > ChannelConstants.MaxChannels) sel = -1;
 
                 try { _selectedRenderedPlotId = sel; }
                 catch { }
@@ -3672,7 +3672,7 @@ namespace SydeFen.Draleren
             {
                 if (!(IsInitialized && Panel != null) || !Panel.IsHandleCreated) return;
 
-                int nativeSel = (selectedId >= 1 && selectedId <= 90) ? selectedId : 0;
+                int nativeSel = (selectedId >= 1 && selectedId <= ChannelConstants.MaxChannels) ? selectedId : 0;
 
                 try { _native.SetSelectedChannelId(nativeSel); }
                 catch { }
@@ -3685,7 +3685,7 @@ namespace SydeFen.Draleren
             try
             {
                 if (!(IsInitialized && Panel != null) || !Panel.IsHandleCreated) return;
-                if (selectedId < 1 || selectedId > 90) return;
+                if (selectedId < 1 || selectedId > ChannelConstants.MaxChannels) return;
 
                 _selectedRenderedPlotId = selectedId;
 
@@ -3764,7 +3764,7 @@ namespace SydeFen.Draleren
                 if (!_native.GetAndClearVerticalWidthChanged(out changedId, out changedWidth)) return false;
                 // Flag consumed but values out of range: report done without storing, so polling
                 // stops.
-                if (changedId < 1 || changedId > 90) return true;
+                if (changedId < 1 || changedId > ChannelConstants.MaxChannels) return true;
                 if (changedWidth < 150f || changedWidth > 4096f) return true;
 
                 _channels[changedId - 1].VerticalWidth = changedWidth;
@@ -3782,7 +3782,7 @@ namespace SydeFen.Draleren
             {
                 int[] selectedIds = _listHandler?.GetSelectedChannelIdsForVerticalPlotDrag() ?? Array.Empty<int>();
                 var targetIds = selectedIds
-                    .Where(id => id >= 1 && id <= 90 && IsChannelPresent(id))
+                    .Where(id => id >= 1 && id <= ChannelConstants.MaxChannels && IsChannelPresent(id))
                     .Distinct()
                     .ToArray();
 
@@ -3867,7 +3867,7 @@ namespace SydeFen.Draleren
             {
                 if (!(IsInitialized && Panel != null) || !Panel.IsHandleCreated) return false;
 
-                var raw = new int[90];
+                var raw = new int[ChannelConstants.MaxChannels];
 
                 int n = _native.GetVerticalChannelOrder(raw, raw.Length);
                 if (n <= 0) return false;
@@ -3879,7 +3879,7 @@ namespace SydeFen.Draleren
                     for (int i = 0; i < n; i++)
                     {
                         int id = raw[i];
-                        if (id >= 1 && id <= 90 && !_verticalPlotOrderIds.Contains(id))
+                        if (id >= 1 && id <= ChannelConstants.MaxChannels && !_verticalPlotOrderIds.Contains(id))
                             _verticalPlotOrderIds.Add(id);
                     }
                 }
@@ -3899,7 +3899,7 @@ namespace SydeFen.Draleren
                 try { sel = _native.GetSelectedChannelId(); }
                 catch { sel = -1; }
 
-                if (sel < 1 || sel > 90) return;
+                if (sel < 1 || sel > ChannelConstants.MaxChannels) return;
                 _selectedRenderedPlotId = sel;
 
                 try { _listHandler?.SelectChannelIdFromChartView(sel); }
@@ -3977,7 +3977,7 @@ namespace SydeFen.Draleren
                 {
                     int id = applicableOrder[i];
                     double wt = 1.0;
-                    try { if (id >= 1 && id <= 90) wt = Math.Max(0.0001, (double)_channels[id - 1].HeightWeight); }
+                    try { if (id >= 1 && id <= ChannelConstants.MaxChannels) wt = Math.Max(0.0001, (double)_channels[id - 1].HeightWeight); }
                     catch { wt = 1.0; }
                     weights[i] = wt;
                     sum += wt;
@@ -4026,7 +4026,7 @@ namespace SydeFen.Draleren
                 // The current selection at the press point is the drag source.
                 UpdateSelectedRenderedPlotByPoint(y);
                 var sel = _selectedRenderedPlotId;
-                if (sel < 1 || sel > 90)
+                if (sel < 1 || sel > ChannelConstants.MaxChannels)
                 {
                     _plotReorderDragTracking = false;
                     _plotReorderDragStartId = -1;
@@ -4056,14 +4056,14 @@ namespace SydeFen.Draleren
                 _plotReorderDragStartId = -1;
                 _plotReorderDragStartY = int.MinValue;
 
-                if (startId < 1 || startId > 90) return;
+                if (startId < 1 || startId > ChannelConstants.MaxChannels) return;
                 // A press and release less than 2 px apart counts as a click, not a reorder.
                 if (startY != int.MinValue && Math.Abs(y - startY) < PlotReorderDragMinPixels) return;
 
                 // Re-evaluate at drop point to get the destination id.
                 UpdateSelectedRenderedPlotByPoint(y);
                 var endId = _selectedRenderedPlotId;
-                if (endId < 1 || endId > 90) return;
+                if (endId < 1 || endId > ChannelConstants.MaxChannels) return;
                 if (startId == endId) return;
 
                 TryReorderExistingPlotByIds(startId, endId);
@@ -4076,8 +4076,8 @@ namespace SydeFen.Draleren
             try
             {
                 if (!(IsInitialized && Panel != null) || !Panel.IsHandleCreated) return;
-                if (srcId < 1 || srcId > 90) return;
-                if (dstId < 1 || dstId > 90) return;
+                if (srcId < 1 || srcId > ChannelConstants.MaxChannels) return;
+                if (dstId < 1 || dstId > ChannelConstants.MaxChannels) return;
                 if (srcId == dstId) return;
 
                 // Current order model
@@ -4129,7 +4129,7 @@ namespace SydeFen.Draleren
                 // Pull native actual order for final consistency.
                 try
                 {
-                    var buf = new int[90];
+                    var buf = new int[ChannelConstants.MaxChannels];
                     int n = 0;
                     try { n = _native.GetChannelOrder(buf, buf.Length); } catch { n = 0; }
                     if (n > 0)
@@ -4140,7 +4140,7 @@ namespace SydeFen.Draleren
                             for (int oi = 0; oi < n; oi++)
                             {
                                 int id = buf[oi];
-                                if (id >= 1 && id <= 90) _plotOrderIds.Add(id);
+                                if (id >= 1 && id <= ChannelConstants.MaxChannels) _plotOrderIds.Add(id);
                             }
                         }
                     }
@@ -4219,7 +4219,7 @@ namespace SydeFen.Draleren
             {
                 if (IsInitialized && Panel != null && Panel.IsHandleCreated)
                 {
-                    for (int id = 1; id <= 90; id++)
+                    for (int id = 1; id <= ChannelConstants.MaxChannels; id++)
                     {
                         if (IsChannelPresent(id))
                         {
@@ -4323,7 +4323,7 @@ namespace SydeFen.Draleren
             try
             {
                 ViewMode m = ViewMode.UInt16;
-                if (id >= 1 && id <= 90)
+                if (id >= 1 && id <= ChannelConstants.MaxChannels)
                 {
                     m = _channels[id - 1].Mode;
                 }
@@ -4440,7 +4440,7 @@ namespace SydeFen.Draleren
 
         internal void UpdateChannelGroup(int idNumber, string group)
         {
-            if (idNumber < 1 || idNumber > 90) return;
+            if (idNumber < 1 || idNumber > ChannelConstants.MaxChannels) return;
             try
             {
                 _channels[idNumber - 1].GroupName = string.IsNullOrWhiteSpace(group) ? "DefaultGroup" : group.Trim();
@@ -4456,7 +4456,7 @@ namespace SydeFen.Draleren
             if (!IsInitialized) return res;
             try
             {
-                for (int id = 1; id <= 90; id++)
+                for (int id = 1; id <= ChannelConstants.MaxChannels; id++)
                 {
                     if (IsChannelPresent(id))
                         res.Add(id);
@@ -4471,7 +4471,7 @@ namespace SydeFen.Draleren
             var res = new List<int>();
             try
             {
-                for (int id = 1; id <= 90; id++)
+                for (int id = 1; id <= ChannelConstants.MaxChannels; id++)
                 {
                     bool isActive = false;
                     try { isActive = _channels[id - 1]?.DesiredActive ?? false; }
@@ -4503,7 +4503,7 @@ namespace SydeFen.Draleren
         {
             try
             {
-                if (id < 1 || id > 90) return;
+                if (id < 1 || id > ChannelConstants.MaxChannels) return;
                 if (!(heightWeight > 0f)) return;
 
                 try { _channels[id - 1].HeightWeight = heightWeight; }
@@ -4581,7 +4581,7 @@ namespace SydeFen.Draleren
             try
             {
                 var existing = new HashSet<int>();
-                for (int id = 1; id <= 90; id++)
+                for (int id = 1; id <= ChannelConstants.MaxChannels; id++)
                 {
                     try { if (IsChannelPresent(id)) existing.Add(id); }
                     catch { }
@@ -4595,13 +4595,13 @@ namespace SydeFen.Draleren
                 {
                     foreach (int id in preferredOrder)
                     {
-                        if (id < 1 || id > 90) continue;
+                        if (id < 1 || id > ChannelConstants.MaxChannels) continue;
                         if (!existing.Contains(id)) continue;
                         if (seen.Add(id)) ordered.Add(id);
                     }
                 }
 
-                for (int id = 1; id <= 90; id++)
+                for (int id = 1; id <= ChannelConstants.MaxChannels; id++)
                 {
                     if (existing.Contains(id) && seen.Add(id))
                         ordered.Add(id);
@@ -4674,7 +4674,7 @@ namespace SydeFen.Draleren
                 {
                     foreach (int id in order)
                     {
-                        if (id < 1 || id > 90) continue;
+                        if (id < 1 || id > ChannelConstants.MaxChannels) continue;
                         if (seen.Add(id)) curated.Add(id);
                     }
                 }
@@ -4758,7 +4758,7 @@ namespace SydeFen.Draleren
                     {
                         foreach (int id in ids)
                         {
-                            if (id < 1 || id > 90) continue;
+                            if (id < 1 || id > ChannelConstants.MaxChannels) continue;
                             if (queued.Add(id)) queue.Add(id);
                         }
                     }
@@ -4814,7 +4814,7 @@ namespace SydeFen.Draleren
                     {
                         // Vertical orientation uses a separate native order list. Patch it here
                         // so Save, Ord view, and later reloads see the same post-drop sequence.
-                        var buf = new int[90];
+                        var buf = new int[ChannelConstants.MaxChannels];
                         int n = 0;
                         try { n = _native.GetVerticalChannelOrder(buf, buf.Length); }
                         catch { n = 0; }
@@ -4824,7 +4824,7 @@ namespace SydeFen.Draleren
                             for (int i = 0; i < n; i++)
                             {
                                 int id = buf[i];
-                                if (id >= 1 && id <= 90 && !_verticalPlotOrderIds.Contains(id))
+                                if (id >= 1 && id <= ChannelConstants.MaxChannels && !_verticalPlotOrderIds.Contains(id))
                                     _verticalPlotOrderIds.Add(id);
                             }
                         }
@@ -5218,7 +5218,7 @@ namespace SydeFen.Draleren
                 if (seq == null || seq.Length == 0) return;
 
                 int topId = seq[0];
-                if (topId < 1 || topId > 90) return;
+                if (topId < 1 || topId > ChannelConstants.MaxChannels) return;
 
                 try { _selectedRenderedPlotId = topId; } catch { }
                 try { _lastInsertionAnchorPlotId = topId; } catch { }
@@ -5284,7 +5284,7 @@ namespace SydeFen.Draleren
         {
             try
             {
-                var buf = new int[90];
+                var buf = new int[ChannelConstants.MaxChannels];
                 int n = _native != null ? _native.GetChannelOrder(buf, buf.Length) : 0;
                 if (n <= 0) return Array.Empty<int>();
                 if (n > buf.Length) n = buf.Length;
@@ -5359,7 +5359,7 @@ namespace SydeFen.Draleren
                     if (!cleared)
                     {
                         // Start from a clean slate: remove any existing channels first
-                        for (int id = 1; id <= 90; id++)
+                        for (int id = 1; id <= ChannelConstants.MaxChannels; id++)
                         {
                             var e = new ItemCheckEventArgs(-1, CheckState.Unchecked, CheckState.Checked);
                             try { RemoveChannel(id, ref e); } catch { }
@@ -5654,7 +5654,7 @@ namespace SydeFen.Draleren
         /// </summary>
         public bool RecreateChannelBuffer(int id)
         {
-            if (id < 1 || id > 90) return false;
+            if (id < 1 || id > ChannelConstants.MaxChannels) return false;
             if (!(IsInitialized && Panel != null) || !Panel.IsHandleCreated) return false;
 
             try
