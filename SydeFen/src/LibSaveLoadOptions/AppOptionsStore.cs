@@ -51,14 +51,7 @@ namespace LibSaveLoadOptions
         {
             try
             {
-                path = path ?? GetDefaultPath();
-                if (!File.Exists(path)) return new AppOptions();
-                var ser = new XmlSerializer(typeof(AppOptions));
-                using (var fs = File.OpenRead(path))
-                {
-                    var obj = ser.Deserialize(fs);
-                    return (AppOptions)obj;
-                }
+                return ReadOptionsFile(path ?? GetDefaultPath());
             }
             catch
             {
@@ -147,16 +140,16 @@ namespace LibSaveLoadOptions
             lock (_sync)
             {
                 var p = path ?? GetDefaultPath();
-                var opts = LoadForUpdate(p);
+                var opts = ReadOptionsFile(p);
                 // Exceptions from the callback propagate to the caller and nothing is saved.
                 update(opts);
                 Save(opts, p);
             }
         }
 
-        // Like LoadOrDefault, but a file that exists and cannot be read is reported to the
-        // caller instead of being replaced by defaults; only malformed content yields defaults.
-        private static AppOptions LoadForUpdate(string path)
+        // A missing or malformed file yields defaults; a file that exists and cannot be read
+        // throws, so Update does not save defaults over it.
+        private static AppOptions ReadOptionsFile(string path)
         {
             if (!File.Exists(path)) return new AppOptions();
             var ser = new XmlSerializer(typeof(AppOptions));

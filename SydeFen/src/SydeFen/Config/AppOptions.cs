@@ -92,15 +92,7 @@ namespace SydeFen.Config
         {
             try
             {
-                path = path ?? GetDefaultPath();
-                if (!File.Exists(path))
-                    return new AppOptions();
-
-                var ser = new XmlSerializer(typeof(AppOptions));
-                using (var fs = File.OpenRead(path))
-                {
-                    return (AppOptions)ser.Deserialize(fs);
-                }
+                return ReadOptionsFile(path ?? GetDefaultPath());
             }
             catch
             {
@@ -178,16 +170,16 @@ namespace SydeFen.Config
             lock (_sync)
             {
                 string p = path ?? GetDefaultPath();
-                var cur = LoadForUpdate(p);
+                var cur = ReadOptionsFile(p);
                 // An exception in the callback propagates to the caller and nothing is saved.
                 update(cur);
                 Save(cur, p);
             }
         }
 
-        // Like LoadOrDefault, but a file that exists and cannot be read is reported to the caller
-        // instead of being replaced by defaults; only malformed content yields defaults.
-        private static AppOptions LoadForUpdate(string path)
+        // A missing or malformed file yields defaults; a file that exists and cannot be read
+        // throws, so Update does not save defaults over it.
+        private static AppOptions ReadOptionsFile(string path)
         {
             if (!File.Exists(path)) return new AppOptions();
             var ser = new XmlSerializer(typeof(AppOptions));
