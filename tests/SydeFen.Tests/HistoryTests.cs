@@ -128,12 +128,40 @@ namespace SydeFen.Tests
         {
             DateTime day = DateTime.Today.AddDays(-5), first = day.AddHours(9).AddMilliseconds(250);
             string current = WriteDayFile(day, 34, first, 100, 1);
-            string status = null, csv = null;
+            string status = null, csv = null, afterRefused = null;
+            bool enabledAfterRefused = false;
+            int pansRun = 0, pansRunAfterRelease = 0;
             FormMainHost.Run(f =>
             {
                 status = ApplyAt(f, day, current, day.AddHours(9).AddMinutes(45));
                 csv = ExportCsv(f);
+
+                // A refresh that the file's day refuses, asked while another still runs, leaves that one to end.
+                FormMainHost.Call(f, "CoreHistoryRefreshAfterDbOpenCoreAsync", false, Sec(day.AddHours(9)), Sec(day.AddHours(9).AddMinutes(10)));
+                FormMainHost.Call(f, "CoreHistoryRefreshAfterDbOpenCoreAsync", false, Sec(day.AddDays(-2)), Sec(day.AddDays(-2).AddMinutes(10)));
+                FormMainHost.Pump(3000);
+                enabledAfterRefused = FormMainHost.Get<Button>(f, "applyButton").Enabled;
+                afterRefused = Status(f);
+
+                // Pans while a pan's apply still runs start no second apply; one after it does.
+                var applyField = typeof(FormMain).GetField("_historyRunApplyAsync", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+                var apply = (Func<System.Threading.Tasks.Task>)applyField.GetValue(f);
+                var gate = new System.Threading.Tasks.TaskCompletionSource<bool>();
+                applyField.SetValue(f, (Func<System.Threading.Tasks.Task>)(async () => { pansRun++; await gate.Task; await apply(); }));
+                for (int i = 1; i <= 3; i++)
+                {
+                    FormMainHost.Call(f, "TryRunApplyFromPan", Sec(day.AddHours(9).AddMinutes(i)), double.NaN);
+                    FormMainHost.Pump(300);
+                }
+                gate.SetResult(true);
+                FormMainHost.Pump(3000);
+                FormMainHost.Call(f, "TryRunApplyFromPan", Sec(day.AddHours(9).AddMinutes(4)), double.NaN);
+                FormMainHost.Pump(3000);
+                pansRunAfterRelease = pansRun;
+                applyField.SetValue(f, apply);
             });
+            Assert.True(enabledAfterRefused, afterRefused);
+            Assert.Equal(2, pansRunAfterRelease);
             var r = Loaded(status);
             Assert.True(r.From <= first && r.To >= first.AddSeconds(99), status);
             Assert.Equal(100, r.Count);

@@ -40,9 +40,6 @@ namespace SydeFen
                 // Fail-safe: avoid native access when history UI handle is not ready.
                 return;
             }
-            // Each call takes a new generation number. Older calls still awaiting the DB compare
-            // against it, stop before touching the plot, and skip the UI reset in finally.
-            int queryGeneration = Interlocked.Increment(ref _historyQueryGeneration);
             try
             {
                 // Log the request together with the currently selected DB path.
@@ -129,6 +126,11 @@ namespace SydeFen
             List<int> selectedIds = null;
             CancellationTokenSource queryCts = null;
             CancellationToken queryCt = CancellationToken.None;
+            // Each call that starts a query takes a new generation number, together with the
+            // cancellation below (a call refused above supersedes nothing). Older calls still
+            // awaiting the DB compare against it, stop before touching the plot, and skip the UI
+            // reset in finally.
+            int queryGeneration = Interlocked.Increment(ref _historyQueryGeneration);
             try
             {
                 // Any previous query still running is cancelled before its token source is

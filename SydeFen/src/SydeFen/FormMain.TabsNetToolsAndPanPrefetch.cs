@@ -478,10 +478,11 @@ namespace SydeFen
         private async void TryRunApplyFromPan(double endSec, double preserveWindowSec = double.NaN)
         {
             // There is one apply at a time. A pan is also ignored while a history query is running
-            // or while the user is editing the time picker, so typing is not overwritten.
+            // or while the user is editing the time picker, so typing is not overwritten. The busy
+            // check stands before the try: a pan turned away must not clear the running apply's flag.
+            if (_historyPanAutoApplyBusy) return;
             try
             {
-                if (_historyPanAutoApplyBusy) return;
                 if (_historyPlot == null || !_historyPlot.IsInitialized) return;
                 if (_historyPlot.IsHistoryQueryBusy()) return;
                 try
@@ -546,7 +547,7 @@ namespace SydeFen
                 catch { }
 
                 // The busy flag and dedup state are set only just before the await. Early returns
-                // above therefore never block later pans, and finally always clears the flag.
+                // above therefore never block later pans; finally clears the flag after the apply.
                 _historyPanAutoApplyBusy = true;
                 _historyPanAutoApplyLastAtUtc = nowUtc;
                 _historyPanAutoApplyLastEndSec = endSec;
