@@ -112,8 +112,13 @@ namespace SydeFen.Tests
             FormMainHost.Run(f =>
             {
                 FormMainHost.Get<CheckBox>(f, "checkBoxApplyThemeOnRestart").Checked = false;
+                // A box outside the tab pages that is hidden while the theme changes has the theme when it is shown.
+                var hidden = new TextBox { Visible = false };
+                f.Controls.Add(hidden);
                 FormMainHost.Get<RadioButton>(f, "radioButtonThemeDark").Checked = true;
                 FormMainHost.Pump(300);
+                hidden.Visible = true;
+                Assert.Equal(SydeFen.Library.UI.Theming.ThemePalette.Create(SydeFen.Library.UI.Theming.ThemeKind.Dark).InputBack, hidden.BackColor);
                 Assert.Equal("Dark", AppOptionsStore.LoadOrDefault().Theme);
                 Assert.Equal(SydeFen.Library.UI.Theming.ThemeKind.Dark,
                     FormMainHost.Get<SydeFen.Library.UI.Theming.ThemeManager>(f, "_themeManager").Palette.Kind);

@@ -37,9 +37,9 @@ namespace SydeFen.Library.UI.Theming
 
 
         /// <summary>
-        /// Styling is split in two passes: a light surface pass over visible controls of the whole
-        /// tree, then a full pass only over each TabControl's selected page. Other pages are styled
-        /// when they become selected.
+        /// Styling is split in two passes: a light surface pass over the whole tree, hidden controls
+        /// included, except unselected tab pages, then a full pass only over each TabControl's
+        /// selected page. Other pages are styled when they become selected.
         /// </summary>
         public void Apply(ThemePalette p)
         {
@@ -205,13 +205,12 @@ namespace SydeFen.Library.UI.Theming
                     {
                         if (c == null) continue;
 
-                        // Only style visible controls. If a control is hidden, skip styling
-                        // but still traverse its children because a nested control may be visible.
+                        // Controls on an unselected tab page are skipped here (they are styled
+                        // when their page is selected), but their children are still traversed.
                         if (!IsVisibleOrInSelectedTab(c))
                         {
-                            // Hidden subtrees are still walked. Controls inside them then fail the
-                            // visibility test themselves, so in practice nothing beneath a hidden
-                            // control gets styled here.
+                            // Controls inside them then fail the test themselves, so nothing on an
+                            // unselected page gets styled here.
                             foreach (Control child in c.Controls) stack.Push(child);
                             continue;
                         }
@@ -350,18 +349,16 @@ namespace SydeFen.Library.UI.Theming
         }
 
         /// <summary>
-        /// A control counts as visible only if Visible is true and its nearest TabPage ancestor is
-        /// the selected page of its TabControl. Only the innermost TabPage is checked, so an outer
-        /// unselected page is not considered.
+        /// A control counts unless its nearest TabPage ancestor is not the selected page of its
+        /// TabControl. Only the innermost TabPage is checked, so an outer unselected page is not
+        /// considered. Hidden controls count too (also all of them before the form is shown): no
+        /// later pass styles them when they are shown.
         /// </summary>
         private bool IsVisibleOrInSelectedTab(Control c)
         {
             try
             {
                 if (c == null) return false;
-                // Visible returns false whenever any parent is hidden, including before the form
-                // is shown, so on an unshown form this pass styles nothing.
-                if (!c.Visible) return false;
 
                 for (Control parent = c; parent != null; parent = parent.Parent)
                 {
