@@ -76,6 +76,14 @@ namespace SydeFen.Tests
             Assert.Equal(t + 5, r.GlobalT1, 3);
             Assert.False(new HistoryDbQuery().HasAnyDataInRangeAsync(new[] { 41 }, t - 500, t - 400, null, CancellationToken.None).Result);
             Assert.True(new HistoryDbQuery().HasAnyDataInRangeAsync(new[] { 41 }, t, t + 1, null, CancellationToken.None).Result);
+
+            // Shutting a recorder down (Dispose, as at process exit) writes the samples it still buffers.
+            string closedRoot = Path.Combine(FormMainHost.Home, "closed" + Guid.NewGuid().ToString("N"));
+            var recorder = (FileController)Activator.CreateInstance(typeof(FileController), nonPublic: true);
+            recorder.SetDataRootPath(closedRoot);
+            for (int i = 0; i < 3; i++) recorder.AddSample(43, t + i, i);
+            recorder.Dispose();
+            Assert.Equal(3 * 16, Directory.GetFiles(closedRoot, "samples_*.bin", SearchOption.AllDirectories).Sum(p => new FileInfo(p).Length));
         }
 
         [Fact]

@@ -1564,8 +1564,8 @@ namespace SydeFen.Draleren
                 }
             }
 
-            // The final drain is skipped when shutdown comes from SafeShutdown, because that path
-            // sets _processExiting first.
+            // SafeShutdown sets _processExiting only after this thread has ended, so the final
+            // drain also runs on Dispose and at process exit.
             if (final != null && !_processExiting && !InBackoff())
             {
                 try { FlushBatch(final); }
@@ -2005,12 +2005,12 @@ namespace SydeFen.Draleren
         {
             try
             {
-                // _processExiting is set before the worker is woken, so FlushLoop exits without
-                // running another flush. The join waits at most 2 seconds.
-                _processExiting = true;
+                // The worker is woken and joined first, so FlushLoop's final drain still writes
+                // the buffered samples; _processExiting is set after it. The join waits at most 2 seconds.
                 _running = false;
                 _signal.Set();
                 try { _flushThread.Join(2000); } catch { }
+                _processExiting = true;
             }
             catch { }
 
