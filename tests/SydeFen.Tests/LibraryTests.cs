@@ -65,6 +65,12 @@ namespace SydeFen.Tests
                 Assert.Equal("IllegalDataAddress02", bad.ReturnString);
                 var badInputs = await client.ReadDiscreteInputs(1, 65530, 10);
                 Assert.Equal("IllegalDataAddress02", badInputs.ReturnString);
+
+                // The transaction ID is 16 bits on the wire: the request after ID 65535 (ID 0) still matches its reply.
+                var id = client.GetType().GetField("TransactionID", BindingFlags.Instance | BindingFlags.NonPublic);
+                id.SetValue(client, Convert.ChangeType(65535, id.FieldType));
+                Assert.Equal("", (await client.ReadCoils(1, 0, 8)).ReturnString);
+                Assert.Equal("", (await client.ReadCoils(1, 0, 8)).ReturnString);
                 client.StopClient();
             }
             finally { server.StopServer(); }

@@ -32,7 +32,7 @@ namespace LibModbusTCPclient
         /// concurrent requests on one instance would overwrite each other here.
         /// </summary>
         private byte[] receiveBuffer = new byte[ReceiveBufferMaxSize];
-        private int TransactionID = 0;
+        private ushort TransactionID = 0; // 16 bits as in the MBAP header: 65535 + 1 wraps to 0
         private const int MBAPsize = 7;
         /// <summary>
         /// This is the exact size checked in GetModbusErrorString. Any other length is reported as
