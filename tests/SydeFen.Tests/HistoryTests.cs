@@ -130,7 +130,7 @@ namespace SydeFen.Tests
             string current = WriteDayFile(day, 34, first, 100, 1);
             string status = null, csv = null, afterRefused = null;
             bool enabledAfterRefused = false;
-            int pansRun = 0, pansRunAfterRelease = 0;
+            int pansRun = 0;
             FormMainHost.Run(f =>
             {
                 status = ApplyAt(f, day, current, day.AddHours(9).AddMinutes(45));
@@ -157,11 +157,10 @@ namespace SydeFen.Tests
                 FormMainHost.Pump(3000);
                 FormMainHost.Call(f, "TryRunApplyFromPan", Sec(day.AddHours(9).AddMinutes(4)), double.NaN);
                 FormMainHost.Pump(3000);
-                pansRunAfterRelease = pansRun;
                 applyField.SetValue(f, apply);
             });
             Assert.True(enabledAfterRefused, afterRefused);
-            Assert.Equal(2, pansRunAfterRelease);
+            Assert.Equal(2, pansRun);
             var r = Loaded(status);
             Assert.True(r.From <= first && r.To >= first.AddSeconds(99), status);
             Assert.Equal(100, r.Count);

@@ -118,7 +118,7 @@ namespace SydeFen.Tests
                 FormMainHost.Get<RadioButton>(f, "radioButtonThemeDark").Checked = true;
                 FormMainHost.Pump(300);
                 hidden.Visible = true;
-                Assert.Equal(SydeFen.Library.UI.Theming.ThemePalette.Create(SydeFen.Library.UI.Theming.ThemeKind.Dark).InputBack, hidden.BackColor);
+                Assert.Equal(FormMainHost.Get<SydeFen.Library.UI.Theming.ThemeManager>(f, "_themeManager").Palette.InputBack, hidden.BackColor);
                 Assert.Equal("Dark", AppOptionsStore.LoadOrDefault().Theme);
                 Assert.Equal(SydeFen.Library.UI.Theming.ThemeKind.Dark,
                     FormMainHost.Get<SydeFen.Library.UI.Theming.ThemeManager>(f, "_themeManager").Palette.Kind);
